@@ -51,7 +51,7 @@ namespace GaleriKar
                 "id ASC", 1).FirstOrDefault();
             if (arac != null)
                 yield return new EkranSenaryosu("sayfa-satis-kontrol-arac", "s:satis-kontrol",
-                    new { arac_id = arac.Id });
+                    new { arac = arac.Id });
             var konsinye = app.Listele("arac", new Kosul
             {
                 ["mulkiyet"] = "konsinye",
@@ -59,11 +59,11 @@ namespace GaleriKar
             }, "id ASC", 1).FirstOrDefault();
             if (konsinye != null)
                 yield return new EkranSenaryosu("sayfa-satis-kontrol-konsinye", "s:satis-kontrol",
-                    new { arac_id = konsinye.Id, satis_bedeli = 1690000 });
+                    new { arac = konsinye.Id, bedel = 1690000 });
             long ortakId = app.Db.DegerTam("SELECT `ortak_id` FROM `arac_ortak` WHERE `ortak_id` IS NOT NULL GROUP BY `ortak_id` ORDER BY COUNT(*) DESC LIMIT 1");
             if (ortakId != 0)
                 yield return new EkranSenaryosu("sayfa-ortak-hesaplasma-ortak", "s:ortak-hesaplasma",
-                    new { ortak_id = ortakId });
+                    new { ortak = ortakId });
             yield return new EkranSenaryosu("sayfa-alim-sihirbazi-hesap", "s:alim-sihirbazi",
                 new System.Collections.Generic.Dictionary<string, string>
                 {

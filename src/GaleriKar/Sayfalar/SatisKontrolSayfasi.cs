@@ -4,9 +4,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 using static GaleriKar.Gk;
 
 namespace GaleriKar
@@ -205,8 +205,8 @@ namespace GaleriKar
                 var kaydetBtn = Ui.Buton("Bu koşullarla satış kaydı aç", "ana", "onay", () =>
                     Gezgin.YeniKayit("satis", new
                     {
-                        araci = aid, bedeli = bedel, km, tarih, tur,
-                        komisyon = komisyon > 0 ? (decimal?)komisyon : null,
+                        arac_id = aid, satis_bedeli = bedel, teslim_km = km, satis_tarihi = tarih, satis_turu = tur,
+                        araci_komisyonu = komisyon > 0 ? (decimal?)komisyon : null,
                         danisman = danisman != 0 ? (long?)danisman : null,
                     }));
                 kaydetBtn.HorizontalAlignment = HorizontalAlignment.Left;

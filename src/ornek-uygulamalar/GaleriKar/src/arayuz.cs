@@ -17,7 +17,7 @@ public static class GkArayuz
 
     // --- Yerleşim yardımcıları ------------------------------------------------
 
-    public static WrapPanel Dugmeler(IEnumerable<UIElement> dugmeler)
+    public static WrapPanel Dugmeler(params IEnumerable<UIElement> dugmeler)
     {
         var w = new WrapPanel();
         foreach (var d in dugmeler)
@@ -210,7 +210,7 @@ public static class GkArayuz
             if (app.Kimlik.Izin("kapora", "yaz") && a.Metin("durum") != "kaporali")
             {
                 eylemler.Add(Ui.Buton("Kapora al", "ikincil", "cuzdan",
-                    () => Gezgin.YeniKayit("kapora", new { arac_id = id, alinan_fiyat = a["ilan_fiyati"] })));
+                    () => Gezgin.YeniKayit("kapora", new { arac_id = id, anlasilan_fiyat = a["ilan_fiyati"] })));
             }
         }
         if (app.Kimlik.Izin("arac_masraf", "yaz") && a.Metin("durum") != "sahibine_iade")
@@ -221,7 +221,7 @@ public static class GkArayuz
         if (app.Kimlik.Izin("ekspertiz", "yaz"))
         {
             eylemler.Add(Ui.Buton("Ekspertiz ekle", "hayalet", "sertifika",
-                () => Gezgin.YeniKayit("ekspertiz", new { arac_id = id, tip = "satis_oncesi", km = a["km_guncel"] })));
+                () => Gezgin.YeniKayit("ekspertiz", new { arac_id = id, tur = "satis_oncesi", km = a["km_guncel"] })));
         }
         if (stokta && a.Metin("durum") != "alim_asamasinda")
         {
@@ -251,7 +251,7 @@ public static class GkArayuz
             ozet.Add(Ui.Istatistik("Ortaklık bakiyesi", Para(orak["b"]),
                 "kullanicilar", orak.Ondalik("b") > 0 ? "mor" : "gri",
                 orak.Tam("n") + " araç · pozitifse galeri ortağa borçlu",
-                () => Gezgin.Sayfa("ortak-hesaplasma", new { cari_id = id })));
+                () => Gezgin.Sayfa("ortak-hesaplasma", new { ortak = id })));
         }
         long alis = app.Db.DegerTam("SELECT COUNT(*) FROM `arac_alis` WHERE `satici_id` = ?", id);
         long satis = app.Db.DegerTam(
@@ -376,12 +376,12 @@ public static class GkArayuz
             if (app.Kimlik.Izin("kapora", "yaz"))
             {
                 eylemler.Add(Ui.Buton("Kapora al", "ikincil", "cuzdan",
-                    () => Gezgin.YeniKayit("kapora", new { arac_id = t["arac_id"], musteri_id = t["musteri_id"], teklif_id = t.Id, alinan_fiyat = fiyat })));
+                    () => Gezgin.YeniKayit("kapora", new { arac_id = t["arac_id"], musteri_id = t["musteri_id"], teklif_id = t.Id, anlasilan_fiyat = fiyat })));
             }
             if (app.Kimlik.Izin("satis", "yaz"))
             {
                 eylemler.Add(Ui.Buton("Satışa dönüştür", "ana", "onay",
-                    () => Gezgin.YeniKayit("satis", new { arac_id = t["arac_id"], musteri_id = t["musteri_id"],
+                    () => Gezgin.YeniKayit("satis", new { arac_id = t["arac_id"], alici_id = t["musteri_id"],
                         teklif_id = t.Id, satis_bedeli = fiyat, takas_plaka = t["takas_plaka"],
                         takas_marka = t["takas_marka"], takas_model = t["takas_model"],
                         takas_model_yili = t["takas_model_yili"], takas_km = t["takas_km"] })));
