@@ -446,8 +446,8 @@ public static partial class Gk
         if (satis != null) SatisYenile(app, satis.Id);
     }
 
-    /// <summary>Alışı, satışı ya da kaporası olan araç silinmez; silinen aracın bağlı kayıtları ve
-    /// ürettikleri kasa satırları da temizlenir.</summary>
+    /// <summary>Alışı, satışı, kaporası ya da ortaklık payı olan araç silinmez; silinen aracın masraf, ekspertiz
+    /// ve maliyet satırları ile masrafların kasa satırları da temizlenir.</summary>
     public static void AracSilOnce(Kayit a, Uygulama app)
     {
         long id = a.Id;
@@ -455,6 +455,7 @@ public static partial class Gk
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `arac_alis` WHERE `arac_id` = ?", id) > 0) engel.Add("alış");
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `satis` WHERE `arac_id` = ?", id) > 0) engel.Add("satış");
         if (app.Db.DegerTam("SELECT COUNT(*) FROM `kapora` WHERE `arac_id` = ?", id) > 0) engel.Add("kapora");
+        if (app.Db.DegerTam("SELECT COUNT(*) FROM `arac_ortak` WHERE `arac_id` = ?", id) > 0) engel.Add("ortaklık");
         if (engel.Count > 0)
             throw new Hata("Bu aracın " + string.Join(", ", engel) + " kaydı var; araç silinemez. " +
                            "Önce bu kayıtları iptal edin ya da silin.");

@@ -143,11 +143,12 @@ public class AracTestleri
         var satis = app.Listele("satis", new Kosul { ["durum"] = "tamamlandi" }, "id ASC", 1)[0];
         long sAraci = satis.Tam("arac_id");
         decimal maliyet = Gk.Arac(app, sAraci).Ondalik("toplam_maliyet");
-        app.Kaydet("arac_masraf", Masraf(sAraci, 1000, new Kayit { ["satis_sonrasi"] = 1, ["masraf_turu"] = "garanti_onarimi" }));
+        app.Kaydet("arac_masraf", Masraf(sAraci, 1200, new Kayit { ["satis_sonrasi"] = 1, ["masraf_turu"] = "garanti_onarimi" }));
         var s2 = app.Bul("satis", satis.Id);
         Assert.Equal(satis.Ondalik("satis_sonrasi_masraf") + 1000m, s2.Ondalik("satis_sonrasi_masraf"));
         Assert.Equal(satis.Ondalik("net_kar") - 1000m, s2.Ondalik("net_kar"));
         Assert.Equal(maliyet, Gk.Arac(app, sAraci).Ondalik("toplam_maliyet"));
+        Assert.Throws<Hata>(() => app.Sil("ekspertiz", Gk.SatisEkspertizi(app, app.Bul("arac", sAraci), s2).Id));
 
         // elle kasa hareketi
         long g = app.Kaydet("kasa_hareket", new Kayit { ["yon"] = "giris", ["tutar"] = 5000, ["kaynak_tur"] = "diger_gelir" });
