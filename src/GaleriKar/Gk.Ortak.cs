@@ -1,4 +1,3 @@
-using System.Globalization;
 using CY.Veri;
 
 namespace GaleriKar;
@@ -6,24 +5,18 @@ namespace GaleriKar;
 // Ortaklı araçlar: pay satırları, kâr payı dağıtımı, bakiye ve hesaplaşma (GAPS §7).
 public static partial class Gk
 {
-    /// <summary>Ortak payı kaydı öncesi: bir aracın payları toplamı %100'ü aşamaz; hesaplaşılmış satır değişmez.</summary>
+    /// <summary>Ortak payı kaydı öncesi: bir aracın payları toplamı %100'ü aşamaz; hesaplaşılmış satır değişmez.
+    /// Durum ve bakiye OrtakSonra → OrtakYenile'de yazılır.</summary>
     public static void OrtakOnce(Kayit o, Kayit eski, Uygulama app)
     {
         if (eski != null && eski.Metin("hesaplasma_durumu") == "hesaplasildi")
             throw new Hata("Hesaplaşılmış ortak payı değiştirilemez.");
-        long aracId = o.Tam("arac_id");
-        app.Dogrula(aracId != 0 && app.Bul("arac", aracId) != null, "Ortak payı için araç seçin.");
         decimal pay = o.Ondalik("pay_yuzde");
-        app.Dogrula(pay > 0m && pay <= 100m, "Pay oranı %0'dan büyük, en çok %100 olmalı.");
         decimal diger = app.Db.DegerOndalik(
-            "SELECT COALESCE(SUM(`pay_yuzde`),0) FROM `arac_ortak` WHERE `arac_id` = ? AND `id` <> ?", aracId, o.Id);
+            "SELECT COALESCE(SUM(`pay_yuzde`),0) FROM `arac_ortak` WHERE `arac_id` = ? AND `id` <> ?", o.Tam("arac_id"), o.Id);
         if (diger + pay > 100.001m)
             throw new Hata("Ortak payları toplamı %100'ü aşıyor (%" + Tr.SayiKisa(diger + pay, 2)
                            + "). Bu araçta kalan pay: %" + Tr.SayiKisa(System.Math.Max(0m, 100m - diger), 2) + ".");
-        if (string.IsNullOrEmpty(o.Metin("hesaplasma_durumu"))) o["hesaplasma_durumu"] = "acik";
-        // Bakiye OrtakYenile'de kesinleşir; ilk kayıtta da anlamlı bir değer yazılsın.
-        o["bakiye"] = Yuvarla(o.Ondalik("sermaye_katkisi") + o.Ondalik("odedigi_masraf")
-                              + o.Ondalik("kar_payi") - o.Ondalik("odenen_tutar"), 2);
     }
 
     /// <summary>Ortak payı kaydı sonrası: kasaya giren sermaye, aracın mülkiyeti ve payların yeniden hesabı.</summary>
@@ -31,14 +24,10 @@ public static partial class Gk
     {
         long aracId = o.Tam("arac_id");
         KasaSil(app, "ortak_sermaye", o.Id);
-        decimal sermaye = o.Ondalik("sermaye_katkisi");
-        if (o.Bool("sermaye_kasaya") && o.Tam("ortak_id") != 0 && sermaye > 0m)
-        {
-            // Sermaye aracın alışını finanse eder: alış tarihinde bankaya girer.
-            string tarih = app.Bul("arac", aracId)?.MetinVeyaNull("alis_tarihi") ?? Bugun();
-            KasaYaz(app, "ortak_sermaye", o.Id, "banka_1", sermaye, 0m, tarih,
-                "Ortak sermayesi: " + app.GorunumAdi("cari", o.Tam("ortak_id")) + " · " + app.GorunumAdi("arac", aracId), aracId);
-        }
+        // Sermaye aracın alışını finanse eder: alış tarihinde bankaya girer.
+        if (o.Bool("sermaye_kasaya") && o.Tam("ortak_id") != 0)
+            KasaYaz(app, "ortak_sermaye", o.Id, "banka_1", o.Ondalik("sermaye_katkisi"), app.Bul("arac", aracId)?.MetinVeyaNull("alis_tarihi"),
+                "Ortak sermayesi: " + app.GorunumAdi("cari", o.Tam("ortak_id")) + " · " + app.GorunumAdi("arac", aracId));
         OrtakYenile(app, aracId);
         if (eski != null && eski.Tam("arac_id") != 0 && eski.Tam("arac_id") != aracId)
             OrtakYenile(app, eski.Tam("arac_id"));
@@ -92,29 +81,16 @@ public static partial class Gk
 
     /// <summary>
     /// Pay satırının bakiyesini kasadan / bankadan öder (pozitif) ya da ortaktan tahsil eder (negatif),
-    /// satırı "hesaplaşıldı" yapar; ödenen tutarı döner. Yalnız kesin satışı olan araçta.
+    /// satırı "hesaplaşıldı" yapar; ödenen tutarı döner. Satırı sayfa seçer (ortağın açık satırı, satılmış araç).
     /// </summary>
     public static decimal OrtakHesaplas(Uygulama app, long satirId, string hesap, string tarih)
     {
-        decimal tutar = 0m;
+        var o = app.Bul("arac_ortak", satirId);
+        decimal tutar = o.Ondalik("bakiye");
         app.Db.Islem(() =>
         {
-            var o = app.Bul("arac_ortak", satirId);
-            app.Dogrula(o != null, "Ortak payı satırı bulunamadı.");
-            app.Dogrula(o.Tam("ortak_id") != 0, "Galerinin kendi payı hesaplaşılmaz.");
-            app.Dogrula(o.Metin("hesaplasma_durumu") != "hesaplasildi", "Bu ortak payı zaten hesaplaşıldı.");
-            long aracId = o.Tam("arac_id");
-            app.Dogrula(KesinSatis(app, aracId) != null,
-                "Araç satılmadan ortak payı hesaplaşılamaz: kâr / zarar payı kesin satışın net kârına dayanır.");
-            OrtakYenile(app, aracId);
-            o = app.Bul("arac_ortak", satirId);
-            tutar = o.Ondalik("bakiye");
-            string h = Hesaplar.ContainsKey(hesap ?? "") ? hesap : "banka_1";
-            string t = Alan.TarihCoz(tarih ?? "") ?? Bugun();
-            if (System.Math.Abs(tutar) > 0.009m)
-                KasaYaz(app, "ortak_odeme", satirId, h, tutar < 0m ? -tutar : 0m, tutar > 0m ? tutar : 0m, t,
-                    (tutar > 0m ? "Ortağa ödeme: " : "Ortaktan tahsilat: ") + app.GorunumAdi("cari", o.Tam("ortak_id"))
-                    + " · " + app.GorunumAdi("arac", aracId), aracId);
+            KasaYaz(app, "ortak_odeme", satirId, hesap, -tutar, tarih, (tutar > 0m ? "Ortağa ödeme: " : "Ortaktan tahsilat: ")
+                + app.GorunumAdi("cari", o.Tam("ortak_id")) + " · " + app.GorunumAdi("arac", o.Tam("arac_id")));
             app.Db.Calistir(
                 "UPDATE `arac_ortak` SET `odenen_tutar` = ?, `bakiye` = 0, `hesaplasma_durumu` = 'hesaplasildi' WHERE `id` = ?",
                 (double)(o.Ondalik("odenen_tutar") + tutar), satirId);
@@ -145,10 +121,10 @@ public static partial class Gk
         {
             idler = cariler.Count == 0 ? new List<long>() : app.Db.Satirlar(
                 "SELECT DISTINCT `arac_id` FROM `arac_ortak` WHERE `ortak_id` IN ("
-                + string.Join(",", cariler.Select(c => c.ToString(CultureInfo.InvariantCulture))) + ")")
+                + string.Join(",", cariler) + ")")
                 .Select(r => r.Tam("arac_id")).ToList();
         }
-        var liste = idler.Select(i => i.ToString(CultureInfo.InvariantCulture)).ToList();
+        var liste = idler.Select(i => i.ToString(Inv)).ToList();
         if (liste.Count == 0) liste.Add("0");   // hiçbir kayıt eşleşmesin
         return new Kosul { [alan] = liste };
     }

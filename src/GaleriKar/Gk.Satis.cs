@@ -46,32 +46,26 @@ public static partial class Gk
 
     /// <summary>
     /// Satışın KDV'si. Özel matrah: (satış − alış) / (1 + oran), zararına satışta matrah yok; tam bedel: satış / (1 + oran);
-    /// konsinye: galerinin KDV dahil komisyonu (verilmezse satış − sahibine ödenecek) üzerinden.
+    /// konsinye: galerinin KDV dahil komisyonu üzerinden.
     /// </summary>
     public static KdvSonucu KdvHesapla(Uygulama app, string satisRejimi, string sinif, decimal satis, decimal alis, decimal komisyon)
     {
         decimal oran = RejimOrani(app, satisRejimi, sinif);
         decimal k = 1m + oran / 100m;
-        string r = SatisRejimKodu(satisRejimi);
-        if (r == RejimOzel)
+        if (satisRejimi == RejimOzel)
         {
             decimal matrah = Yuvarla(System.Math.Max(0m, satis - alis) / k, 2);
             decimal kdv = Yuvarla(matrah * oran / 100m, 2);
             return new KdvSonucu(matrah, oran, kdv, satis - kdv);
         }
-        if (r == RejimKonsinye)
+        if (satisRejimi == RejimKonsinye)
         {
-            decimal gelir = komisyon > 0m ? komisyon : System.Math.Max(0m, satis - alis);
-            decimal matrah = Yuvarla(gelir / k, 2);
-            return new KdvSonucu(matrah, oran, gelir - matrah, matrah);
+            decimal matrah = Yuvarla(komisyon / k, 2);
+            return new KdvSonucu(matrah, oran, komisyon - matrah, matrah);
         }
         decimal haric = Yuvarla(satis / k, 2);
         return new KdvSonucu(haric, oran, satis - haric, haric);
     }
-
-    // Konsinye araçta galerinin KDV dahil komisyonu: satış − sahibine ödenecek net bedel.
-    private static decimal KonsinyeKomisyonu(Kayit arac, decimal bedel) =>
-        arac.Ondalik("sahibe_net_bedel") > 0m ? System.Math.Max(0m, bedel - arac.Ondalik("sahibe_net_bedel")) : 0m;
 
     // ================================================================ kâr hesabı
 
@@ -79,26 +73,24 @@ public static partial class Gk
     /// Satışın rakamları: rejim, oran, matrah, KDV, KDV hariç satış, maliyet, stok günü, sermaye maliyeti, danışman primi,
     /// aracı komisyonu, satış sonrası masraf, net kâr ve kâr yüzdesi; konsinyede galeri geliri, komisyon KDV'si ve sahibine
     /// ödenecek. Net kâr = KDV hariç satış − maliyet − komisyon − prim − sermaye maliyeti − satış sonrası masraf.
+    /// Araç kaydı arac_maliyet alanlarını taşır (Arac / AracBirlestir).
     /// </summary>
-    public static Kayit SatisHesapla(Uygulama app, Kayit satis, Kayit arac)
+    public static Kayit SatisHesapla(Uygulama app, Kayit satis, Kayit a)
     {
-        var a = arac == null ? new Kayit() : arac.ContainsKey("toplam_maliyet") ? arac : AracBirlestir(app, arac);
-        string sinif = a.MetinVeyaNull("arac_sinifi") ?? "binek";
-        bool konsinye = a.Metin("mulkiyet") == "konsinye";
-        string rejim = konsinye ? RejimKonsinye : RejimSat(a.Metin("alis_kdv_rejimi"));
         decimal bedel = satis.Ondalik("satis_bedeli");
-        decimal komisyon = konsinye ? KonsinyeKomisyonu(a, bedel) : 0m;
-        var kdv = KdvHesapla(app, rejim, sinif, bedel, a.Ondalik("alis_bedeli"), komisyon);
+        var kdv = AracKdv(app, a, bedel);
+        string rejim = RejimSat(AracRejimi(a));
+        bool konsinye = rejim == RejimKonsinye;
 
         decimal maliyet = a.Ondalik("toplam_maliyet");
-        string tarih = satis.MetinVeyaNull("satis_tarihi") ?? Bugun();
-        int gun = Cevir.Bos(a["alis_tarihi"]) ? 0 : System.Math.Max(0, GunFark(a["alis_tarihi"], tarih));
+        int gun = System.Math.Max(0, GunFark(a["alis_tarihi"], satis.MetinVeyaNull("satis_tarihi") ?? Bugun()));
         decimal sermaye = Yuvarla(GunlukSermaye(app, maliyet) * gun, 2);
         decimal araci = satis.Ondalik("araci_komisyonu");
         decimal brut = kdv.KdvHaric - maliyet - araci;
         decimal prim = satis.Tam("danisman") != 0 && brut > 0m
             ? Yuvarla(brut * AyarSayi(app, "danisman_prim_orani", 10) / 100m, 2) : 0m;
-        decimal sonrasi = a.Id != 0 ? SatisSonrasiMasraf(app, a.Id) : 0m;
+        var (haric, ikdv) = Masraflar(app, a.Id, true);   // satış sonrası masraf, KDV'si indirilebiliyorsa KDV hariç
+        decimal sonrasi = Yuvarla(haric + ikdv, 2);
         decimal net = Yuvarla(brut - prim - sermaye - sonrasi, 2);
         decimal taban = maliyet > 0m ? maliyet : kdv.KdvHaric;
 
@@ -117,35 +109,20 @@ public static partial class Gk
             ["satis_sonrasi_masraf"] = sonrasi,
             ["net_kar"] = net,
             ["kar_yuzde"] = taban > 0m ? Yuvarla(net / taban * 100m, 2) : 0m,
-            ["galeri_geliri"] = konsinye ? komisyon : null,
+            ["galeri_geliri"] = konsinye ? kdv.KdvHaric + kdv.Kdv : null,
             ["komisyon_kdv"] = konsinye ? kdv.Kdv : null,
-            ["sahibe_odenecek"] = konsinye ? bedel - komisyon : null,
+            ["sahibe_odenecek"] = konsinye ? bedel - kdv.KdvHaric - kdv.Kdv : null,
         };
     }
 
-    // Aracın maliyete dahil satış sonrası masrafları (garanti onarımı vb.), KDV'si indirilebiliyorsa KDV hariç.
-    private static decimal SatisSonrasiMasraf(Uygulama app, long aracId)
-    {
-        decimal toplam = 0m;
-        foreach (var m in app.Db.Satirlar(
-                     "SELECT `tutar`, `kdv_orani`, `kdv_indirilebilir` FROM `arac_masraf` WHERE `arac_id` = ? AND `satis_sonrasi` = 1 AND `maliyete_dahil` = 1",
-                     aracId))
-            toplam += m.Bool("kdv_indirilebilir") ? m.Ondalik("tutar") / (1m + m.Ondalik("kdv_orani") / 100m) : m.Ondalik("tutar");
-        return Yuvarla(toplam, 2);
-    }
-
     /// <summary>Bir satışın rakamlarını yeniden yazar (satış sonrası masraf değişince) ve ortak paylarını yeniler.</summary>
-    internal static void SatisYenile(Uygulama app, long satisId)
+    internal static void SatisYenile(Uygulama app, Kayit s)
     {
-        var s = app.Bul("satis", satisId);
-        if (s == null || s.Metin("durum") == "iptal") return;
         long aracId = s.Tam("arac_id");
-        var arac = Arac(app, aracId);
-        if (arac == null) return;
-        var h = SatisHesapla(app, s, arac);
+        var h = SatisHesapla(app, s, Arac(app, aracId));
         var alanlar = h.Keys.ToList();
         var degerler = alanlar.Select(k => h[k] is decimal d ? (object)(double)d : h[k]).ToList();
-        degerler.Add(satisId);
+        degerler.Add(s.Id);
         app.Db.Calistir("UPDATE `satis` SET " + string.Join(", ", alanlar.Select(k => "`" + k + "` = ?"))
                         + " WHERE `id` = ?", degerler.ToArray());
         OrtakYenile(app, aracId);
@@ -192,7 +169,6 @@ public static partial class Gk
     public static List<Kural> MevzuatKontrol(Uygulama app, Kayit arac, Kayit satis)
     {
         var liste = new List<Kural>();
-        if (arac == null) return liste;
         string tarih = satis.MetinVeyaNull("satis_tarihi") ?? Bugun();
         var gun = TarihAl(tarih) ?? Saat.Bugun;
         long km = TeslimKm(arac, satis);
@@ -327,12 +303,10 @@ public static partial class Gk
         if (durum == "iptal" && eski != null) return;   // geri alma SatisSonra'da; rakamlar olduğu gibi kalır
 
         long aracId = s.Tam("arac_id");
-        app.Dogrula(aracId != 0, "Satılacak aracı seçin.");
         app.Dogrula(!Kesin.Contains(eskiDurum) || eski.Tam("arac_id") == aracId,
             "Kesinleşmiş satışın aracı değiştirilemez; satışı iptal edip yeni kayıt açın.");
         var arac = Arac(app, aracId);
         app.Dogrula(arac != null, "Araç bulunamadı.");
-        if (Cevir.Bos(s["satis_tarihi"])) s["satis_tarihi"] = Bugun();
         if (s.Tam("teslim_km") <= 0 && arac.Tam("km_guncel") > 0) s["teslim_km"] = arac.Tam("km_guncel");
 
         decimal bedel = s.Ondalik("satis_bedeli");
@@ -432,18 +406,14 @@ public static partial class Gk
         if (s.Tam("teslim_km") > arac.Tam("km_guncel")) aracDegisim["km_guncel"] = s.Tam("teslim_km");
         if (aracDegisim.Count > 0) app.Kaydet("arac", aracDegisim, aracId, null, sessiz);
 
-        string satisNo = app.Db.DegerMetin("SELECT `satis_no` FROM `satis` WHERE `id` = ?", id);
-        string ad = "Satış " + satisNo + " · " + app.GorunumAdi("arac", aracId);
+        string ad = "Satış " + s.Metin("satis_no") + " · " + app.GorunumAdi("arac", aracId);
         string tarih = s.Metin("satis_tarihi");
 
         // Tahsilat: nakit benzeri kalemler kasaya / bankaya girer.
         KasaSil(app, "satis_tahsilat", id);
-        foreach (var k in kalemler.Where(k => KasayaGirer(k.Metin("odeme_turu")) && k.Ondalik("tutar") > 0m))
-        {
-            string hesap = Hesaplar.ContainsKey(k.Metin("hesap")) ? k.Metin("hesap") : k.Metin("odeme_turu") == "nakit" ? "kasa" : "banka_1";
-            KasaYaz(app, "satis_tahsilat", id, hesap, k.Ondalik("tutar"), 0m, k.MetinVeyaNull("tarih") ?? tarih,
-                ad + " · " + Ad(SatisOdeme, k["odeme_turu"], k.Metin("odeme_turu")), aracId);
-        }
+        foreach (var k in kalemler.Where(k => KasayaGirer(k.Metin("odeme_turu"))))
+            KasaYaz(app, "satis_tahsilat", id, KalemHesabi(k), k.Ondalik("tutar"), k.MetinVeyaNull("tarih") ?? tarih,
+                ad + " · " + Ad(SatisOdeme, k["odeme_turu"]));
 
         SenetPlani(app, s, kalemler);
         TakasAraci(app, s, kalemler);
@@ -574,7 +544,6 @@ public static partial class Gk
             "Kesinleşmiş satış silinmez; önce durumunu \"İptal\" yapın.");
         app.Dogrula(app.Db.DegerTam("SELECT COUNT(*) FROM `senet_taksit` WHERE `satis_id` = ?", s.Id) == 0,
             "Bu satışın tahsilatı yapılmış senetleri var; satış silinemez.");
-        KasaSil(app, "satis_tahsilat", s.Id);
     }
 
     /// <summary>Carinin açık alacağı: ödenmemiş senetler + ödemesi eksik kesin satışların kalanı.</summary>
@@ -592,13 +561,10 @@ public static partial class Gk
     /// <summary>Senet kaydı öncesi: tahsil edilen, kalan ve durum (kalmayınca "ödendi").</summary>
     public static void SenetOnce(Kayit n, Kayit eski, Uygulama app)
     {
-        decimal tutar = n.Ondalik("tutar"), odenen = n.Ondalik("odenen");
-        app.Dogrula(tutar > 0m, "Senet tutarı sıfırdan büyük olmalı.");
-        app.Dogrula(odenen >= 0m && odenen <= tutar + 0.009m, "Tahsil edilen tutar senet tutarını aşamaz.");
-        decimal kalan = System.Math.Max(0m, Yuvarla(tutar - odenen, 2));
+        decimal odenen = n.Ondalik("odenen");
+        decimal kalan = System.Math.Max(0m, Yuvarla(n.Ondalik("tutar") - odenen, 2));
         n["kalan"] = kalan;
         if (odenen > (eski?.Ondalik("odenen") ?? 0m) && Cevir.Bos(n["son_odeme_tarihi"])) n["son_odeme_tarihi"] = Bugun();
-        if (odenen > 0m && !Hesaplar.ContainsKey(n.Metin("odeme_hesap"))) n["odeme_hesap"] = "kasa";
         string durum = n.Metin("durum");
         if (kalan <= 0.009m) n["durum"] = "odendi";
         else if (durum is "" or "acik" or "kismi" or "odendi") n["durum"] = odenen > 0m ? "kismi" : "acik";
@@ -609,14 +575,8 @@ public static partial class Gk
     {
         decimal yazili = app.Db.DegerOndalik(
             "SELECT COALESCE(SUM(`giris`) - SUM(`cikis`),0) FROM `kasa_hareket` WHERE `kaynak_tur` = 'senet_tahsilat' AND `kaynak_id` = ?", n.Id);
-        decimal fark = Yuvarla(n.Ondalik("odenen") - yazili, 2);
-        if (System.Math.Abs(fark) <= 0.009m) return;
-        long aracId = n.Tam("satis_id") != 0 ? app.Db.DegerTam("SELECT `arac_id` FROM `satis` WHERE `id` = ?", n.Tam("satis_id")) : 0;
-        string hesap = Hesaplar.ContainsKey(n.Metin("odeme_hesap")) ? n.Metin("odeme_hesap") : "kasa";
-        KasaYaz(app, "senet_tahsilat", n.Id, hesap, fark > 0m ? fark : 0m, fark < 0m ? -fark : 0m,
-            n.MetinVeyaNull("son_odeme_tarihi") ?? Bugun(),
-            "Senet tahsilatı " + n.Metin("senet_no") + " · " + app.GorunumAdi("cari", n.Tam("borclu_id")),
-            aracId != 0 ? aracId : null);
+        KasaYaz(app, "senet_tahsilat", n.Id, n.Metin("odeme_hesap"), Yuvarla(n.Ondalik("odenen") - yazili, 2), n.MetinVeyaNull("son_odeme_tarihi"),
+            "Senet tahsilatı " + n.Metin("senet_no") + " · " + app.GorunumAdi("cari", n.Tam("borclu_id")));
     }
 
     /// <summary>Tahsilatı yapılmış senet silinmez.</summary>

@@ -41,7 +41,6 @@ public static partial class Gk
         if (string.IsNullOrEmpty(t.Metin("durum"))) t["durum"] = "hazirlandi";
 
         decimal fiyat = t.Ondalik("satis_fiyati") - t.Ondalik("indirim");
-        app.Dogrula(fiyat > 0m, "Teklif fiyatı (satış fiyatı − indirim) sıfırdan büyük olmalı.");
         var uyarilar = new List<string>();
 
         bool takas = t.Bool("takas_var");
@@ -109,21 +108,9 @@ public static partial class Gk
     /// <summary>Galerinin tahmini kârı: KDV hariç teklif fiyatı − aracın maliyeti − takas zararı; maliyet yoksa null.</summary>
     public static decimal? TeklifKar(Uygulama app, Kayit t)
     {
-        long aracId = t.Tam("arac_id");
-        if (aracId == 0) return null;
-        var a = Arac(app, aracId);
+        var a = Arac(app, t.Tam("arac_id"));
         if (a == null || a.Ondalik("toplam_maliyet") <= 0m) return null;
-        decimal fiyat = t.Ondalik("satis_fiyati") - t.Ondalik("indirim");
-        string sinif = string.IsNullOrEmpty(a.Metin("arac_sinifi")) ? "binek" : a.Metin("arac_sinifi");
-        string rejim = a.MetinVeyaNull("alis_kdv_rejimi") ?? "kdvsiz_bireysel";
-        decimal alis = a.Ondalik("alis_bedeli"), komisyon = 0m;
-        if (rejim == "konsinye")
-        {
-            // Konsinyede galerinin geliri, sahibine ödenecek net bedelin üstündeki komisyondur.
-            alis = a.Ondalik("sahibe_net_bedel");
-            komisyon = System.Math.Max(0m, fiyat - alis);
-        }
-        var kdv = KdvHesapla(app, RejimSat(rejim), sinif, fiyat, alis, komisyon);
+        var kdv = AracKdv(app, a, t.Ondalik("satis_fiyati") - t.Ondalik("indirim"));
         decimal zarar = 0m;
         if (t.Bool("takas_var") && !string.IsNullOrEmpty(t.Metin("onerilen_takas_bedeli")))
             zarar = System.Math.Max(0m, t.Ondalik("verilen_takas_bedeli") - t.Ondalik("onerilen_takas_bedeli"));
@@ -138,7 +125,7 @@ public static partial class Gk
         decimal fiyat = t.Ondalik("satis_fiyati") - t.Ondalik("indirim");
         var s = new StringBuilder();
         s.AppendLine(m != null && !string.IsNullOrEmpty(m.Metin("unvan")) ? "Sayın " + m.Metin("unvan") + "," : "Merhaba,");
-        s.AppendLine("Aracınız için teklifimiz:");
+        s.AppendLine("Araç teklifimiz:");
         s.AppendLine((a.Metin("plaka") + " " + a.Metin("marka") + " " + a.Metin("model") + " " + a.Metin("paket")).Trim()
                      + " · " + a.Metin("model_yili") + " · " + Tr.SayiBicim(a.Tam("km_guncel"), 0) + " km");
         s.AppendLine("Satış fiyatı: " + Tr.ParaBicim(t.Ondalik("satis_fiyati"), "₺"));
@@ -197,9 +184,6 @@ public static partial class Gk
         _ => k.Ondalik("tutar"),
     };
 
-    private static string KaporaHesabi(Kayit k) => Hesaplar.ContainsKey(k.Metin("hesap")) ? k.Metin("hesap")
-        : k.Metin("odeme_turu") == "nakit" ? "kasa" : "banka_1";
-
     /// <summary>Kapora kasaya / bankaya girer, iadesi çıkar; araç durumu kaporalara uyar. Kayıt değişince satırlar yeniden yazılır.</summary>
     public static void KaporaSonra(Kayit k, Kayit eski, Uygulama app)
     {
@@ -207,16 +191,13 @@ public static partial class Gk
         string arac = app.GorunumAdi("arac", aracId);
         string musteri = k.Tam("musteri_id") != 0 ? " · " + app.GorunumAdi("cari", k.Tam("musteri_id")) : "";
         KasaSil(app, "kapora", k.Id);
-        KasaYaz(app, "kapora", k.Id, KaporaHesabi(k), k.Ondalik("tutar"), 0m, k.MetinVeyaNull("tarih") ?? Bugun(),
-            "Kapora: " + arac + musteri, aracId);
+        KasaYaz(app, "kapora", k.Id, KalemHesabi(k), k.Ondalik("tutar"), k.MetinVeyaNull("tarih"), "Kapora: " + arac + musteri);
         // İade satırı yeniden yazılırken ilk iade tarihi korunur.
         string iadeTarihi = app.Db.DegerMetin(
             "SELECT `tarih` FROM `kasa_hareket` WHERE `kaynak_tur` = 'kapora_iade' AND `kaynak_id` = ? LIMIT 1", k.Id);
         KasaSil(app, "kapora_iade", k.Id);
         decimal iade = k.Metin("durum") == "iade_edildi" ? KaporaIadesi(k) : 0m;
-        if (iade > 0m)
-            KasaYaz(app, "kapora_iade", k.Id, KaporaHesabi(k), 0m, iade, string.IsNullOrEmpty(iadeTarihi) ? Bugun() : iadeTarihi,
-                "Kapora iadesi: " + arac + musteri, aracId);
+        KasaYaz(app, "kapora_iade", k.Id, KalemHesabi(k), -iade, iadeTarihi, "Kapora iadesi: " + arac + musteri);
         KaporaAracDurumu(app, aracId);
         if (eski != null && eski.Tam("arac_id") != 0 && eski.Tam("arac_id") != aracId)
             KaporaAracDurumu(app, eski.Tam("arac_id"));
@@ -277,7 +258,7 @@ public static partial class Gk
         TrKultur.CompareInfo.IndexOf(metin.Trim(), aranan.Trim(), CompareOptions.IgnoreCase) >= 0;
 
     /// <summary>
-    /// Marka 25, model 10, bütçe 25 (ilan fiyatı %10'a kadar dışında: 12), yıl 15, km 10, yakıt 10, vites 5.
+    /// Marka 25, model 10, bütçe 25, yıl 15, km 10, yakıt 10, vites 5.
     /// Talebin boş bıraktığı ölçüt tam puan sayılır.
     /// </summary>
     private static int EslesmePuani(Kayit t, Kayit a)
@@ -290,19 +271,12 @@ public static partial class Gk
         if (model.Length == 0 || (markaUyar && Icerir(a.Metin("model"), model))) puan += 10;
 
         decimal min = t.Ondalik("butce_min"), max = t.Ondalik("butce_max"), fiyat = a.Ondalik("ilan_fiyati");
-        if (min <= 0m && max <= 0m) puan += 25;
-        else if (fiyat > 0m)
-        {
-            bool icinde = fiyat >= min && (max <= 0m || fiyat <= max);
-            bool yakin = fiyat >= min * 0.9m && (max <= 0m || fiyat <= max * 1.1m);
-            puan += icinde ? 25 : yakin ? 12 : 0;
-        }
+        if (min <= 0m && max <= 0m || fiyat > 0m && fiyat >= min && (max <= 0m || fiyat <= max)) puan += 25;
 
         long yil = t.Tam("min_model_yili");
         if (yil <= 0 || a.Tam("model_yili") >= yil) puan += 15;
         long km = t.Tam("max_km");
-        long aracKm = a.Tam("km_guncel") > 0 ? a.Tam("km_guncel") : a.Tam("km_alis");
-        if (km <= 0 || aracKm <= km) puan += 10;
+        if (km <= 0 || a.Tam("km_guncel") <= km) puan += 10;
         if (string.IsNullOrEmpty(t.Metin("yakit")) || t.Metin("yakit") == a.Metin("yakit")) puan += 10;
         if (string.IsNullOrEmpty(t.Metin("vites")) || t.Metin("vites") == a.Metin("vites")) puan += 5;
         return puan;
@@ -316,7 +290,7 @@ public static partial class Gk
         var s = new StringBuilder();
         s.AppendLine((arac.Metin("marka") + " " + arac.Metin("model") + " " + arac.Metin("paket")).Trim());
         var ozellik = new List<string> { arac.Metin("model_yili"),
-            Tr.SayiBicim(arac.Tam("km_guncel") > 0 ? arac.Tam("km_guncel") : arac.Tam("km_alis"), 0) + " km" };
+            Tr.SayiBicim(arac.Tam("km_guncel"), 0) + " km" };
         if (!string.IsNullOrEmpty(arac.Metin("yakit"))) ozellik.Add(Ad(Yakit, arac["yakit"]));
         if (!string.IsNullOrEmpty(arac.Metin("vites"))) ozellik.Add(Ad(Vites, arac["vites"]));
         if (!string.IsNullOrEmpty(arac.Metin("renk"))) ozellik.Add(arac.Metin("renk"));

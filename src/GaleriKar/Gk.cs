@@ -231,17 +231,12 @@ public static partial class Gk
     /// <summary>Virgüllü parça listesinin Türkçe adları; boşsa "Yok".</summary>
     public static string ParcaAdlari(object liste)
     {
-        var adlar = ParcaKodlari(liste).Select(k => Parcalar.TryGetValue(k, out var ad) ? ad
-            : char.ToUpper(k[0], new CultureInfo("tr-TR")) + k[1..].Replace('_', ' ')).ToList();
+        var adlar = ParcaKodlari(liste).Select(k => Ad(Parcalar, k, k)).ToList();
         return adlar.Count == 0 ? "Yok" : string.Join(", ", adlar);
     }
 
     /// <summary>Alış tarihinden bugüne stok günü.</summary>
-    public static int StokGun(Kayit k)
-    {
-        if (k == null || !k.ContainsKey("alis_tarihi") || Cevir.Bos(k["alis_tarihi"])) return 0;
-        return Math.Max(0, GunFark(k["alis_tarihi"], Bugun()));
-    }
+    public static int StokGun(Kayit k) => Math.Max(0, GunFark(k["alis_tarihi"], Bugun()));
 
     /// <summary>Stok gününe göre renk: stok_uyari_gun (60) altı yeşil, stok_kritik_gun (90) dahil sarı, üstü kırmızı.</summary>
     public static string StokRenk(Uygulama app, int gun)
@@ -273,27 +268,21 @@ public static partial class Gk
     internal static bool KasayaGirer(string odemeTuru) => odemeTuru is "nakit" or "havale_eft" or "kredi_karti"
         or "banka_kredisi" or "noter_guvenli_odeme" or "rehin_kapatma";
 
-    /// <summary>Bir kaydın ürettiği kasa_hareket satırını yazar; id döner (tutar yoksa 0).</summary>
-    internal static long KasaYaz(Uygulama app, string kaynakTur, long kaynakId, string hesap, decimal giris,
-        decimal cikis, string tarih, string aciklama, long? aracId = null)
+    /// <summary>Bir kaydın ürettiği kasa_hareket satırını yazar: tutar artıysa giriş, eksiyse çıkış (sıfırsa satır yok).
+    /// Giriş/çıkış sütunları, boş hesap ve tarih KasaOnce'de dolar.</summary>
+    internal static void KasaYaz(Uygulama app, string kaynakTur, long kaynakId, string hesap, decimal tutar, string tarih, string aciklama)
     {
-        decimal net = giris - cikis;
-        if (Math.Abs(net) < 0.005m) return 0;
-        var k = new Kayit
-        {
-            ["tarih"] = Alan.TarihCoz(tarih ?? "") ?? Bugun(),
-            ["yon"] = net > 0 ? "giris" : "cikis",
-            ["tutar"] = Math.Abs(net),
-            ["giris"] = net > 0 ? net : 0m,
-            ["cikis"] = net < 0 ? -net : 0m,
-            ["hesap"] = string.IsNullOrEmpty(hesap) ? "banka_1" : hesap,
-            ["kaynak_tur"] = kaynakTur,
-            ["kaynak_id"] = kaynakId,
-            ["aciklama"] = aciklama,
-            ["arac_id"] = aracId is > 0 ? aracId : null,
-        };
-        return app.Kaydet("kasa_hareket", k, null, null, KaydetSecenek.SessizSecenek);
+        if (Math.Abs(tutar) >= 0.005m)
+            app.Kaydet("kasa_hareket", new Kayit
+            {
+                ["tarih"] = tarih, ["yon"] = tutar > 0 ? "giris" : "cikis", ["tutar"] = Math.Abs(tutar), ["hesap"] = hesap,
+                ["kaynak_tur"] = kaynakTur, ["kaynak_id"] = kaynakId, ["aciklama"] = aciklama,
+            }, null, null, KaydetSecenek.SessizSecenek);
     }
+
+    /// <summary>Ödeme kaleminin hesabı: seçilmemişse nakit kasaya, diğerleri Banka 1'e.</summary>
+    static string KalemHesabi(Kayit k) => Hesaplar.ContainsKey(k.Metin("hesap")) ? k.Metin("hesap")
+        : k.Metin("odeme_turu") == "nakit" ? "kasa" : "banka_1";
 
     /// <summary>Bir kaydın ürettiği kasa satırlarını siler (elle silme koruması sisteme işlemez).</summary>
     internal static void KasaSil(Uygulama app, string kaynakTur, long kaynakId)
@@ -304,20 +293,12 @@ public static partial class Gk
     {
         string yon = k.Metin("yon");
         decimal tutar = k.Ondalik("tutar");
-        if (yon.Length == 0)
-        {
-            yon = k.Ondalik("giris") > 0 ? "giris" : k.Ondalik("cikis") > 0 ? "cikis" : "";
-            if (tutar <= 0) tutar = Math.Max(k.Ondalik("giris"), k.Ondalik("cikis"));
-        }
-        if (yon is not ("giris" or "cikis")) throw new Hata("Hareketin yönünü seçin: giriş ya da çıkış.");
-        if (tutar <= 0) throw new Hata("Tutar sıfırdan büyük olmalı.");
-        k["yon"] = yon;
-        k["tutar"] = tutar;
+        if (yon is not ("giris" or "cikis") || tutar <= 0) throw new Hata("Hareketin yönünü (giriş / çıkış) ve sıfırdan büyük tutarını girin.");
         k["giris"] = yon == "giris" ? tutar : 0m;
         k["cikis"] = yon == "cikis" ? tutar : 0m;
         if (!Hesaplar.ContainsKey(k.Metin("hesap"))) k["hesap"] = "kasa";
-        if (Cevir.Bos(k.GetValueOrDefault("tarih"))) k["tarih"] = Bugun();
-        if (Cevir.Bos(k.GetValueOrDefault("kaynak_tur"))) k["kaynak_tur"] = yon == "giris" ? "diger_gelir" : "genel_gider";
+        if (Cevir.Bos(k["tarih"])) k["tarih"] = Bugun();
+        if (Cevir.Bos(k["kaynak_tur"])) k["kaynak_tur"] = yon == "giris" ? "diger_gelir" : "genel_gider";
     }
 
     /// <summary>Başka bir kaydın ürettiği kasa satırı elle silinmez: kaynağından düzeltilir.</summary>
@@ -347,25 +328,20 @@ public static partial class Gk
         var m = arac.Id > 0
             ? app.Db.Satir("SELECT * FROM `arac_maliyet` WHERE `arac_id` = ? ORDER BY `id` DESC LIMIT 1", arac.Id)
             : null;
-        foreach (var alan in MaliyetAlanlari)
-        {
-            object d = m != null && m.TryGetValue(alan, out var x) ? x : null;
-            v[alan] = d is double or float ? Convert.ToDecimal(d, Inv) : d;
-        }
+        foreach (var alan in MaliyetAlanlari) v[alan] = m?[alan];
         return v;
     }
 
     /// <summary>Yeni araç kartının varsayılanları; plaka büyük harf.</summary>
     public static void AracOnce(Kayit a, Kayit eski, Uygulama app)
     {
-        if (a.ContainsKey("plaka") && !Cevir.Bos(a["plaka"]))
-            a["plaka"] = a.Metin("plaka").ToUpper(new CultureInfo("tr-TR"));
+        a["plaka"] = a.Metin("plaka").ToUpperInvariant();
         if (eski != null) return;
-        if (Cevir.Bos(a.GetValueOrDefault("durum"))) a["durum"] = "alim_asamasinda";
-        if (Cevir.Bos(a.GetValueOrDefault("mulkiyet"))) a["mulkiyet"] = "galeri";
-        if (Cevir.Bos(a.GetValueOrDefault("arac_sinifi"))) a["arac_sinifi"] = "binek";
-        if (Cevir.Bos(a.GetValueOrDefault("rehin_haciz"))) a["rehin_haciz"] = "yok";
-        if (Cevir.Bos(a.GetValueOrDefault("km_guncel")) || a.Tam("km_guncel") < a.Tam("km_alis"))
+        if (Cevir.Bos(a["durum"])) a["durum"] = "alim_asamasinda";
+        if (Cevir.Bos(a["mulkiyet"])) a["mulkiyet"] = "galeri";
+        if (Cevir.Bos(a["arac_sinifi"])) a["arac_sinifi"] = "binek";
+        if (Cevir.Bos(a["rehin_haciz"])) a["rehin_haciz"] = "yok";
+        if (a.Tam("km_guncel") < a.Tam("km_alis"))
             a["km_guncel"] = a.Tam("km_alis");
     }
 
@@ -392,37 +368,15 @@ public static partial class Gk
                 masraf += alis.Ondalik("mtv_borcu") + alis.Ondalik("trafik_cezasi") + alis.Ondalik("hgs_borcu");
         }
 
-        // Maliyete dahil, satış öncesi masraflar: KDV indirilebiliyorsa KDV hariç tutarıyla.
-        foreach (var m in app.Db.Satirlar("SELECT * FROM `arac_masraf` WHERE `arac_id` = ?", id))
-        {
-            if (!m.Bool("maliyete_dahil") || m.Bool("satis_sonrasi")) continue;
-            decimal tutar = m.Ondalik("tutar");
-            decimal haric = tutar / (1 + Math.Max(0, m.Ondalik("kdv_orani")) / 100m);
-            masraf += haric;
-            if (!m.Bool("kdv_indirilebilir")) indirilemeyen += tutar - haric;
-        }
+        var (haric, kdv) = Masraflar(app, id, false);
+        masraf += haric;
+        indirilemeyen += kdv;
         masraf += app.Db.DegerOndalik(
             "SELECT COALESCE(SUM(`ucret`), 0) FROM `ekspertiz` WHERE `arac_id` = ? AND `ucreti_odeyen` = 'galeri'", id);
 
         masraf = Yuvarla(masraf, 2);
         indirilemeyen = Yuvarla(indirilemeyen, 2);
         decimal toplam = Yuvarla(alisBedeli + indirilemeyen + masraf, 2);
-
-        object beklenen = null;
-        decimal ilan = arac.Ondalik("ilan_fiyati");
-        if (ilan > 0)
-        {
-            string sinif = Sinif.ContainsKey(arac.Metin("arac_sinifi")) ? arac.Metin("arac_sinifi") : "binek";
-            string alisRejimi = rejim ?? "kdvsiz_bireysel";
-            decimal alisTaban = alisBedeli, komisyon = 0;
-            if (alisRejimi == "konsinye")
-            {
-                alisTaban = arac.Ondalik("sahibe_net_bedel");
-                komisyon = Math.Max(0, ilan - alisTaban);
-            }
-            var kdv = KdvHesapla(app, RejimSat(alisRejimi), sinif, ilan, alisTaban, komisyon);
-            beklenen = Yuvarla(kdv.KdvHaric - toplam, 2);
-        }
 
         var satir = new Kayit
         {
@@ -432,18 +386,46 @@ public static partial class Gk
             ["masraf_toplami"] = masraf,
             ["indirilemeyen_kdv"] = indirilemeyen,
             ["toplam_maliyet"] = toplam,
-            ["beklenen_kar"] = beklenen,
         };
+        decimal ilan = arac.Ondalik("ilan_fiyati");
+        satir["beklenen_kar"] = ilan > 0 ? Yuvarla(AracKdv(app, new Kayit(arac) { ["alis_kdv_rejimi"] = rejim, ["alis_bedeli"] = alisBedeli },
+            ilan).KdvHaric - toplam, 2) : null;
         long mevcut = app.Db.DegerTam("SELECT `id` FROM `arac_maliyet` WHERE `arac_id` = ? ORDER BY `id` DESC LIMIT 1", id);
         app.Kaydet("arac_maliyet", satir, mevcut > 0 ? mevcut : null, null, KaydetSecenek.SessizSecenek);
     }
+
+    /// <summary>Aracın maliyete dahil masrafları (satış öncesi ya da sonrası): KDV hariç tutar ve indirilemeyen KDV'si.</summary>
+    static (decimal Haric, decimal Kdv) Masraflar(Uygulama app, long aracId, bool sonrasi)
+    {
+        decimal haric = 0, kdv = 0;
+        foreach (var m in app.Db.Satirlar("SELECT * FROM `arac_masraf` WHERE `arac_id` = ? AND `maliyete_dahil` = 1 AND COALESCE(`satis_sonrasi`, 0) = ?",
+                     aracId, sonrasi ? 1 : 0))
+        {
+            decimal h = m.Ondalik("tutar") / (1 + m.Ondalik("kdv_orani") / 100m);
+            haric += h;
+            if (!m.Bool("kdv_indirilebilir")) kdv += m.Ondalik("tutar") - h;
+        }
+        return (haric, kdv);
+    }
+
+    /// <summary>Aracın verilen fiyattan satışının KDV'si (satış rejimi alış rejiminden); konsinyede galerinin
+    /// komisyonu (fiyat − sahibine net bedel) üzerinden. Araç kaydı arac_maliyet alanlarını taşımalı.</summary>
+    static KdvSonucu AracKdv(Uygulama app, Kayit a, decimal fiyat)
+    {
+        string rejim = AracRejimi(a);
+        decimal alis = rejim == "konsinye" ? a.Ondalik("sahibe_net_bedel") : a.Ondalik("alis_bedeli");
+        return KdvHesapla(app, RejimSat(rejim), a.MetinVeyaNull("arac_sinifi"), fiyat, alis, Math.Max(0, fiyat - alis));
+    }
+
+    /// <summary>Aracın alış rejimi; konsinye aracın rejimi konsinye.</summary>
+    static string AracRejimi(Kayit a) => a.Metin("mulkiyet") == "konsinye" ? "konsinye" : a.MetinVeyaNull("alis_kdv_rejimi");
 
     /// <summary>Maliyet değişince: arac_maliyet ve (varsa) kesin satışın hesabı yenilenir.</summary>
     static void MaliyetDegisti(Uygulama app, long aracId)
     {
         AracYenile(app, aracId);
         var satis = KesinSatis(app, aracId);
-        if (satis != null) SatisYenile(app, satis.Id);
+        if (satis != null) SatisYenile(app, satis);
     }
 
     /// <summary>Alışı, satışı, kaporası ya da ortaklık payı olan araç silinmez; silinen aracın masraf, ekspertiz
@@ -483,11 +465,8 @@ public static partial class Gk
     /// <summary>Alış: kalan = bedel + fatura KDV'si − ödeme kalemleri; kalanı olan "tamamlandı" ödeme bekler.</summary>
     public static void AlisOnce(Kayit a, Kayit eski, Uygulama app, List<Kayit> kalemler)
     {
-        if (kalemler == null && a.Id > 0) kalemler = app.Kalemler("arac_alis", a.Id);
-        kalemler ??= new List<Kayit>();
         decimal odenecek = a.Ondalik("alis_bedeli") + a.Ondalik("fatura_kdv");
         decimal odenen = kalemler.Sum(k => k.Ondalik("tutar"));
-        if (kalemler.Any(k => k.Ondalik("tutar") < 0)) throw new Hata("Ödeme kalemi tutarı eksi olamaz.");
         // Takasla alınan aracın bedeli satışın "takas" tahsilatına mahsup edilir: ödenmiş sayılır.
         if (a.Metin("alis_turu") == "takas" && kalemler.Count == 0) odenen = odenecek;
         if (odenen > odenecek + 0.01m)
@@ -499,7 +478,7 @@ public static partial class Gk
         string durum = a.Metin("durum");
         if (durum is "" or "tamamlandi" or "odeme_bekliyor")
             a["durum"] = kalan > 0.009m ? "odeme_bekliyor" : "tamamlandi";
-        if (Cevir.Bos(a.GetValueOrDefault("alis_tarihi"))) a["alis_tarihi"] = Bugun();
+        if (Cevir.Bos(a["alis_tarihi"])) a["alis_tarihi"] = Bugun();
     }
 
     /// <summary>Alış sonrası: ödenen kalemler kasadan/bankadan çıkar (yeniden yazılır), araç hazırlığa geçer,
@@ -512,23 +491,16 @@ public static partial class Gk
         bool iptal = a.Metin("durum") == "iptal";
         if (!iptal)
         {
-            string plaka = arac?.Metin("plaka") ?? "";
-            foreach (var k in app.Kalemler("arac_alis", a.Id))
-            {
-                string tur = k.Metin("odeme_turu");
-                if (!KasayaGirer(tur) || k.Ondalik("tutar") <= 0) continue;
-                string tarih = Alan.TarihCoz(k.Metin("tarih")) ?? a.Metin("alis_tarihi");
-                KasaYaz(app, "arac_alis", a.Id, k.Metin("hesap"), 0, k.Ondalik("tutar"), tarih,
-                    ("Araç alışı " + plaka + " · " + (tur == "rehin_kapatma" ? "Rehin / kredi kapatma" : Ad(SatisOdeme, tur, tur))).Trim(),
-                    aracId);
-            }
+            foreach (var k in app.Kalemler("arac_alis", a.Id).Where(k => KasayaGirer(k.Metin("odeme_turu"))))
+                KasaYaz(app, "arac_alis", a.Id, KalemHesabi(k), -k.Ondalik("tutar"), k.MetinVeyaNull("tarih") ?? a.Metin("alis_tarihi"),
+                    "Araç alışı " + arac?.Metin("plaka") + " · " + app.Goster("arac_alis", "odeme_turu", k["odeme_turu"]));
         }
         if (arac == null) return;
         if (!iptal)
         {
             var guncel = new Kayit();
             if (arac.Metin("durum") == "alim_asamasinda") guncel["durum"] = "hazirlikta";
-            if (!Cevir.Bos(a.GetValueOrDefault("alis_tarihi")) && arac.Metin("alis_tarihi") != a.Metin("alis_tarihi"))
+            if (arac.Metin("alis_tarihi") != a.Metin("alis_tarihi"))
                 guncel["alis_tarihi"] = a.Metin("alis_tarihi");
             if (guncel.Count > 0) app.Kaydet("arac", guncel, aracId, null, KaydetSecenek.SessizSecenek);
             MaliyetDegisti(app, aracId);
@@ -551,14 +523,9 @@ public static partial class Gk
         long aracId = m.Tam("arac_id");
         KasaSil(app, "arac_masraf", m.Id);
         string odeyen = m.Metin("odeyen");
-        if (odeyen is "" or "galeri" && m.Metin("odeme_durumu") != "veresiye" && m.Ondalik("tutar") > 0)
-        {
-            var arac = app.Bul("arac", aracId);
-            string tarih = Alan.TarihCoz(m.Metin("tarih")) ?? Bugun();
-            string aciklama = ("Masraf " + (arac?.Metin("plaka") ?? "") + " · " +
-                               (m.Metin("aciklama").Length > 0 ? m.Metin("aciklama") : m.Metin("masraf_turu").Replace('_', ' '))).Trim();
-            KasaYaz(app, "arac_masraf", m.Id, m.Metin("hesap"), 0, m.Ondalik("tutar"), tarih, aciklama, aracId);
-        }
+        if (odeyen is "" or "galeri" && m.Metin("odeme_durumu") != "veresiye")
+            KasaYaz(app, "arac_masraf", m.Id, m.Metin("hesap"), -m.Ondalik("tutar"), m.MetinVeyaNull("tarih"), "Masraf " +
+                app.Bul("arac", aracId)?.Metin("plaka") + " · " + (m.MetinVeyaNull("aciklama") ?? app.Goster("arac_masraf", "masraf_turu", m["masraf_turu"])));
         MaliyetDegisti(app, aracId);
         if (eski != null && eski.Tam("arac_id") != aracId && eski.Tam("arac_id") > 0)
             AracDegisti(app, eski.Tam("arac_id"));
@@ -588,13 +555,8 @@ public static partial class Gk
     public static void EkspertizSilOnce(Kayit e, Uygulama app)
     {
         var arac = app.Bul("arac", e.Tam("arac_id"));
-        if (arac == null) return;
-        foreach (var s in app.Listele("satis", new Kosul { ["arac_id"] = arac.Id, ["durum"] = Kesin }))
-        {
-            var rapor = SatisEkspertizi(app, arac, s);
-            if (rapor != null && rapor.Id == e.Id)
-                throw new Hata("Bu ekspertiz raporu " + (s.Metin("satis_no").Length > 0 ? s.Metin("satis_no") + " numaralı " : "") +
-                               "satışın dayandığı satış öncesi rapordur; silinemez.");
-        }
+        var s = KesinSatis(app, e.Tam("arac_id"));      // bir aracın tek kesin satışı olur
+        if (s != null && SatisEkspertizi(app, arac, s)?.Id == e.Id)
+            throw new Hata("Bu ekspertiz raporu " + s.Metin("satis_no") + " numaralı satışın dayandığı satış öncesi rapordur; silinemez.");
     }
 }

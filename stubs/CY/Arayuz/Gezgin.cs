@@ -9,7 +9,8 @@ namespace CY.Arayuz;
 public static class Gezgin
 {
     internal static Action<string, long> AcEylemi;
-    internal static Action<string, object> YeniKayitEylemi;
+    /// (varlık, id: null = yeni, varsayılanlar)
+    internal static Action<string, long?, object> FormEylemi;
     internal static Action<string, object> SayfaEylemi;
     internal static Action<string, object> ListeEylemi;
 
@@ -17,7 +18,7 @@ public static class Gezgin
     public static void Ac(string varlik, long id) => AcEylemi?.Invoke(varlik, id);
 
     /// Yeni kayıt formu; varsayilan: anonim nesne ya da sözlük (alan → değer).
-    public static void YeniKayit(string varlik, object varsayilan = null) => YeniKayitEylemi?.Invoke(varlik, varsayilan);
+    public static void YeniKayit(string varlik, object varsayilan = null) => FormEylemi?.Invoke(varlik, null, varsayilan);
 
     /// Kayıtlı sayfa ya da rapor; parametre: anonim nesne ya da sözlük.
     public static void Sayfa(string ad, object parametre = null) => SayfaEylemi?.Invoke(ad, parametre);

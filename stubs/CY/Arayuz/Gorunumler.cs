@@ -24,7 +24,6 @@ sealed class Gorunumler
     static UIElement Oge(object o) => o switch
     {
         null => null,
-        SayfaIcerigi s => s.Icerik,
         UIElement e => e,
         _ => Ui.Yazi(Convert.ToString(o, CultureInfo.CurrentCulture), sarili: true),
     };
@@ -173,14 +172,13 @@ sealed class Gorunumler
         }
         if (app.Kimlik.Izin(varlik, "yaz"))
         {
-            aksiyon.Add(Ui.Buton("Düzenle", "ikincil", "duzenle", () => Kabuk.FormAc(varlik, id, null)));
+            aksiyon.Add(Ui.Buton("Düzenle", "ikincil", "duzenle", () => Gezgin.FormEylemi?.Invoke(varlik, id, null)));
             aksiyon.Add(Ui.Buton("Sil", "tehlike", "sil", () =>
             {
                 if (MessageBox.Show(app.GorunumAdi(varlik, id) + " silinsin mi?", "Sil", MessageBoxButton.YesNo,
                         MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
                 if (!KayitIslemleri.Dene(app, () => app.Sil(varlik, id))) return;
                 app.Bildir("basari", t.Tekil + " silindi.");
-                KayitIslemleri.Duyur(varlik, id);
                 Gezgin.Liste(varlik);
             }));
         }

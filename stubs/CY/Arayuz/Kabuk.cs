@@ -10,33 +10,38 @@ namespace CY.Arayuz;
 
 public static class Kabuk
 {
-    static AnaPencere pencere;
-
     /// Yerel uygulama verisindeki SQLite dosyasıyla uygulamayı açar: ilk açılışta kurulum, sonra giriş ve ana pencere.
     public static int Ac(ArayuzSektoru sektor)
     {
         var uyg = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        uyg.Resources.MergedDictionaries.Add(Ui.Kaynaklar(sektor.Marka.Renk));
-        string klasor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), sektor.Marka.AsciiAd);
-        Directory.CreateDirectory(klasor);
-        var d = new Davranis();
-        sektor.Davranislar(d);
-        var app = Uygulama.Ac(Path.Combine(klasor, "veri.db"), d, sektor.GetType().Assembly);
-        if (string.IsNullOrEmpty(app.Ayar("firma_adi")) && !Kurulum(sektor, app)) return 0;
-        if (!Giris(sektor, app)) return 0;
-        // Düğmelerden doğrudan çıkan kural reddi (Hata) uygulamayı kapatmaz, hata bildirimi olur.
-        uyg.DispatcherUnhandledException += (_, e) =>
+        try
         {
-            if (e.Exception is not Hata h) return;
-            app.Bildir("hata", h.Message);
-            e.Handled = true;
-        };
-        pencere = new AnaPencere(sektor, app);
-        uyg.ShutdownMode = ShutdownMode.OnMainWindowClose;
-        return uyg.Run(pencere);
+            uyg.Resources.MergedDictionaries.Add(Ui.Kaynaklar(sektor.Marka.Renk));
+            string klasor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), sektor.Marka.AsciiAd);
+            Directory.CreateDirectory(klasor);
+            var d = new Davranis();
+            sektor.Davranislar(d);
+            var app = Uygulama.Ac(Path.Combine(klasor, "veri.db"), d, sektor.GetType().Assembly);
+            // Düğmelerden çıkan hata (kural reddi ya da beklenmeyen) uygulamayı kapatmaz, hata bildirimi olur.
+            uyg.DispatcherUnhandledException += (_, e) =>
+            {
+                app.Bildir("hata", Mesaj(e.Exception));
+                e.Handled = true;
+            };
+            // Kurulum oturumu açar; giriş yalnız kurulu firmada sorulur.
+            if (string.IsNullOrEmpty(app.Ayar("firma_adi")) ? !Kurulum(sektor, app) : !Giris(sektor, app)) return 0;
+            uyg.ShutdownMode = ShutdownMode.OnMainWindowClose;
+            return uyg.Run(new AnaPencere(sektor, app));
+        }
+        catch (Exception e)
+        {
+            MessageBox.Show(Mesaj(e), sektor.Marka.Ad, MessageBoxButton.OK, MessageBoxImage.Error);
+            return 1;
+        }
     }
 
-    internal static void FormAc(string varlik, long? id, object varsayilan) => pencere?.FormGoster(varlik, id, varsayilan);
+    /// Kullanıcıya gösterilecek hata metni: Hata'nın iletisi, beklenmeyen hatada türü de.
+    internal static string Mesaj(Exception e) => e is Hata ? e.Message : e.GetType().Name + ": " + e.Message;
 
     static Window Pencere(string baslik, UIElement icerik, double en) => new()
     {
@@ -80,32 +85,21 @@ public static class Kabuk
                 tamam = true;
                 w.Close();
             }
-            catch (Hata h)
+            catch (Exception h)
             {
-                hata.Children.Add(Ui.Uyari(h.Message, "hata"));
+                hata.Children.Add(Ui.Uyari(Mesaj(h), "hata"));
             }
         }
         var kok = Ui.Dikey(12,
             new TextBlock { Text = sektor.Marka.Ad + " — ilk kurulum", FontSize = 20, FontWeight = FontWeights.SemiBold },
             Ui.Ipucu("Bu bilgisayarda henüz firma yok. Firmanızı kurun ya da örnek verili demo firmasıyla başlayın."),
             firma, ad, eposta, Ui.Dikey(3, Ui.Yazi("Parola", boyut: 12), parola), hata,
-            GkSatir(Ui.Buton("Firmayı kur", "ana", "onay", () => Kur(false)),
+            Ui.Dikey(8, Ui.Buton("Firmayı kur", "ana", "onay", () => Kur(false)),
                 Ui.Buton("Demo firmasıyla başla (" + sektor.DemoFirmaAdi + ")", "ikincil", "demo", () => Kur(true))));
         kok.Margin = new Thickness(24);
         w = Pencere(sektor.Marka.Ad + " — kurulum", kok, 560);
         w.ShowDialog();
         return tamam;
-    }
-
-    static WrapPanel GkSatir(params UIElement[] ogeler)
-    {
-        var w = new WrapPanel();
-        foreach (var o in ogeler)
-        {
-            if (o is FrameworkElement f) f.Margin = new Thickness(0, 4, 8, 4);
-            w.Children.Add(o);
-        }
-        return w;
     }
 
     /// Giriş penceresi: solda marka, sağda e-posta ve parola.
@@ -183,10 +177,15 @@ public static class Kabuk
                     : throw new Hata("Bilinmeyen hedef: " + s.Hedef);
                 var oge = Cerceve(gr);
                 const int en = 1280;
-                oge.Measure(new Size(en, double.PositiveInfinity));
-                int boy = (int)Math.Min(8000, Math.Ceiling(oge.DesiredSize.Height));
-                oge.Arrange(new Rect(0, 0, en, boy));
-                oge.UpdateLayout();
+                // İlk yerleşimde SizeChanged'e bağlı öğeler (DengeliIzgara) yüksekliği değiştirebilir: ikinci kez yerleştirilir.
+                int boy = 0;
+                for (int i = 0; i < 2; i++)
+                {
+                    oge.Measure(new Size(en, double.PositiveInfinity));
+                    boy = (int)Math.Clamp(Math.Ceiling(oge.DesiredSize.Height), 1, 8000);
+                    oge.Arrange(new Rect(0, 0, en, boy));
+                    oge.UpdateLayout();
+                }
                 var bmp = new RenderTargetBitmap(en, boy, 96, 96, PixelFormats.Pbgra32);
                 bmp.Render(oge);
                 var kod = new PngBitmapEncoder();
@@ -231,7 +230,7 @@ sealed class AnaPencere : Window
 {
     readonly Uygulama app;
     readonly Gorunumler gorunumler;
-    readonly ContentControl govde = new();
+    readonly ScrollViewer govde = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     readonly Border bildirim = new() { Visibility = Visibility.Collapsed };
     Func<Gorunum> cizici;
     Gorunum mevcut;
@@ -276,11 +275,11 @@ sealed class AnaPencere : Window
         var kok = new DockPanel();
         kok.Children.Add(sol);
         kok.Children.Add(bildirim);
-        kok.Children.Add(new ScrollViewer { Content = govde, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        kok.Children.Add(govde);
         Content = kok;
 
         Gezgin.AcEylemi = (v, id) => Goster(() => gorunumler.Kayit(v, id));
-        Gezgin.YeniKayitEylemi = (v, o) => FormGoster(v, null, o);
+        Gezgin.FormEylemi = FormGoster;
         Gezgin.SayfaEylemi = (ad, p) =>
         {
             var b = new SayfaBaglami(p);
@@ -289,9 +288,8 @@ sealed class AnaPencere : Window
         };
         Gezgin.ListeEylemi = (v, k) =>
         {
-            var kosul = k as Kosul ?? new Kosul();
-            if (k is not Kosul)
-                foreach (var kv in Gorunumler.Ciftler(k)) kosul[kv.Key] = kv.Value;
+            var kosul = new Kosul();
+            foreach (var kv in Gorunumler.Ciftler(k)) kosul[kv.Key] = kv.Value;
             Goster(() => gorunumler.Liste(v, kosul));
         };
         KayitIslemleri.Duyuldu += (_, _) => { if (mevcut is not { Form: true }) Ciz(); };
@@ -322,6 +320,7 @@ sealed class AnaPencere : Window
     {
         cizici = f;
         Ciz();
+        govde.ScrollToHome();   // yeni ekran baştan; Yenile/duyuru yerinde kalır
     }
 
     void Ciz()
@@ -332,15 +331,15 @@ sealed class AnaPencere : Window
             mevcut = cizici();
             govde.Content = Kabuk.Cerceve(mevcut);
         }
-        catch (Hata h)
+        catch (Exception h)
         {
             mevcut = null;
-            govde.Content = new Border { Padding = new Thickness(24), Child = Ui.Uyari(h.Message, "hata") };
+            govde.Content = new Border { Padding = new Thickness(24), Child = Ui.Uyari(Kabuk.Mesaj(h), "hata") };
         }
     }
 
     /// Genel kayıt formu (yeni ya da düzenleme).
-    public void FormGoster(string varlik, long? id, object varsayilan)
+    void FormGoster(string varlik, long? id, object varsayilan)
     {
         Goster(() =>
         {
@@ -350,7 +349,6 @@ sealed class AnaPencere : Window
             {
                 if (form.Kaydet() is not { } yeni) return;
                 Gezgin.Ac(varlik, yeni);
-                KayitIslemleri.Duyur(varlik, yeni);
             });
             var vazgec = Ui.Buton("Vazgeç", "hayalet", "kapat", () =>
             {

@@ -49,10 +49,10 @@ sealed class KayitFormu
         this.id = id;
         t = app.Varlik(varlik);
         var deger = id is { } i ? app.Bul(varlik, i) ?? throw new Hata("Kayıt bulunamadı.") : app.YeniKayitVarsayilan(varlik, varsayilan);
-        // Şemada olmayan varsayılanlar (ör. teklif_id) kancalara gider.
-        if (id == null)
-            foreach (var kv in deger.Where(kv => !t.Alanlar.ContainsKey(kv.Key) && kv.Key != "id")) gizli[kv.Key] = kv.Value;
         Icerik = Olustur(deger);
+        // Girişi olmayan varsayılanlar (şemada olmayan ya da salt okunur alanlar) kayda ve kancalara gider.
+        if (id == null)
+            foreach (var kv in deger.Where(kv => !alanlar.ContainsKey(kv.Key) && kv.Key != "id")) gizli[kv.Key] = kv.Value;
     }
 
     public UIElement Icerik { get; }

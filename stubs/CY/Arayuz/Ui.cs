@@ -40,13 +40,12 @@ public static class Ui
     /// Uygulama kaynakları: MutedBrush, DangerBrush, AnaBrush (markanın rengi).
     public static ResourceDictionary Kaynaklar(string anaRenk)
     {
-        var r = new ResourceDictionary
+        return new ResourceDictionary
         {
             ["MutedBrush"] = Firca("#6b7280"),
             ["DangerBrush"] = Firca("#dc2626"),
             ["AnaBrush"] = Firca(string.IsNullOrEmpty(anaRenk) ? "#2563eb" : anaRenk),
         };
-        return r;
     }
 
     internal static SolidColorBrush Firca(string hex)
@@ -271,17 +270,19 @@ public static class Ui
                     if (d is ButtonBase or TextBox or ComboBox or Hyperlink) return;
                     d = LogicalOrVisualParent(d);
                 }
-                if (d is UIElement u && satirNo.TryGetValue(Grid.GetRow(u), out int no))
-                {
-                    if (d is ButtonBase) return;
-                    satirAc(no);
-                }
+                if (d is UIElement u and not ButtonBase && satirNo.TryGetValue(Grid.GetRow(u), out int no)) satirAc(no);
             };
         }
 
-        return kaydir
-            ? new ScrollViewer { Content = g, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled }
-            : g;
+        if (!kaydir) return g;
+        var sv = new ScrollViewer { Content = g, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
+        // İç ScrollViewer tekerleği dikey kaydıramasa da yutar: tekerlek sayfayı kaydıran dış kaydırıcıya geçirilir.
+        sv.PreviewMouseWheel += (_, e) =>
+        {
+            e.Handled = true;
+            (VisualTreeHelper.GetParent(sv) as UIElement)?.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.MouseWheelEvent });
+        };
+        return sv;
     }
 
     static DependencyObject LogicalOrVisualParent(DependencyObject d)

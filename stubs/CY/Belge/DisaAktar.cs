@@ -47,15 +47,10 @@ public static class DisaAktar
 
     static XLCellValue HucreDegeri(object o) => o switch
     {
-        null or DBNull => Blank.Value,
+        null => Blank.Value,
         string s => s,
-        decimal d => d,
-        double d => d,
-        float f => (double)f,
         long l => l,
         int i => i,
-        bool b => b,
-        DateTime t => t,
         _ => Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture),
     };
 
