@@ -141,10 +141,16 @@ public class BelgeTestleri : IDisposable
         Assert.Equal(satislar.Select(s => s.Metin("satis_no")).OrderBy(x => x), kdv.Skip(1).Select(r => r[0]).OrderBy(x => x));
         Assert.Contains(kdv.Skip(1), r => r[9] == Plaka(satislar[0]));
 
+        // Fatura taslağı kesilecek satışları taşır; entegratöre aktarılanlar listeden düşer.
+        SatisKontrolSayfasi.FaturaDosyasi(app);
+        int kesilecek = Xlsx(Assert.Single(Directory.GetFiles(app.CiktiKlasoru, "fatura-taslagi-*.xlsx")), "Fatura taslağı").Count - 1;
+        Assert.True(kesilecek > 0);
+        Assert.Equal(kesilecek, SatisKontrolSayfasi.Aktar(app, satislar.Select(s => s.Id)));
+
         int dosya = Directory.GetFiles(app.CiktiKlasoru).Length;
         StokPanosuSayfasi.IlanListesi(app, new List<Kayit>());
         Assert.Equal(("bilgi", "Listelenecek ilanlı araç yok."), app.Bildirimler[^1]);
-        SatisKontrolSayfasi.KdvDosyasi(app, "1990-01-01", "1990-01-31");
+        SatisKontrolSayfasi.FaturaDosyasi(app);
         Assert.Equal(("bilgi", "Dosyaya yazılacak satış yok."), app.Bildirimler[^1]);
         Assert.Equal(dosya, Directory.GetFiles(app.CiktiKlasoru).Length);
     }

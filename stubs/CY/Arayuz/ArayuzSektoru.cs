@@ -1,6 +1,4 @@
 // CY platformunun yerine geçen kısım (stand-in): sektör tanımı, marka, ekran senaryosu ve sayfa bağlamı (WPF'siz).
-using System.Collections;
-using System.Reflection;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -56,13 +54,7 @@ public class SayfaBaglami
     /// <summary>Parametreler anonim nesneden ya da sözlükten; değerler metne çevrilir.</summary>
     public SayfaBaglami(object parametreler = null)
     {
-        if (parametreler is IDictionary sozluk)
-            foreach (DictionaryEntry e in sozluk) Parametreler[e.Key.ToString()!] = Metin(e.Value);
-        else if (parametreler is IEnumerable<KeyValuePair<string, object>> ciftler)
-            foreach (var e in ciftler) Parametreler[e.Key] = Metin(e.Value);
-        else if (parametreler != null)
-            foreach (var p in parametreler.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
-                Parametreler[p.Name] = Metin(p.GetValue(parametreler));
+        foreach (var e in Cevir.Ciftler(parametreler)) Parametreler[e.Key] = Metin(e.Value);
     }
 
     static string Metin(object v) => v == null ? null : Cevir.Metin(v);

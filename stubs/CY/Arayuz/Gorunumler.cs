@@ -1,8 +1,6 @@
 // CY platformunun yerine geçen kısım (stand-in): kabuğun ekranları — pano, sayfa/rapor, varlık listesi, kayıt görünümü.
 // Ana pencere (Kabuk) ve ekran görüntüleri (Kabuk.Ekranlar) aynı çizimleri kullanır.
-using System.Collections;
 using System.Globalization;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using CY.Belge;
@@ -27,20 +25,6 @@ sealed class Gorunumler
         UIElement e => e,
         _ => Ui.Yazi(Convert.ToString(o, CultureInfo.CurrentCulture), sarili: true),
     };
-
-    /// Anonim nesne, sözlük ya da Kosul → alan/değer çiftleri.
-    internal static IEnumerable<KeyValuePair<string, object>> Ciftler(object o)
-    {
-        if (o is IDictionary d)
-        {
-            foreach (DictionaryEntry e in d) yield return new(e.Key.ToString(), e.Value);
-        }
-        else if (o != null)
-        {
-            foreach (var p in o.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
-                yield return new(p.Name, p.GetValue(o));
-        }
-    }
 
     // ---- pano ----
 

@@ -289,7 +289,7 @@ sealed class AnaPencere : Window
         Gezgin.ListeEylemi = (v, k) =>
         {
             var kosul = new Kosul();
-            foreach (var kv in Gorunumler.Ciftler(k)) kosul[kv.Key] = kv.Value;
+            foreach (var kv in Cevir.Ciftler(k)) kosul[kv.Key] = kv.Value;
             Goster(() => gorunumler.Liste(v, kosul));
         };
         KayitIslemleri.Duyuldu += (_, _) => { if (mevcut is not { Form: true }) Ciz(); };

@@ -10,6 +10,16 @@ public static class Cevir
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
+    /// <summary>Sözlük ya da anonim nesne → alan/değer çiftleri (varsayılanlar, sayfa parametreleri, liste süzgeçleri).</summary>
+    public static IEnumerable<KeyValuePair<string, object>> Ciftler(object o)
+    {
+        if (o is IDictionary d)
+            foreach (DictionaryEntry e in d) yield return new(e.Key.ToString()!, e.Value);
+        else if (o != null)
+            foreach (var p in o.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+                yield return new(p.Name, p.GetValue(o));
+    }
+
     internal static readonly NumberFormatInfo TrSayi = new()
     {
         NumberDecimalSeparator = ",", NumberGroupSeparator = ".", NegativeSign = "-"

@@ -305,12 +305,7 @@ public class Uygulama
         var k = new Kayit();
         foreach (var a in Varlik(varlik).Alanlar.Values.Where(a => a.Varsayilan != null)) k[a.Ad] = SemaVarsayilani(a);
         foreach (var kv in Davranis.Varsayilanlar.GetValueOrDefault(varlik) ?? new()) k[kv.Key] = kv.Value(this);
-        if (ek is IDictionary sozluk)
-            foreach (DictionaryEntry e in sozluk) k[e.Key.ToString()!] = e.Value;
-        else if (ek is IEnumerable<KeyValuePair<string, object>> ciftler)
-            foreach (var e in ciftler) k[e.Key] = e.Value;
-        else if (ek != null)
-            foreach (var p in ek.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)) k[p.Name] = p.GetValue(ek);
+        foreach (var e in Cevir.Ciftler(ek)) k[e.Key] = e.Value;
         return k;
     }
 
