@@ -469,9 +469,6 @@ public static partial class Gk
         decimal odenen = kalemler.Sum(k => k.Ondalik("tutar"));
         // Takasla alınan aracın bedeli satışın "takas" tahsilatına mahsup edilir: ödenmiş sayılır.
         if (a.Metin("alis_turu") == "takas" && kalemler.Count == 0) odenen = odenecek;
-        if (odenen > odenecek + 0.01m)
-            throw new Hata("Ödeme kalemleri (" + Tr.ParaBicim(odenen, "₺") + ") ödenecek tutarı (" +
-                           Tr.ParaBicim(odenecek, "₺") + ") aşıyor.");
         decimal kalan = Yuvarla(Math.Max(0, odenecek - odenen), 2);
         a["odenen"] = Yuvarla(odenen, 2);
         a["kalan"] = kalan;

@@ -82,9 +82,6 @@ public class AracTestleri
             ["arac_id"] = id, ["satici_id"] = Satici(app), ["alis_tarihi"] = Gk.GunEkle(Gk.Bugun(), -3),
             ["kdv_rejimi"] = "kdvsiz_bireysel", ["alis_bedeli"] = 300000, ["durum"] = "tamamlandi",
         };
-        Assert.Contains("aşıyor", Assert.Throws<Hata>(() => app.Kaydet("arac_alis", alis,
-            odeme: new[] { new Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 300001, ["hesap"] = "kasa" } })).Message);
-
         long aid = app.Kaydet("arac_alis", alis, odeme: new[]
         {
             new Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 100000, ["hesap"] = "kasa" },
