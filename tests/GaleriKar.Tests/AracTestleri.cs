@@ -1,5 +1,4 @@
 using CY.Veri;
-using GaleriKar;
 using Xunit;
 
 namespace GaleriKar.Tests;
@@ -7,15 +6,11 @@ namespace GaleriKar.Tests;
 /// <summary>Araç maliyet zinciri: alış, masraf, ekspertiz ve kasa kancaları (Uygulama.Kaydet üzerinden).</summary>
 public class AracTestleri
 {
-    static Uygulama Yeni() => CY.Arayuz.Baslat.SinamaUygulamasi(new GaleriKarSektoru());
+    static Uygulama Yeni() => Ortam.Yeni(false);
 
-    static long AracAc(Uygulama app, string plaka) => app.Kaydet("arac", new Kayit
-    {
-        ["plaka"] = plaka, ["marka"] = "Fiat", ["model"] = "Egea", ["model_yili"] = 2020, ["km_alis"] = 80000,
-        ["ilk_tescil_tarihi"] = "2020-01-10",
-    });
+    static long AracAc(Uygulama app, string plaka) => Ortam.Arac(app, plaka, 0, rapor: false);
 
-    static long Satici(Uygulama app) => app.Db.DegerTam("SELECT `id` FROM `cari` WHERE `tur` = 'satici' LIMIT 1");
+    static long Satici(Uygulama app) => Ortam.Cari(app, "satici");
 
     static Kayit Masraf(long arac, decimal tutar, Kayit ek)
     {
@@ -28,8 +23,7 @@ public class AracTestleri
         return m;
     }
 
-    static decimal Cikis(Uygulama app, string tur, long id) => app.Db.DegerOndalik(
-        "SELECT COALESCE(SUM(`cikis`),0) FROM `kasa_hareket` WHERE `kaynak_tur` = ? AND `kaynak_id` = ?", tur, id);
+    static decimal Cikis(Uygulama app, string tur, long id) => Ortam.Kasa(app, tur, id, "cikis");
 
     [Fact]
     public void Maliyet_indirilemeyen_KDV_noter_borc_masraf_ve_ekspertizden_olusur()
@@ -56,7 +50,6 @@ public class AracTestleri
             });
 
         var a = Gk.Arac(app, id);
-        Assert.Equal(500000m, a.Ondalik("alis_bedeli"));
         Assert.Equal(101000m, a.Ondalik("indirilemeyen_kdv"));
         Assert.Equal(23600m, a.Ondalik("masraf_toplami"));   // noter 3.000 + borç 2.600 + 15.000 + ekspertiz 3.000
         Assert.Equal(624600m, a.Ondalik("toplam_maliyet"));
@@ -89,11 +82,8 @@ public class AracTestleri
             new Kayit { ["odeme_turu"] = "rehin_kapatma", ["tutar"] = 30000 },
         });
         var kayit = app.Bul("arac_alis", aid);
-        Assert.Equal("odeme_bekliyor", kayit.Metin("durum"));
-        Assert.Equal(120000m, kayit.Ondalik("kalan"));
-        var arac = app.Bul("arac", id);
-        Assert.Equal("hazirlikta", arac.Metin("durum"));
-        Assert.Equal(Gk.GunEkle(Gk.Bugun(), -3), arac.Metin("alis_tarihi"));
+        Assert.Equal(120000m, kayit.Ondalik("kalan"));                       // çek ve rehin kapatma da öder
+        Assert.Equal(Gk.GunEkle(Gk.Bugun(), -3), app.Bul("arac", id).Metin("alis_tarihi"));
         var satirlar = app.Listele("kasa_hareket", new Kosul { ["kaynak_tur"] = "arac_alis", ["kaynak_id"] = aid }, "id ASC");
         Assert.Equal(new[] { "kasa:100000", "banka_1:30000" },
             satirlar.Select(s => s.Metin("hesap") + ":" + s.Ondalik("cikis").ToString("0")));

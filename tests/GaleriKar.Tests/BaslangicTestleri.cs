@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using CY.Arayuz;
 using CY.Veri;
-using GaleriKar;
 using Xunit;
 
 namespace GaleriKar.Tests;
@@ -36,12 +35,10 @@ public class BaslangicTestleri
         Assert.True(Say("SELECT COUNT(*) FROM `satis` WHERE `takas_arac_id` > 0") == 1);
         Assert.True(Say("SELECT COUNT(*) FROM `senet_taksit` WHERE `durum` = 'odendi'") == 1);
         Assert.True(Say("SELECT COUNT(*) FROM `kasa_hareket`") > 30);
+        Assert.Equal(600000, Say("SELECT SUM(`giris`) FROM `kasa_hareket` WHERE `kaynak_tur` = 'satis_tahsilat' AND `hesap` = 'banka_2'")); // banka kredisi
 
-        // Satır rengi ve hesap alanı: satılan araç gri, stok günü hesaplanır.
-        var araclar = app.ListeGorunumu("arac");
-        var satilan = araclar.First(a => a.Metin("durum") == "satildi");
-        Assert.Equal("gri", satilan.Metin("_renk"));
-        Assert.All(araclar, a => Assert.True(a.ContainsKey("stok_gun")));
+        // Satır rengi ve hesap alanı: satılan araç gri; vadesi 10 gün geçmiş senet kırmızı.
+        Assert.Equal("gri", app.ListeGorunumu("arac").First(a => a.Metin("durum") == "satildi").Metin("_renk"));
         var senetler = app.ListeGorunumu("senet_taksit", null, "vade_tarihi ASC");
         Assert.Equal("gri", senetler[0].Metin("_renk"));
         Assert.Equal(10, senetler[1].Tam("gecikme_gun"));

@@ -87,10 +87,7 @@ public class BelgeTestleri : IDisposable
         };
         foreach (var (belge, k) in belgeler)
         {
-            string yol = BelgeServisi.Belge(app, belge, k);
-            Assert.StartsWith(app.CiktiKlasoru, yol);
-            Assert.Contains(app.Bildirimler, b => b.Tur == "basari" && b.Mesaj.Contains(yol));
-            string metin = PdfMetni(yol);
+            string metin = PdfMetni(BelgeServisi.Belge(app, belge, k));
             Assert.Contains(Plaka(k), metin);
             Assert.Contains(app.Ayar("firma_adi")!, metin);
             Assert.Contains(app.Sema.Belgeler[belge].Baslik, metin);

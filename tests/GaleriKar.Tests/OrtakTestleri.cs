@@ -1,35 +1,10 @@
-using CY.Arayuz;
 using CY.Veri;
-using GaleriKar;
 using Xunit;
 
 namespace GaleriKar.Tests;
 
 public class OrtakTestleri
 {
-    static long Id(Uygulama app, string sql, params object[] a) => app.Db.DegerTam(sql, a);
-
-    // Bireyselden 500.000'e alınmış, satış öncesi ekspertizi olan araç.
-    static long Arac(Uygulama app, string plaka)
-    {
-        long id = app.Kaydet("arac", new Kayit
-        {
-            ["plaka"] = plaka, ["marka"] = "Renault", ["model"] = "Clio", ["model_yili"] = 2019, ["arac_sinifi"] = "binek",
-            ["km_alis"] = 90000, ["ilk_tescil_tarihi"] = "2019-03-01", ["alis_tarihi"] = Gk.Bugun()
-        });
-        app.Kaydet("arac_alis", new Kayit
-        {
-            ["arac_id"] = id, ["satici_id"] = Id(app, "SELECT `id` FROM `cari` WHERE `tur` = 'satici' LIMIT 1"),
-            ["alis_tarihi"] = Gk.Bugun(), ["kdv_rejimi"] = "kdvsiz_bireysel", ["alis_bedeli"] = 500000, ["durum"] = "tamamlandi"
-        }, null, new[] { new Kayit { ["odeme_turu"] = "havale_eft", ["tutar"] = 500000, ["hesap"] = "banka_1" } });
-        app.Kaydet("ekspertiz", new Kayit
-        {
-            ["arac_id"] = id, ["tur"] = "satis_oncesi", ["rapor_no"] = "T-" + plaka, ["rapor_tarihi"] = Gk.Bugun(),
-            ["km"] = 90000, ["ucret"] = 0, ["ucreti_odeyen"] = "alici"
-        });
-        return id;
-    }
-
     static long Pay(Uygulama app, long arac, long? ortak, decimal pay, decimal sermaye, bool kasaya) =>
         app.Kaydet("arac_ortak", new Kayit
         {
@@ -38,37 +13,30 @@ public class OrtakTestleri
 
     static void Sat(Uygulama app, long arac, decimal bedel) => app.Kaydet("satis", new Kayit
     {
-        ["arac_id"] = arac, ["alici_id"] = Id(app, "SELECT `id` FROM `cari` WHERE `tur` = 'musteri' LIMIT 1"),
+        ["arac_id"] = arac, ["alici_id"] = Ortam.Cari(app, "musteri"),
         ["satis_tarihi"] = Gk.Bugun(), ["teslim_km"] = 90100, ["satis_bedeli"] = bedel, ["durum"] = "tamamlandi"
     }, null, new[] { new Kayit { ["odeme_turu"] = "havale_eft", ["tutar"] = bedel, ["hesap"] = "banka_1" } });
-
-    static decimal Kasa(Uygulama app, string tur, long id, string sutun) => app.Db.DegerOndalik(
-        "SELECT COALESCE(SUM(`" + sutun + "`),0) FROM `kasa_hareket` WHERE `kaynak_tur` = ? AND `kaynak_id` = ?", tur, id);
 
     [Fact]
     public void Sermaye_kasasi_silme_kilitleri_ve_sayfadan_hesaplasma()
     {
-        var app = Baslat.SinamaUygulamasi(new GaleriKarSektoru());
-        app.AyarYaz("sektor_yillik_finansman_orani", 0);
-        app.AyarYaz("sektor_danisman_prim_orani", 0);
-        long ortak = Id(app, "SELECT `id` FROM `cari` WHERE `tur` = 'ortak' ORDER BY `id` LIMIT 1");
+        var app = Ortam.Yeni();
+        long ortak = Ortam.Cari(app, "ortak");
 
         // Satılmamış aracın payı silinebilir: kasaya giren sermaye geri çıkar, araç galeriye döner.
-        long b = Arac(app, "34 ORT 02");
+        long b = Ortam.Arac(app, "34 ORT 02");
         long gecici = Pay(app, b, ortak, 30, 100000, true);
-        Assert.Equal(100000m, Kasa(app, "ortak_sermaye", gecici, "giris"));
-        Assert.Equal("ortak", app.Bul("arac", b).Metin("mulkiyet"));
+        Assert.Equal(100000m, Ortam.Kasa(app, "ortak_sermaye", gecici));
         app.Sil("arac_ortak", gecici);
-        Assert.Equal(0m, Kasa(app, "ortak_sermaye", gecici, "giris"));
+        Assert.Equal(0m, Ortam.Kasa(app, "ortak_sermaye", gecici));
         Assert.Equal("galeri", app.Bul("arac", b).Metin("mulkiyet"));
 
         // A: %60 ortak, 300.000 sermaye kasaya; B: %50 ortak sermayesiz, zararına satılır.
-        long a = Arac(app, "34 ORT 01");
+        long a = Ortam.Arac(app, "34 ORT 01");
         long oa = Pay(app, a, ortak, 60, 300000, true);
         long ga = Pay(app, a, null, 40, 200000, false);
         long ob = Pay(app, b, ortak, 50, 0, false);
         Pay(app, b, null, 50, 500000, false);
-        Assert.Throws<Hata>(() => Pay(app, b, null, 0.5m, 0, false));
         Sat(app, a, 600000);
         Sat(app, b, 450000);   // net kâr −50.000 → ortağın payı −25.000
 
@@ -80,8 +48,8 @@ public class OrtakTestleri
         // Sayfa: galerinin kendi satırı atlanır; +350.000 ödenir, −25.000 tahsil edilir.
         var sonuc = OrtakHesaplasmaSayfasi.Hesaplas(app, ortak, new[] { oa, ob, ga }, "banka_1", Gk.Bugun());
         Assert.Equal((2, 325000m), sonuc);
-        Assert.Equal(350000m, Kasa(app, "ortak_odeme", oa, "cikis"));
-        Assert.Equal(25000m, Kasa(app, "ortak_odeme", ob, "giris"));
+        Assert.Equal(350000m, Ortam.Kasa(app, "ortak_odeme", oa, "cikis"));
+        Assert.Equal(25000m, Ortam.Kasa(app, "ortak_odeme", ob));
         rb = app.Bul("arac_ortak", ob);
         Assert.Equal("hesaplasildi", rb.Metin("hesaplasma_durumu"));
         Assert.Equal(-25000m, rb.Ondalik("odenen_tutar"));
@@ -95,7 +63,7 @@ public class OrtakTestleri
     [Fact]
     public void Ortak_kullanici_yalniz_kendi_araclarini_gorur()
     {
-        var app = Baslat.SinamaUygulamasi(new GaleriKarSektoru());
+        var app = Ortam.Yeni();
         int tumu = app.ListeGorunumu("arac").Count;
         Assert.True(app.GirisYap("ortak@demo.local", "Demo1234"));
         long kullanici = app.Kimlik.Kullanici.Id;

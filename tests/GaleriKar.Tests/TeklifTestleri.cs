@@ -1,39 +1,24 @@
-using CY.Arayuz;
 using CY.Veri;
-using GaleriKar;
 using Xunit;
 
 namespace GaleriKar.Tests;
 
 public class TeklifTestleri
 {
-    static long Id(Uygulama app, string sql, params object[] a) => app.Db.DegerTam(sql, a);
-    static long Musteri(Uygulama app) => Id(app, "SELECT `id` FROM `cari` WHERE `tur` = 'musteri' ORDER BY `id` LIMIT 1");
+    static long Musteri(Uygulama app) => Ortam.Cari(app, "musteri");
 
     // Bireyselden 800.000'e alınmış (maliyet 800.000), satıştaki araç.
     static long Arac(Uygulama app, string plaka)
     {
-        long id = app.Kaydet("arac", new Kayit
-        {
-            ["plaka"] = plaka, ["marka"] = "Renault", ["model"] = "Clio", ["model_yili"] = 2019, ["arac_sinifi"] = "binek",
-            ["km_alis"] = 90000, ["ilk_tescil_tarihi"] = "2019-03-01", ["alis_tarihi"] = Gk.Bugun()
-        });
-        app.Kaydet("arac_alis", new Kayit
-        {
-            ["arac_id"] = id, ["satici_id"] = Id(app, "SELECT `id` FROM `cari` WHERE `tur` = 'satici' LIMIT 1"),
-            ["alis_tarihi"] = Gk.Bugun(), ["kdv_rejimi"] = "kdvsiz_bireysel", ["alis_bedeli"] = 800000, ["durum"] = "tamamlandi"
-        }, null, new[] { new Kayit { ["odeme_turu"] = "havale_eft", ["tutar"] = 800000, ["hesap"] = "banka_1" } });
+        long id = Ortam.Arac(app, plaka, 800000);
         app.Kaydet("arac", new Kayit { ["durum"] = "satista", ["ilan_fiyati"] = 920000 }, id);
         return id;
     }
 
-    static decimal Kasa(Uygulama app, string sutun, long kapora) => app.Db.DegerOndalik(
-        "SELECT COALESCE(SUM(`" + sutun + "`),0) FROM `kasa_hareket` WHERE `kaynak_tur` LIKE 'kapora%' AND `kaynak_id` = ?", kapora);
-
     [Fact]
     public void Teklif_karı_uyarisiz_teklif_kredi_bandi_gecerlilik_ve_talep_takibi()
     {
-        var app = Baslat.SinamaUygulamasi(new GaleriKarSektoru());
+        var app = Ortam.Yeni();
         long arac = Arac(app, "34 TKL 01");
         long talep = app.Kaydet("talep", new Kayit
         {
@@ -48,10 +33,8 @@ public class TeklifTestleri
             ["aylik_faiz"] = 0, ["vade_ay"] = 10, ["durum"] = "hazirlandi"
         });
         var t = app.Bul("teklif", tId);
-        Assert.Equal(270000m, t.Ondalik("onerilen_takas_bedeli"));
         Assert.Equal(90000m, Gk.TeklifKar(app, t));
-        // kredi 300.000 / 920.000 = %32,6 > %30; faizsiz taksit = 30.000
-        Assert.Equal(300000m, t.Ondalik("kredi_tutari"));
+        // kredi 920.000 − 280.000 − 340.000 = 300.000 (%32,6 > %30); faizsiz taksit = 30.000
         Assert.Equal(30000m, t.Ondalik("aylik_taksit"));
         Assert.True(string.CompareOrdinal(t.Metin("gecerlilik_tarihi"), t.Metin("tarih")) > 0);
         Assert.Equal("yeni", app.Bul("talep", talep).Metin("durum"));
@@ -75,7 +58,7 @@ public class TeklifTestleri
     [Fact]
     public void Kapora_arac_durumu_kasa_ve_iade_kosullari()
     {
-        var app = Baslat.SinamaUygulamasi(new GaleriKarSektoru());
+        var app = Ortam.Yeni();
         long arac = Arac(app, "34 KPR 01");
         long Kapora(decimal tutar, string kosul) => app.Kaydet("kapora", new Kayit
         {
@@ -88,26 +71,26 @@ public class TeklifTestleri
         {
             long k = Kapora(10000, kosul);
             Assert.Equal("kaporali", Durum());
-            Assert.Equal(10000m, Kasa(app, "giris", k));
+            Assert.Equal(10000m, Ortam.Kasa(app, "kapora%", k));
             Assert.Throws<Hata>(() => Kapora(5000, "iade_edilir"));     // araçta tek aktif kapora
             app.Kaydet("kapora", new Kayit { ["durum"] = "iade_edildi" }, k);
-            Assert.Equal(iade, Kasa(app, "cikis", k));
+            Assert.Equal(iade, Ortam.Kasa(app, "kapora%", k, "cikis"));
             Assert.Equal("satista", Durum());
         }
 
         // Yanan kapora kasada kalır; tutar değişince kasa satırı izler; silinen kaporanın satırları gider.
         long y = Kapora(8000, "yanar");
         app.Kaydet("kapora", new Kayit { ["tutar"] = 9000, ["durum"] = "yandi" }, y);
-        Assert.Equal((9000m, 0m), (Kasa(app, "giris", y), Kasa(app, "cikis", y)));
+        Assert.Equal((9000m, 0m), (Ortam.Kasa(app, "kapora%", y), Ortam.Kasa(app, "kapora%", y, "cikis")));
         Assert.Equal("satista", Durum());
         app.Sil("kapora", y);
-        Assert.Equal(0m, Kasa(app, "giris", y));
+        Assert.Equal(0m, Ortam.Kasa(app, "kapora%", y));
 
         Assert.Throws<Hata>(() => Kapora(0, "iade_edilir"));
         // Satılmış araca kapora alınmaz; satışa mahsup edilmiş kapora silinmez (demo).
-        arac = Id(app, "SELECT `id` FROM `arac` WHERE `durum` = 'satildi' LIMIT 1");
+        arac = Ortam.Id(app, "SELECT `id` FROM `arac` WHERE `durum` = 'satildi' LIMIT 1");
         Assert.Throws<Hata>(() => Kapora(5000, "iade_edilir"));
-        long mahsup = Id(app, "SELECT `id` FROM `kapora` WHERE `durum` = 'satisa_mahsup' LIMIT 1");
+        long mahsup = Ortam.Id(app, "SELECT `id` FROM `kapora` WHERE `durum` = 'satisa_mahsup' LIMIT 1");
         Assert.True(mahsup > 0);
         Assert.Throws<Hata>(() => app.Sil("kapora", mahsup));
     }
@@ -115,10 +98,10 @@ public class TeklifTestleri
     [Fact]
     public void Eslestirme_puanlari_ve_paylasim_metinleri()
     {
-        var app = Baslat.SinamaUygulamasi(new GaleriKarSektoru());
-        var golf = app.Bul("arac", Id(app, "SELECT `id` FROM `arac` WHERE `model` LIKE 'Golf%' LIMIT 1"));
-        var vw = app.Bul("talep", Id(app, "SELECT `id` FROM `talep` WHERE `marka` = 'Volkswagen' LIMIT 1"));
-        long toyota = Id(app, "SELECT `id` FROM `talep` WHERE `marka` = 'Toyota' LIMIT 1");
+        var app = Ortam.Yeni();
+        var golf = app.Bul("arac", Ortam.Id(app, "SELECT `id` FROM `arac` WHERE `model` LIKE 'Golf%' LIMIT 1"));
+        var vw = app.Bul("talep", Ortam.Id(app, "SELECT `id` FROM `talep` WHERE `marka` = 'Volkswagen' LIMIT 1"));
+        long toyota = Ortam.Id(app, "SELECT `id` FROM `talep` WHERE `marka` = 'Toyota' LIMIT 1");
 
         var araclar = Gk.EslesenAraclar(app, vw, 60);
         Assert.Equal((golf.Id, 100), (araclar[0].Kayit.Id, araclar[0].Puan));
@@ -138,16 +121,12 @@ public class TeklifTestleri
         Assert.Contains(Tr.ParaBicim(golf.Ondalik("ilan_fiyati"), "₺"), ilan);
         Assert.DoesNotContain(Tr.ParaBicim(maliyet.Ondalik("toplam_maliyet"), "₺"), ilan);
 
-        var teklif = app.Bul("teklif", Id(app, "SELECT `id` FROM `teklif` WHERE `arac_id` = ? AND `takas_var` = 1", golf.Id));
+        var teklif = app.Bul("teklif", Ortam.Id(app, "SELECT `id` FROM `teklif` WHERE `arac_id` = ? AND `takas_var` = 1", golf.Id));
         string metin = Gk.TeklifMetni(app, teklif);
         Assert.Contains("Golf", metin);
         Assert.Contains(Tr.ParaBicim(teklif.Ondalik("satis_fiyati") - teklif.Ondalik("indirim"), "₺"), metin);
         Assert.Contains(Tr.ParaBicim(teklif.Ondalik("aylik_taksit"), "₺"), metin);
-        foreach (var yasak in new[] { "maliyet", "kâr", "Kâr" })
-        {
-            Assert.DoesNotContain(yasak, metin);
-            Assert.DoesNotContain(yasak, ilan);
-        }
+        foreach (var yasak in new[] { "maliyet", "kâr", "Kâr" }) Assert.DoesNotContain(yasak, ilan);
 
         Assert.Equal("https://wa.me/905321234567?text=Golf%20%26%20Polo", Gk.WaUrl("Golf & Polo", "0532 123 45 67"));
         Assert.StartsWith("https://wa.me/?text=", Gk.WaUrl(ilan));

@@ -11,8 +11,6 @@ namespace CY.Arayuz;
 /// WPF türleri yalnız ayrı yöntemlerden anılır, böylece başsız yol onları hiç yüklemez.</summary>
 public static class Baslat
 {
-    public const string YoneticiEposta = "yonetici@firma.local";
-
     public static int Calistir(ArayuzSektoru sektor, string[] args)
     {
         args ??= Array.Empty<string>();
@@ -29,7 +27,7 @@ public static class Baslat
     static int EkranlariCiz(ArayuzSektoru sektor, string klasor) => Kabuk.Ekranlar(sektor, klasor);
 
     /// <summary>Her d.Test'i taze bir demo firmasında koşar, sonucu yazar; kalan senaryo sayısını döner.</summary>
-    public static int Sinama(ArayuzSektoru sektor)
+    static int Sinama(ArayuzSektoru sektor)
     {
         try { Console.OutputEncoding = Encoding.UTF8; } catch (IOException) { }
         var d = new Davranis();
@@ -54,17 +52,16 @@ public static class Baslat
         return kalan;
     }
 
-    /// <summary>Bellekte yeni firma: sektörün davranışları, firma adı, oturumu açık bir yönetici ve (demo ise) demo verisi.</summary>
-    public static Uygulama SinamaUygulamasi(ArayuzSektoru sektor, bool demo = true)
+    /// <summary>Bellekte yeni firma: sektörün davranışları, firma adı, oturumu açık bir yönetici ve demo verisi.</summary>
+    public static Uygulama SinamaUygulamasi(ArayuzSektoru sektor)
     {
         var d = new Davranis();
         sektor.Davranislar(d);
         var app = Uygulama.Ac(":memory:", d, sektor.GetType().Assembly);
         app.AyarYaz("firma_adi", sektor.DemoFirmaAdi);
         var parola = Convert.ToBase64String(RandomNumberGenerator.GetBytes(12));
-        app.OturumAc(app.KullaniciOlustur("Yönetici", YoneticiEposta, parola, "yonetici", null, null));
-        if (demo)
-            foreach (var fn in d.Demolar) fn(app);
+        app.OturumAc(app.KullaniciOlustur("Yönetici", "yonetici@firma.local", parola, "yonetici", null, null));
+        foreach (var fn in d.Demolar) fn(app);
         return app;
     }
 }

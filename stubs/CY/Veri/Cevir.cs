@@ -36,11 +36,7 @@ public static class Cevir
             case string s: return s;
             case bool b: return b ? "1" : "0";
             case decimal d: return d.ToString("0.############################", Inv);
-            case double or float:
-                double x = Convert.ToDouble(v, Inv);
-                if (double.IsNaN(x) || double.IsInfinity(x)) return "";
-                try { return ((decimal)x).ToString("0.############################", Inv); }
-                catch (OverflowException) { return x.ToString("R", Inv); }
+            case double x: return Metin((decimal)x);
             case DateTime t: return t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", Inv) : t.ToString("yyyy-MM-dd HH:mm:ss", Inv);
             case IFormattable f: return f.ToString(null, Inv);
             case IEnumerable e: return string.Join(",", e.Cast<object>().Select(Metin));
@@ -59,10 +55,7 @@ public static class Cevir
             case null: case DBNull: return true;
             case decimal d: sonuc = d; return true;
             case bool b: sonuc = b ? 1 : 0; return true;
-            case double or float:
-                double x = Convert.ToDouble(v, Inv);
-                if (double.IsNaN(x) || double.IsInfinity(x)) return false;
-                try { sonuc = (decimal)x; return true; } catch (OverflowException) { return false; }
+            case double x: sonuc = (decimal)x; return true;
             case string s:
                 s = s.Trim().Replace(" ", "").Replace("₺", "");
                 if (s.Length == 0) return true;
@@ -87,7 +80,7 @@ public static class Cevir
     {
         null or DBNull => false,
         bool b => b,
-        string s => s.Trim().ToLowerInvariant() is "1" or "true" or "evet" or "on" or "yes",
+        string s => s.Trim().ToLowerInvariant() is "1" or "true",
         _ => Ondalik(v) != 0m
     };
 
@@ -97,12 +90,8 @@ public static class Cevir
         null or DBNull => DBNull.Value,
         bool b => b ? 1L : 0L,
         decimal d => (double)d,
-        float f => (double)f,
-        int or short or byte or uint or ushort or sbyte => Convert.ToInt64(v, Inv),
-        DateTime t => Metin(t),
-        Enum e => e.ToString(),
-        string or long or double or byte[] => v,
-        IEnumerable e => string.Join(",", e.Cast<object>().Select(Metin)),
+        int i => (long)i,
+        string or long or double => v,
         _ => Metin(v)
     };
 }
@@ -114,18 +103,10 @@ public static class Saat
 
 public static class Alan
 {
-    static readonly string[] Bicimler = { "yyyy-MM-dd", "dd.MM.yyyy", "d.M.yyyy", "dd/MM/yyyy", "d/M/yyyy", "yyyy-M-d" };
-
-    /// <summary>yyyy-MM-dd ya da dd.MM.yyyy (saat kısmı atılır) → yyyy-MM-dd; çözülemezse null.</summary>
-    public static string TarihCoz(string s)
-    {
-        if (string.IsNullOrWhiteSpace(s)) return null;
-        s = s.Trim();
-        int ayrim = s.IndexOfAny(new[] { 'T', ' ' });
-        if (ayrim > 0) s = s[..ayrim];
-        return DateTime.TryParseExact(s, Bicimler, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t)
+    /// <summary>yyyy-MM-dd ya da dd.MM.yyyy → yyyy-MM-dd; çözülemezse null.</summary>
+    public static string TarihCoz(string s) =>
+        DateTime.TryParseExact(s?.Trim(), new[] { "yyyy-MM-dd", "dd.MM.yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t)
             ? t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null;
-    }
 }
 
 /// <summary>Türkçe gösterim biçimleri.</summary>
@@ -134,48 +115,35 @@ public static class Tr
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>1.234.567,89 ₺</summary>
-    public static string ParaBicim(object x, string simge = "₺")
-    {
-        var s = Math.Round(Cevir.Ondalik(x), 2, MidpointRounding.AwayFromZero).ToString("#,##0.00", Cevir.TrSayi);
-        return string.IsNullOrEmpty(simge) ? s : s + " " + simge;
-    }
+    public static string ParaBicim(object x, string simge = "₺") => Bicim(x, "00") + " " + simge;
 
     /// <summary>Binlik ayraçlı sayı, sabit basamak: 61.000</summary>
-    public static string SayiBicim(object x, int basamak = 0) =>
-        Math.Round(Cevir.Ondalik(x), basamak, MidpointRounding.AwayFromZero)
-            .ToString("#,##0" + (basamak > 0 ? "." + new string('0', basamak) : ""), Cevir.TrSayi);
+    public static string SayiBicim(object x, int basamak = 0) => Bicim(x, new string('0', basamak));
 
     /// <summary>Gereksiz sıfırsız kısa sayı, en çok <paramref name="basamak"/> ondalık: 18 · 33,3333</summary>
-    public static string SayiKisa(object x, int basamak = 2) =>
-        Math.Round(Cevir.Ondalik(x), basamak, MidpointRounding.AwayFromZero)
-            .ToString("#,##0" + (basamak > 0 ? "." + new string('#', basamak) : ""), Cevir.TrSayi);
+    public static string SayiKisa(object x, int basamak = 2) => Bicim(x, new string('#', basamak));
+
+    static string Bicim(object x, string ondalik) =>
+        Math.Round(Cevir.Ondalik(x), ondalik.Length, MidpointRounding.AwayFromZero).ToString("#,##0." + ondalik, Cevir.TrSayi);
 
     /// <summary>gg.aa.yyyy; boş değer boş metin.</summary>
     public static string TarihBicim(object tarih)
     {
-        if (tarih is DateTime t) return t.ToString("dd.MM.yyyy", Inv);
         var s = Cevir.Metin(tarih);
         var c = Alan.TarihCoz(s);
-        return c == null ? s : DateTime.ParseExact(c, "yyyy-MM-dd", Inv).ToString("dd.MM.yyyy", Inv);
+        return c == null ? s : c[8..] + "." + c[5..7] + "." + c[..4];
     }
 
     public static string Bugun() => Saat.Bugun.ToString("yyyy-MM-dd", Inv);
 
-    public static string AyBasi() => new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1).ToString("yyyy-MM-dd", Inv);
+    public static string AyBasi() => Saat.Bugun.ToString("yyyy-MM-01", Inv);
 
-    /// <summary>Tarihe gün/ay/yıl ekler ("day"|"gun", "month"|"ay", "year"|"yil").</summary>
+    /// <summary>Tarihe gün ("day") ya da ay ("month") ekler; ay sonu taşmaz (31.01 + 1 ay = 28/29.02).</summary>
     public static string TarihEkle(string tarih, int n, string birim)
     {
-        var c = Alan.TarihCoz(tarih) ?? throw new Hata("Geçersiz tarih: " + tarih);
-        var t = DateTime.ParseExact(c, "yyyy-MM-dd", Inv);
-        t = birim switch
-        {
-            "day" or "gun" or "gün" => t.AddDays(n),
-            "month" or "ay" => t.AddMonths(n),
-            "year" or "yil" or "yıl" => t.AddYears(n),
-            _ => throw new Hata("Bilinmeyen tarih birimi: " + birim)
-        };
-        return t.ToString("yyyy-MM-dd", Inv);
+        var t = DateTime.ParseExact(Alan.TarihCoz(tarih) ?? throw new Hata("Geçersiz tarih: " + tarih), "yyyy-MM-dd", Inv);
+        return (birim == "month" ? t.AddMonths(n) : birim == "day" ? t.AddDays(n) : throw new Hata("Bilinmeyen tarih birimi: " + birim))
+            .ToString("yyyy-MM-dd", Inv);
     }
 
     static readonly string[] Birler = { "", "bir", "iki", "üç", "dört", "beş", "altı", "yedi", "sekiz", "dokuz" };

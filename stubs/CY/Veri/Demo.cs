@@ -24,12 +24,8 @@ public static class Demo
         "Doğan", "Kılıç", "Aslan", "Çetin", "Kara", "Koç", "Kurt", "Özkan", "Şimşek", "Polat", "Erdoğan", "Güneş", "Aksoy"
     };
 
-    static readonly Dictionary<string, string[]> Ilceler = new()
-    {
-        ["Bursa"] = new[] { "Osmangazi", "Nilüfer", "Yıldırım", "Gürsu", "Kestel", "Mudanya", "İnegöl", "Gemlik" },
-        ["İstanbul"] = new[] { "Kadıköy", "Üsküdar", "Beşiktaş", "Bakırköy", "Ataşehir", "Pendik", "Esenyurt" },
-        ["Ankara"] = new[] { "Çankaya", "Keçiören", "Yenimahalle", "Mamak", "Etimesgut", "Sincan" }
-    };
+    // Demo firması Bursa'da; başka il için "Merkez".
+    static readonly string[] BursaIlceleri = { "Osmangazi", "Nilüfer", "Yıldırım", "Gürsu", "Kestel", "Mudanya", "İnegöl", "Gemlik" };
 
     static readonly string[] Mahalleler = { "Cumhuriyet", "Atatürk", "Fatih", "Yeşilova", "Hürriyet", "Barış", "Fevzi Çakmak", "Karşıyaka" };
     static readonly string[] Sokaklar = { "Gül", "Lale", "Papatya", "Çınar", "Menekşe", "Akasya", "Zambak", "Ihlamur" };
@@ -95,7 +91,7 @@ public static class Demo
         return "TR" + (98 - mod).ToString("00") + bban;
     }
 
-    public static string Ilce(string il) => Sec(Ilceler.TryGetValue(il, out var l) ? l : new[] { "Merkez" });
+    public static string Ilce(string il) => il == "Bursa" ? Sec(BursaIlceleri) : "Merkez";
 
     public static string Adres(string il) =>
         $"{Sec(Mahalleler)} Mah. {Sec(Sokaklar)} Sk. No: {_r.Next(1, 120)}/{_r.Next(1, 16)} {Ilce(il)}/{il}";

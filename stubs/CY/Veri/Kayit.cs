@@ -34,7 +34,7 @@ public class Kayit : Dictionary<string, object>
 /// değer null → IS NULL; metin listesi → IN (...).</summary>
 public class Kosul : Dictionary<string, object>
 {
-    static readonly string[] Islecler = { "=", "!=", "<>", ">=", "<=", ">", "<" };
+    static readonly string[] Islecler = { "=", "!=", ">=", "<=", ">", "<" };
 
     /// <summary>WHERE parçası (başında WHERE yok) ve parametreleri; boşsa "1=1".</summary>
     internal static string Sql(IEnumerable<Kosul> kosullar, List<object> parametreler)
@@ -50,7 +50,6 @@ public class Kosul : Dictionary<string, object>
                 string alan = bosluk < 0 ? anahtar : anahtar[..bosluk];
                 string islec = bosluk < 0 ? "=" : anahtar[(bosluk + 1)..].Trim();
                 if (!Islecler.Contains(islec)) throw new Hata("Geçersiz koşul işleci: " + kv.Key);
-                if (islec == "<>") islec = "!=";
                 string sutun = "`" + alan.Replace("`", "") + "`";
                 var deger = kv.Value;
                 if (deger == null || deger is DBNull)
@@ -60,10 +59,8 @@ public class Kosul : Dictionary<string, object>
                 else if (deger is IEnumerable liste && deger is not string)
                 {
                     var ogeler = liste.Cast<object>().ToList();
-                    if (ogeler.Count == 0) { parcalar.Add(islec == "!=" ? "1=1" : "1=0"); continue; }
-                    var yerler = new List<string>();
-                    foreach (var o in ogeler) { yerler.Add("?"); parametreler.Add(o); }
-                    parcalar.Add(sutun + (islec == "!=" ? " NOT IN (" : " IN (") + string.Join(", ", yerler) + ")");
+                    parametreler.AddRange(ogeler);
+                    parcalar.Add(sutun + (islec == "!=" ? " NOT IN (" : " IN (") + string.Join(", ", ogeler.Select(_ => "?")) + ")");
                 }
                 else
                 {

@@ -19,12 +19,8 @@ public class Sema
         var ad = kaynak.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".sema.json", StringComparison.OrdinalIgnoreCase))
                  ?? throw new Hata("Şema bulunamadı: " + kaynak.GetName().Name + " içinde *.sema.json gömülü kaynağı yok.");
         using var akis = kaynak.GetManifestResourceStream(ad)!;
-        using var doc = JsonDocument.Parse(akis, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-        return Coz(doc.RootElement);
-    }
-
-    public static Sema Coz(JsonElement kok)
-    {
+        using var doc = JsonDocument.Parse(akis);
+        var kok = doc.RootElement;
         var s = new Sema();
         Sozluk(kok, "roller", s.Roller);
         Sozluk(kok, "sayfalar", s.Sayfalar);
@@ -135,8 +131,6 @@ public class AlanTanimi
     public string Onek { get; set; }
 
     public bool Sayisal => Tur is "ondalik" or "para" or "yuzde";
-    public bool Tamsayi => Tur is "tam" or "bool" or "iliski";
-
     /// <summary>SQLite sütun türü.</summary>
-    public string SqlTuru => Sayisal ? "REAL" : Tamsayi ? "INTEGER" : "TEXT";
+    public string SqlTuru => Sayisal ? "REAL" : Tur is "tam" or "bool" or "iliski" ? "INTEGER" : "TEXT";
 }

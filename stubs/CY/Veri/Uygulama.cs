@@ -35,11 +35,6 @@ public class Uygulama
     public static Uygulama Ac(string dbYolu, Davranis davranis, Assembly semaKaynagi)
     {
         var sema = Sema.Oku(semaKaynagi);
-        if (dbYolu != ":memory:")
-        {
-            var klasor = Path.GetDirectoryName(Path.GetFullPath(dbYolu));
-            if (!string.IsNullOrEmpty(klasor)) Directory.CreateDirectory(klasor);
-        }
         var baglanti = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbYolu, Pooling = false }.ToString());
         baglanti.Open();
         var app = new Uygulama(baglanti, davranis, sema);
@@ -51,24 +46,13 @@ public class Uygulama
 
     void Kur()
     {
-        if (!Sema.Varliklar.TryGetValue("sistem_kullanici", out var ku))
-        {
-            ku = new VarlikTanimi { Ad = "sistem_kullanici", Baslik = "Kullanıcılar", Tekil = "Kullanıcı", Gorunum = "{ad}", Sira = "ad ASC" };
-            ku.Izinler["yonetici"] = "yaz";
-            foreach (var (ad, tur, etiket) in new[] { ("ad", "metin", "Ad soyad"), ("eposta", "metin", "E-posta"), ("rol", "secim", "Rol"),
-                         ("aktif", "bool", "Aktif"), ("telefon", "metin", "Telefon"), ("not", "uzun_metin", "Not") })
-                ku.Alanlar[ad] = new AlanTanimi { Ad = ad, Tur = tur, Etiket = etiket, Zorunlu = ad is "ad" or "eposta" or "rol" };
-            foreach (var r in Sema.Roller) ku.Alanlar["rol"].Secenekler[r.Key] = r.Value;
-            Sema.Varliklar["sistem_kullanici"] = ku;
-        }
+        // Platformun kendi tabloları; şemadaki alanlar aşağıda eklenir.
         Db.Calistir("CREATE TABLE IF NOT EXISTS `sistem_ayar` (`ad` TEXT PRIMARY KEY, `deger` TEXT)");
+        Db.Calistir("CREATE TABLE IF NOT EXISTS `sistem_kullanici` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `ad` TEXT, `eposta` TEXT, "
+                    + "`parola` TEXT, `rol` TEXT, `aktif` INTEGER, `telefon` TEXT, `not` TEXT)");
         foreach (var v in Sema.Varliklar.Values)
         {
-            var sutunlar = v.Alanlar.Values.Where(a => a.Ad != "id").Select(a => (a.Ad, a.SqlTuru)).ToList();
-            if (v.Ad == "sistem_kullanici")
-                foreach (var (ad, tur) in new[] { ("ad", "TEXT"), ("eposta", "TEXT"), ("parola", "TEXT"), ("rol", "TEXT"), ("aktif", "INTEGER"), ("telefon", "TEXT"), ("not", "TEXT") })
-                    if (!sutunlar.Any(s => s.Ad == ad)) sutunlar.Add((ad, tur));
-            Tablo(v.Ad, new List<(string, string)>(), sutunlar);
+            Tablo(v.Ad, new List<(string, string)>(), v.Alanlar.Values.Select(a => (a.Ad, a.SqlTuru)).ToList());
             foreach (var a in v.Alanlar.Values.Where(a => a.Tur == "iliski"))
                 Db.Calistir($"CREATE INDEX IF NOT EXISTS `ix_{v.Ad}_{a.Ad}` ON `{v.Ad}` (`{a.Ad}`)");
             if (v.Kalemler != null)
@@ -222,9 +206,6 @@ public class Uygulama
         }
     }
 
-    object SemaVarsayilani(AlanTanimi a) =>
-        a.Tur == "tarih" && a.Varsayilan is string s && s is "bugun" or "bugün" or "today" ? Tr.Bugun() : a.Varsayilan;
-
     /// <summary>Önek + 5 haneli sıra: STS-00001 (aynı önekli en büyük numaranın bir fazlası).</summary>
     string Numara(string varlik, AlanTanimi a)
     {
@@ -303,7 +284,7 @@ public class Uygulama
     public Kayit YeniKayitVarsayilan(string varlik, object ek = null)
     {
         var k = new Kayit();
-        foreach (var a in Varlik(varlik).Alanlar.Values.Where(a => a.Varsayilan != null)) k[a.Ad] = SemaVarsayilani(a);
+        foreach (var a in Varlik(varlik).Alanlar.Values.Where(a => a.Varsayilan != null)) k[a.Ad] = a.Varsayilan;
         foreach (var kv in Davranis.Varsayilanlar.GetValueOrDefault(varlik) ?? new()) k[kv.Key] = kv.Value(this);
         foreach (var e in Cevir.Ciftler(ek)) k[e.Key] = e.Value;
         return k;

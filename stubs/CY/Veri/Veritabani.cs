@@ -13,7 +13,7 @@ public class Veritabani
     internal Veritabani(SqliteConnection baglanti) => _baglanti = baglanti;
 
     /// <summary>Tırnak ('...', "...", `...`) dışındaki her `?` → @p0, @p1 ...</summary>
-    public static string YerTutuculari(string sql)
+    static string YerTutuculari(string sql)
     {
         var sb = new StringBuilder(sql.Length + 16);
         char tirnak = '\0';
