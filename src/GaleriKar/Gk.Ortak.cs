@@ -2,7 +2,7 @@ using CY.Veri;
 
 namespace GaleriKar;
 
-// Ortaklı araçlar: pay satırları, kâr payı dağıtımı, bakiye ve hesaplaşma (GAPS §7).
+// Ortaklı araçlar: pay satırları, kâr payı dağıtımı, bakiye ve hesaplaşma.
 public static partial class Gk
 {
     /// <summary>Ortak payı kaydı öncesi: bir aracın payları toplamı %100'ü aşamaz; hesaplaşılmış satır değişmez.

@@ -3,7 +3,7 @@ using CY.Veri;
 
 namespace GaleriKar;
 
-// Satış: rejime göre KDV, net kâr, mevzuat kilitleri, tahsilat, senet, takas, kapora mahsubu, iptal (GAPS §6).
+// Satış: rejime göre KDV, net kâr, mevzuat kilitleri, tahsilat, senet, takas, kapora mahsubu, iptal.
 public static partial class Gk
 {
     // Satış KDV rejimleri (SatisRejim tablosunun kodları).

@@ -4,7 +4,7 @@ using CY.Veri;
 
 namespace GaleriKar;
 
-// Teklif, kapora, talep eşleştirme, paylaşım metinleri ve en fazla alış geri hesabı (GAPS §8).
+// Teklif, kapora, talep eşleştirme, paylaşım metinleri ve en fazla alış geri hesabı.
 public static partial class Gk
 {
     // ---------------------------------------------------------------- en fazla alış

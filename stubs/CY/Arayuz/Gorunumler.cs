@@ -83,7 +83,7 @@ sealed class Gorunumler
             "para" => Tr.ParaBicim(v, "₺"),
             "ondalik" => Tr.SayiKisa(v),
             "yuzde" => "%" + Tr.SayiKisa(v),
-            "tam" => Tr.SayiBicim(v),
+            "tam" => Cevir.Tam(v).ToString(CultureInfo.InvariantCulture),
             "tarih" => Tr.TarihBicim(v),
             "bool" => Cevir.Bool(v) ? "Evet" : "Hayır",
             "iliski" => app.GorunumAdi(a.Hedef, Cevir.Tam(v)),

@@ -71,8 +71,8 @@ sealed class KayitFormu
             }
             case "tam":
             {
-                var s = Ui.Sayi(a.Etiket, sayi, 0, null, a.Zorunlu);
-                return (s, () => s.Deger is { } d ? (long)d : null);
+                var m = Ui.Metin(a.Etiket, Cevir.Bos(v) ? null : Cevir.Tam(v).ToString(Inv), null, a.Zorunlu);
+                return (m, () => decimal.TryParse(m.Deger, NumberStyles.Number, Cevir.TrSayi, out var d) ? (long)d : null);
             }
             case "ondalik":
             case "yuzde":
