@@ -85,10 +85,11 @@ public static partial class Gk
     /// </summary>
     public static decimal OrtakHesaplas(Uygulama app, long satirId, string hesap, string tarih)
     {
-        var o = app.Bul("arac_ortak", satirId);
-        decimal tutar = o.Ondalik("bakiye");
+        decimal tutar = 0m;
         app.Db.Islem(() =>
         {
+            var o = app.Bul("arac_ortak", satirId);
+            tutar = o.Ondalik("bakiye");
             KasaYaz(app, "ortak_odeme", satirId, hesap, -tutar, tarih, (tutar > 0m ? "Ortağa ödeme: " : "Ortaktan tahsilat: ")
                 + app.GorunumAdi("cari", o.Tam("ortak_id")) + " · " + app.GorunumAdi("arac", o.Tam("arac_id")));
             app.Db.Calistir(

@@ -564,7 +564,8 @@ public static partial class Gk
         decimal odenen = n.Ondalik("odenen");
         decimal kalan = System.Math.Max(0m, Yuvarla(n.Ondalik("tutar") - odenen, 2));
         n["kalan"] = kalan;
-        if (odenen > (eski?.Ondalik("odenen") ?? 0m) && Cevir.Bos(n["son_odeme_tarihi"])) n["son_odeme_tarihi"] = Bugun();
+        if (odenen > (eski?.Ondalik("odenen") ?? 0m)
+            && (Cevir.Bos(n["son_odeme_tarihi"]) || n.Metin("son_odeme_tarihi") == eski?.Metin("son_odeme_tarihi"))) n["son_odeme_tarihi"] = Bugun();
         string durum = n.Metin("durum");
         if (kalan <= 0.009m) n["durum"] = "odendi";
         else if (durum is "" or "acik" or "kismi" or "odendi") n["durum"] = odenen > 0m ? "kismi" : "acik";

@@ -82,8 +82,8 @@ public static class AlimSihirbaziSayfasi
                 r.Hatalar.Add(new Ileti_("Şasi numarası 17 karakter olmalı (girilen " + sasi.Length + ")."));
             }
 
-            var varYazi = app.Db.Satir("SELECT `id` FROM `arac` WHERE `sasi_no` = ? LIMIT 1", sasi);
-            if (varYazi is not null)
+            var varYazi = app.Db.Satir("SELECT `id`, `durum` FROM `arac` WHERE `sasi_no` = ? ORDER BY `id` DESC LIMIT 1", sasi);
+            if (varYazi is not null && varYazi.Metin("durum") is not ("satildi" or "sahibine_iade"))
             {
                 r.Hatalar.Add(new Ileti_("Bu şasi numarası kayıtlı: " + app.GorunumAdi("arac", varYazi.Id) + ".", varYazi.Id));
             }

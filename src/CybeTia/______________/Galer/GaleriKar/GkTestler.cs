@@ -269,6 +269,12 @@ public static class GkTestler
             app.Dogrula(tekrar.AracId == 0 && tekrar.Hatalar.Any(h => h.Mesaj.Contains("mükerrer")),
                 "Aynı plaka ikinci kez girilince mükerrer uyarısı verilmeli");
 
+            // satılmış aracın geri alımı: plaka gibi şasi de engellemez
+            var satilan = app.Db.Satir("SELECT `plaka`, `sasi_no` FROM `arac` WHERE `durum` = 'satildi' AND `sasi_no` IS NOT NULL ORDER BY `id` ASC LIMIT 1");
+            var geriAlim = AlimSihirbaziSayfasi.Isle(app, new System.Collections.Generic.Dictionary<string, string>(giris)
+                { ["plaka"] = satilan!.Metin("plaka"), ["sasi_no"] = satilan.Metin("sasi_no") }, "hesapla");
+            app.Dogrula(geriAlim.Hatalar.Count == 0, "Satılmış aracın geri alımı hata vermemeli: " + string.Join(" ", geriAlim.Hatalar.Select(h => h.Mesaj)));
+
             // -------------------------------------------------- stok panosu toplu işlemi
             app.Kaydet("arac", new CY.Veri.Kayit { ["ilan_fiyati"] = 1000000 }, arac.Id);
             StokPanosuSayfasi.TopluIslem(app, new[] { arac.Id }, "fiyat", "yuzde", 5m, "");
