@@ -60,17 +60,17 @@ public static class AlimSihirbaziSayfasi
         var plaka = L("plaka").Replace(" ", string.Empty).ToUpperInvariant();
         if (plaka.Length > 0)
         {
-            var varYazi = app.Db.Satir(
+            var mevcut = app.Db.Satir(
                 "SELECT `id`, `durum` FROM `arac` WHERE REPLACE(`plaka`, ' ', '') = ? ORDER BY `id` DESC LIMIT 1",
                 plaka
             );
-            if (varYazi is not null && varYazi.Metin("durum") is not ("satildi" or "sahibine_iade"))
+            if (mevcut is not null && mevcut.Metin("durum") is not ("satildi" or "sahibine_iade"))
             {
-                r.Hatalar.Add(new Ileti_("Bu plaka stokta kayıtlı: " + app.GorunumAdi("arac", varYazi.Id) + " (mükerrer kayıt).", varYazi.Id));
+                r.Hatalar.Add(new Ileti("Bu plaka stokta kayıtlı: " + app.GorunumAdi("arac", mevcut.Id) + " (mükerrer kayıt).", mevcut.Id));
             }
-            else if (varYazi is not null)
+            else if (mevcut is not null)
             {
-                r.Uyarilar.Add(new Ileti_("Bu plaka daha önce galeriden geçmiş: " + app.GorunumAdi("arac", varYazi.Id) + ".", varYazi.Id));
+                r.Uyarilar.Add(new Ileti("Bu plaka daha önce galeriden geçmiş: " + app.GorunumAdi("arac", mevcut.Id) + ".", mevcut.Id));
             }
         }
 
@@ -79,13 +79,13 @@ public static class AlimSihirbaziSayfasi
         {
             if (sasi.Length != 17)
             {
-                r.Hatalar.Add(new Ileti_("Şasi numarası 17 karakter olmalı (girilen " + sasi.Length + ")."));
+                r.Hatalar.Add(new Ileti("Şasi numarası 17 karakter olmalı (girilen " + sasi.Length + ")."));
             }
 
-            var varYazi = app.Db.Satir("SELECT `id`, `durum` FROM `arac` WHERE `sasi_no` = ? ORDER BY `id` DESC LIMIT 1", sasi);
-            if (varYazi is not null && varYazi.Metin("durum") is not ("satildi" or "sahibine_iade"))
+            var mevcut = app.Db.Satir("SELECT `id`, `durum` FROM `arac` WHERE `sasi_no` = ? ORDER BY `id` DESC LIMIT 1", sasi);
+            if (mevcut is not null && mevcut.Metin("durum") is not ("satildi" or "sahibine_iade"))
             {
-                r.Hatalar.Add(new Ileti_("Bu şasi numarası kayıtlı: " + app.GorunumAdi("arac", varYazi.Id) + ".", varYazi.Id));
+                r.Hatalar.Add(new Ileti("Bu şasi numarası kayıtlı: " + app.GorunumAdi("arac", mevcut.Id) + ".", mevcut.Id));
             }
         }
 
@@ -126,7 +126,7 @@ public static class AlimSihirbaziSayfasi
 
             if (ortakSatir.ContainsKey(id))
             {
-                r.Hatalar.Add(new Ileti_("Aynı ortak iki kez seçilmiş."));
+                r.Hatalar.Add(new Ileti("Aynı ortak iki kez seçilmiş."));
                 continue;
             }
 
@@ -136,33 +136,33 @@ public static class AlimSihirbaziSayfasi
 
         if (r.OrtakPay > 100.001m)
         {
-            r.Hatalar.Add(new Ileti_("Ortak payları toplamı %100'ü aşıyor (%" + Tr.SayiKisa(r.OrtakPay) + ")."));
+            r.Hatalar.Add(new Ileti("Ortak payları toplamı %100'ü aşıyor (%" + Tr.SayiKisa(r.OrtakPay) + ")."));
         }
 
         // Uyarılar
         var rehin = L("rehin_haciz");
         if (rehin is "rehinli" or "hacizli")
         {
-            r.Uyarilar.Add(new Ileti_("Araçta rehin / haciz var: kapatma tutarını ödeme kalemine \"Rehin / kredi kapatma\" olarak ekleyin; kapatılınca araç kartında \"Kapatıldı\" seçin."));
+            r.Uyarilar.Add(new Ileti("Araçta rehin / haciz var: kapatma tutarını ödeme kalemine \"Rehin / kredi kapatma\" olarak ekleyin; kapatılınca araç kartında \"Kapatıldı\" seçin."));
         }
 
         if (Gk.Sayi(L("borc_sorgu_yapildi")) == 0)
         {
-            r.Uyarilar.Add(new Ileti_("e-Devlet borç / rehin sorgusu işaretlenmedi."));
+            r.Uyarilar.Add(new Ileti("e-Devlet borç / rehin sorgusu işaretlenmedi."));
         }
 
         if (r.MaxAlis is { } maxAlis && alis > 0 && alis > maxAlis)
         {
-            r.Uyarilar.Add(new Ileti_("Alış bedeli, hedef kâra göre en fazla alış fiyatını " + Tr.ParaBicim(alis - maxAlis) + " aşıyor."));
+            r.Uyarilar.Add(new Ileti("Alış bedeli, hedef kâra göre en fazla alış fiyatını " + Tr.ParaBicim(alis - maxAlis) + " aşıyor."));
         }
 
         if (r.Odeme > r.Odenecek + 0.01m)
         {
-            r.Hatalar.Add(new Ileti_("Ödeme kalemleri (" + Tr.ParaBicim(r.Odeme) + ") ödenecek tutarı (" + Tr.ParaBicim(r.Odenecek) + ") aşıyor."));
+            r.Hatalar.Add(new Ileti("Ödeme kalemleri (" + Tr.ParaBicim(r.Odeme) + ") ödenecek tutarı (" + Tr.ParaBicim(r.Odenecek) + ") aşıyor."));
         }
         else if (alis > 0 && r.Odenecek - r.Odeme > 0.01m)
         {
-            r.Uyarilar.Add(new Ileti_("Ödenmeyen " + Tr.ParaBicim(r.Odenecek - r.Odeme) + " kalıyor; alış \"Ödeme bekliyor\" olarak açılır."));
+            r.Uyarilar.Add(new Ileti("Ödenmeyen " + Tr.ParaBicim(r.Odenecek - r.Odeme) + " kalıyor; alış \"Ödeme bekliyor\" olarak açılır."));
         }
 
         if (islem != "kaydet")
@@ -174,18 +174,18 @@ public static class AlimSihirbaziSayfasi
         {
             if (L(ad).Length == 0)
             {
-                r.Hatalar.Add(new Ileti_(etiket + " zorunlu."));
+                r.Hatalar.Add(new Ileti(etiket + " zorunlu."));
             }
         }
 
         if (Gk.Sayi(L("satici_id")) == 0 && L("yeni_satici").Length == 0)
         {
-            r.Hatalar.Add(new Ileti_("Satıcıyı seçin ya da yeni satıcı adını yazın."));
+            r.Hatalar.Add(new Ileti("Satıcıyı seçin ya da yeni satıcı adını yazın."));
         }
 
         if (alis <= 0)
         {
-            r.Hatalar.Add(new Ileti_("Alış bedelini girin."));
+            r.Hatalar.Add(new Ileti("Alış bedelini girin."));
         }
 
         if (r.Hatalar.Count > 0)
@@ -273,7 +273,7 @@ public static class AlimSihirbaziSayfasi
                 ["aciklama"] = "Alım sihirbazıyla girildi." + (r.MaxAlis is { } m ? " En fazla alış fiyatı: " + Tr.ParaBicim(m) + "." : string.Empty),
             }, null, odemeler);
 
-            var paySatirlari = 0m;
+            var ortakSermayesi = 0m;
             foreach (var (id, (pay, sermaye)) in ortakSatir)
             {
                 app.Kaydet("arac_ortak", new Kayit
@@ -284,7 +284,7 @@ public static class AlimSihirbaziSayfasi
                     ["sermaye_katkisi"] = sermaye,
                     ["sermaye_kasaya"] = 1,
                 });
-                paySatirlari += sermaye;
+                ortakSermayesi += sermaye;
             }
 
             if (ortakSatir.Count > 0 && r.OrtakPay < 99.999m)
@@ -294,7 +294,7 @@ public static class AlimSihirbaziSayfasi
                     ["arac_id"] = r.AracId,
                     ["ortak_id"] = null,
                     ["pay_yuzde"] = Gk.Yuvarla(100m - r.OrtakPay, 2),
-                    ["sermaye_katkisi"] = Math.Max(0m, r.Odenecek - paySatirlari),
+                    ["sermaye_katkisi"] = Math.Max(0m, r.Odenecek - ortakSermayesi),
                     ["sermaye_kasaya"] = 0,
                     ["not"] = "Galerinin payı",
                 });
@@ -310,13 +310,13 @@ public static class AlimSihirbaziSayfasi
             r.AracId = 0;
             foreach (var hata in ex.Hatalar)
             {
-                r.Hatalar.Add(new Ileti_(hata.Key + ": " + hata.Value));
+                r.Hatalar.Add(new Ileti(hata.Key + ": " + hata.Value));
             }
         }
         catch (Hata ex)
         {
             r.AracId = 0;
-            r.Hatalar.Add(new Ileti_(ex.Message));
+            r.Hatalar.Add(new Ileti(ex.Message));
         }
 
         return r;
@@ -610,15 +610,15 @@ public static class AlimSihirbaziSayfasi
         };
     }
 
-    private static UIElement IletiKutusu(Ileti_ i, string tur)
+    private static UIElement IletiKutusu(Ileti i, string tur)
     {
         if (i.AracId is not { } id)
         {
             return Ui.Uyari(i.Mesaj, tur);
         }
 
-        var kaydet = Ui.Buton("Kaydı aç", "baglanti", null, () => Gezgin.Ac("arac", id));
-        return Ui.Dikey(4, Ui.Uyari(i.Mesaj, tur), kaydet);
+        var dugme = Ui.Buton("Kaydı aç", "baglanti", null, () => Gezgin.Ac("arac", id));
+        return Ui.Dikey(4, Ui.Uyari(i.Mesaj, tur), dugme);
     }
 
     private static readonly System.Globalization.CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -658,12 +658,12 @@ public static class AlimSihirbaziSayfasi
         ["satici_odedi"] = "Satıcı ödedi",
     };
 
-    public sealed record Ileti_(string Mesaj, long? AracId = null);
+    public sealed record Ileti(string Mesaj, long? AracId = null);
 
     public sealed class Sonuc
     {
-        public List<Ileti_> Hatalar { get; } = [];
-        public List<Ileti_> Uyarilar { get; } = [];
+        public List<Ileti> Hatalar { get; } = [];
+        public List<Ileti> Uyarilar { get; } = [];
         public decimal? MaxAlis { get; set; }
         public decimal? KarBuFiyat { get; set; }
         public decimal Oran { get; set; }

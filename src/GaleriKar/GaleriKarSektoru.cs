@@ -83,10 +83,10 @@ namespace GaleriKar
                     ["f.odeme1_hesap"] = "banka_1",
                     ["f.borc_sorgu_yapildi"] = "1"
                 });
-            var ekran = app.Listele("satis", new Kosul { ["durum"] = Gk.Kesin },
+            var satis = app.Listele("satis", new Kosul { ["durum"] = Gk.Kesin },
                 "satis_tarihi DESC", 1).FirstOrDefault();
-            if (ekran != null)
-                yield return new EkranSenaryosu("liste-satis-son", "v:satis", ekran.Id);
+            if (satis != null)
+                yield return new EkranSenaryosu("liste-satis-son", "v:satis", satis.Id);
             var teklif = app.Listele("teklif", new Kosul { ["durum"] = "kabul" },
                 "id DESC", 1).FirstOrDefault();
             if (teklif != null)
@@ -245,9 +245,9 @@ namespace GaleriKar
 
             // ---------- Belgeler ----------
             d.BelgeKosulu("satis-sozlesmesi", (k, app) => Gk.Kesin.Contains(k.Metin("durum")));
-            d.BelgeYaz("satis-sozlesmesi", (d2, k, app) => GkBelgeler.SatisSozlesmesi(d2, k, app));
-            d.BelgeYaz("teklif-foyu", (d2, k, app) => GkBelgeler.TeklifFoyu(d2, k, app));
-            d.BelgeYaz("kapora-belgesi", (d2, k, app) => GkBelgeler.KaporaBelgesi(d2, k, app));
+            d.BelgeYaz("satis-sozlesmesi", (yazici, k, app) => GkBelgeler.SatisSozlesmesi(yazici, k, app));
+            d.BelgeYaz("teklif-foyu", (yazici, k, app) => GkBelgeler.TeklifFoyu(yazici, k, app));
+            d.BelgeYaz("kapora-belgesi", (yazici, k, app) => GkBelgeler.KaporaBelgesi(yazici, k, app));
 
             // ---------- Demo ve testler ----------
             d.Demo(GkDemo.Yukle);

@@ -244,13 +244,13 @@ public static class GkArayuz
             Ui.Istatistik("Açık alacak (senet + ödemesi eksik satış)",
                 Tr.ParaBicim(CariAlacak(app, id), "₺"), "cuzdan", "turuncu"),
         };
-        Kayit orak = app.Db.Satir(
+        Kayit ortaklik = app.Db.Satir(
             "SELECT COUNT(*) AS n, COALESCE(SUM(`bakiye`),0) AS b FROM `arac_ortak` WHERE `ortak_id` = ?", id);
-        if (orak != null && orak.Tam("n") > 0)
+        if (ortaklik != null && ortaklik.Tam("n") > 0)
         {
-            ozet.Add(Ui.Istatistik("Ortaklık bakiyesi", Para(orak["b"]),
-                "kullanicilar", orak.Ondalik("b") > 0 ? "mor" : "gri",
-                orak.Tam("n") + " araç · pozitifse galeri ortağa borçlu",
+            ozet.Add(Ui.Istatistik("Ortaklık bakiyesi", Para(ortaklik["b"]),
+                "kullanicilar", ortaklik.Ondalik("b") > 0 ? "mor" : "gri",
+                ortaklik.Tam("n") + " araç · pozitifse galeri ortağa borçlu",
                 () => Gezgin.Sayfa("ortak-hesaplasma", new { ortak = id })));
         }
         long alis = app.Db.DegerTam("SELECT COUNT(*) FROM `arac_alis` WHERE `satici_id` = ?", id);
@@ -274,7 +274,6 @@ public static class GkArayuz
         var satirlar = liste.Select(x =>
         {
             Kayit a = x.Kayit;
-            long aid = a.Id;
             return new object[]
             {
                 Ui.IkiSatir(app.GorunumAdi("arac", a),
@@ -283,7 +282,7 @@ public static class GkArayuz
                 Ui.Rozet(x.Puan.ToString(Inv), x.Puan >= 80 ? "yesil" : "sari", true),
                 teklifYaz ? Ui.Buton("Teklif", "hayalet", "hesap",
                     () => Gezgin.YeniKayit("teklif",
-                        new { arac_id = aid, musteri_id = t["musteri_id"], talep_id = t.Id, satis_fiyati = a["ilan_fiyati"] })) : null,
+                        new { arac_id = a.Id, musteri_id = t["musteri_id"], talep_id = t.Id, satis_fiyati = a["ilan_fiyati"] })) : null,
             };
         }).ToList();
         var tablo = Ui.Tablo(new[]
@@ -324,13 +323,13 @@ public static class GkArayuz
         }
 
         // Ödeme planı — taksit, kalan anaparanın faizi ve BSMV + KKDF ile ayrıştırılır.
-        decimal be = t.Ondalik("kredi_tutari");
+        decimal kredi = t.Ondalik("kredi_tutari");
         int vade = (int)t.Tam("vade_ay");
-        if (be > 0 && vade > 0 && t.Ondalik("aylik_taksit") > 0)
+        if (kredi > 0 && vade > 0 && t.Ondalik("aylik_taksit") > 0)
         {
             decimal aylik = t.Ondalik("aylik_faiz") / 100m;
             decimal vergi = (Gk.AyarSayi(app, "bsmv_orani", 15) + Gk.AyarSayi(app, "kkdf_orani", 15)) / 100m;
-            decimal kalanAna = be;
+            decimal kalanAna = kredi;
             var plan = new List<object[]>();
             for (int ay = 1; ay <= Math.Min(vade, 120); ay++)   // en fazla 120 satır
             {
@@ -472,7 +471,7 @@ public static class GkArayuz
     {
         var dilimler = StokDilimleri.ToDictionary(d => d, _ => 0);
         decimal maliyet = 0;
-        int satinalmasiGeciken = 0, altiAyEngel = 0;
+        int ekspertizsiz = 0, altiAyEngel = 0;
         foreach (Kayit m in app.Listele("arac", new Kosul { ["durum"] = Stokta }, "id ASC", 500))
         {
             Kayit a = AracBirlestir(app, m);
@@ -486,7 +485,7 @@ public static class GkArayuz
                     ["satis_bedeli"] = a.Ondalik("ilan_fiyati"),
                 }))
                 {
-                    if (k.Durum == "kaldi" && k.Ad == "Satış öncesi ekspertiz") { satinalmasiGeciken++; }
+                    if (k.Durum == "kaldi" && k.Ad == "Satış öncesi ekspertiz") { ekspertizsiz++; }
                     else if (k.Durum == "kaldi" && k.Ad.Contains("kısıtı", StringComparison.Ordinal))
                     { altiAyEngel++; }
                 }
@@ -507,9 +506,9 @@ public static class GkArayuz
             parcalar.Add(Renkli(dilimler["90+ gün"] + " araç 90 günü geçti — fiyatı gözden geçirin.",
                 "DangerBrush"));
         }
-        if (satinalmasiGeciken > 0)
+        if (ekspertizsiz > 0)
         {
-            parcalar.Add(Ui.Yazi(satinalmasiGeciken + " satıştaki araçta geçerli satış öncesi ekspertiz yok.",
+            parcalar.Add(Ui.Yazi(ekspertizsiz + " satıştaki araçta geçerli satış öncesi ekspertiz yok.",
                 sarili: true, boyut: 13));
         }
         if (altiAyEngel > 0)

@@ -42,7 +42,7 @@ public static class GkDemo
 
     public static void Yukle(CY.Veri.Uygulama app)
     {
-        List<CY.Veri.Kayit> Odeme(CY.Veri.Kayit[] adf) => adf.ToList();
+        List<CY.Veri.Kayit> Odeme(CY.Veri.Kayit[] kalemler) => kalemler.ToList();
 
         Baglam ctx = default;
         ctx.app = app;
@@ -127,7 +127,7 @@ public static class GkDemo
         }, ref ctx);
 
         // --- Cariler: hizmet tedarikçileri ---
-        var boyaCi = CariKaydet(new CY.Veri.Kayit
+        var boyaci = CariKaydet(new CY.Veri.Kayit
         {
             ["unvan"] = "Recep Usta Boya Kaporta",
             ["tur"] = "tedarikci",
@@ -211,7 +211,7 @@ public static class GkDemo
             new CY.Veri.Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 35000, ["tarih"] = G(-75), ["hesap"] = "kasa" },
             new CY.Veri.Kayit { ["odeme_turu"] = "havale_eft", ["tutar"] = 700000, ["tarih"] = G(-75), ["hesap"] = "banka_1" },
         }), ref ctx);
-        MasrafEkle(aracEgea, "boya", new decimal(18000), -72, boyaCi, null, ref ctx);
+        MasrafEkle(aracEgea, "boya", new decimal(18000), -72, boyaci, null, ref ctx);
         MasrafEkle(aracEgea, "kuafor_temizlik", new decimal(3500), -70, kuafor, null, ref ctx);
         FiyatKilidi(aracEgea, 815000, 790000, ref ctx);
         EkspertizEkle(aracEgea, "satis_oncesi", -1, 64350, new CY.Veri.Kayit { ["boyali_parcalar"] = "kaput" }, ref ctx);
@@ -269,7 +269,7 @@ public static class GkDemo
             ["boyali_parcalar"] = "sag_arka_kapi,sag_arka_camurluk", ["tramer_tutari"] = 9600,
             ["muayene_bitis"] = G(150), ["trafik_sigorta_bitis"] = G(60),
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[4], ["alis_tarihi"] = G(-12), ["alis_bedeli"] = 880000 }, null, ref ctx);
-        MasrafEkle(aracI20, "boya", new decimal(12000), -8, boyaCi,
+        MasrafEkle(aracI20, "boya", new decimal(12000), -8, boyaci,
             new CY.Veri.Kayit { ["odeme_durumu"] = "veresiye", ["aciklama"] = "Sağ arka kapı ve çamurluk boyası — ay sonu ödenecek" }, ref ctx);
         ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["ilan_fiyati"] = 965000, ["taban_fiyat"] = 940000, ["konum"] = "kuafor" }, aracI20, null, ctx.s);
 
@@ -361,7 +361,7 @@ public static class GkDemo
             ["km_alis"] = 87400, ["ilk_tescil_tarihi"] = "2020-02-20",
             ["boyali_parcalar"] = "bagaj",
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[0], ["alis_tarihi"] = G(-150), ["alis_bedeli"] = 905000 }, null, ref ctx);
-        MasrafEkle(aracMegane, "boya", new decimal(9000), -146, boyaCi, null, ref ctx);
+        MasrafEkle(aracMegane, "boya", new decimal(9000), -146, boyaci, null, ref ctx);
         MasrafEkle(aracMegane, "kuafor_temizlik", new decimal(3500), -145, kuafor, null, ref ctx);
         FiyatKilidi(aracMegane, 1019000, 990000, ref ctx);
         EkspertizEkle(aracMegane, "satis_oncesi", -96, 87850, new CY.Veri.Kayit { ["boyali_parcalar"] = "bagaj" }, ref ctx);
@@ -390,7 +390,7 @@ public static class GkDemo
             ["km_alis"] = 104000, ["ilk_tescil_tarihi"] = "2019-05-08",
             ["degisen_parcalar"] = "on_tampon,kaput", ["tramer_tutari"] = 18400,
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[1], ["alis_tarihi"] = G(-120), ["alis_bedeli"] = 860000 }, null, ref ctx);
-        MasrafEkle(aracFocus, "kaporta", new decimal(15000), -116, boyaCi, null, ref ctx);
+        MasrafEkle(aracFocus, "kaporta", new decimal(15000), -116, boyaci, null, ref ctx);
         FiyatKilidi(aracFocus, 975000, 950000, ref ctx);
         EkspertizEkle(aracFocus, "satis_oncesi", -71, 104500,
             new CY.Veri.Kayit { ["degisen_parcalar"] = "on_tampon,kaput", ["tramer_tutari"] = 18400 }, ref ctx);
@@ -470,7 +470,7 @@ public static class GkDemo
             ["km_alis"] = 141500, ["ilk_tescil_tarihi"] = (yil - 8).ToString(Inv) + "-03-15",
             ["boyali_parcalar"] = "sol_on_kapi,sol_arka_kapi", ["tramer_tutari"] = 7300,
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[3], ["alis_tarihi"] = G(-60), ["alis_bedeli"] = 585000 }, null, ref ctx);
-        MasrafEkle(aracElysee, "boya", new decimal(7500), -57, boyaCi, null, ref ctx);
+        MasrafEkle(aracElysee, "boya", new decimal(7500), -57, boyaci, null, ref ctx);
         FiyatKilidi(aracElysee, 659000, 640000, ref ctx);
         var kaporaElysee = ctx.app.Kaydet("kapora", new CY.Veri.Kayit
         {
@@ -498,15 +498,15 @@ public static class GkDemo
             new CY.Veri.Kayit { ["odeme_turu"] = "takas", ["tutar"] = 330000, ["tarih"] = G(-20) },
             new CY.Veri.Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 305000, ["tarih"] = G(-20), ["hesap"] = "kasa" },
         }), ctx.s);
-        var takasSatir = ctx.app.Db.DegerTam("SELECT `takas_arac_id` FROM `satis` WHERE `arac_id` = ?", new object[] { aracElysee });
-        if (takasSatir != 0)
+        var takasArac = ctx.app.Db.DegerTam("SELECT `takas_arac_id` FROM `satis` WHERE `arac_id` = ?", new object[] { aracElysee });
+        if (takasArac != 0)
         {
             ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["yakit"] = "benzin", ["vites"] = "manuel", ["renk"] = "Kırmızı", ["ilk_tescil_tarihi"] = "2014-06-11",
                 ["kasa_tipi"] = "hatchback", ["ilan_fiyati"] = 389000, ["taban_fiyat"] = 375000,
-                ["boyali_parcalar"] = "arka_tampon", ["tramer_tutari"] = 3100 }, takasSatir, null, ctx.s);
-            MasrafEkle(takasSatir, "kuafor_temizlik", new decimal(3000), -17, kuafor, null, ref ctx);
-            MasrafEkle(takasSatir, "muayene", new decimal(1950), -16, null, new CY.Veri.Kayit { ["kdv_indirilebilir"] = 0, ["kdv_orani"] = 0 }, ref ctx);
-            ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["muayene_bitis"] = G(714) }, takasSatir, null, ctx.s);
+                ["boyali_parcalar"] = "arka_tampon", ["tramer_tutari"] = 3100 }, takasArac, null, ctx.s);
+            MasrafEkle(takasArac, "kuafor_temizlik", new decimal(3000), -17, kuafor, null, ref ctx);
+            MasrafEkle(takasArac, "muayene", new decimal(1950), -16, null, new CY.Veri.Kayit { ["kdv_indirilebilir"] = 0, ["kdv_orani"] = 0 }, ref ctx);
+            ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["muayene_bitis"] = G(714) }, takasArac, null, ctx.s);
         }
 
         // --- BMW 3.20i: krediyle ve aracı komisyonlu satış ---
@@ -535,7 +535,7 @@ public static class GkDemo
         }), ctx.s);
 
         // --- Talepler ---
-        var taleple1 = TalepKaydet(new CY.Veri.Kayit
+        var talep1 = TalepKaydet(new CY.Veri.Kayit
         {
             ["musteri_id"] = musteriler[5],
             ["kaynak"] = "sahibinden", ["marka"] = "Volkswagen", ["model"] = "Golf", ["min_model_yili"] = 2018, ["max_km"] = 120000, ["vites"] = "otomatik",
@@ -543,7 +543,7 @@ public static class GkDemo
             ["takas_arac_bilgisi"] = "2014 Hyundai Accent Blue 1.6 CRDi, 152.000 km",
             ["durum"] = "yeni", ["sonraki_arama"] = G(0), ["notlar"] = "Hafta sonu eşiyle gelip test sürüşü yapmak istiyor.",
         }, ref ctx);
-        var taleple2 = TalepKaydet(new CY.Veri.Kayit
+        var talep2 = TalepKaydet(new CY.Veri.Kayit
         {
             ["musteri_id"] = musteriler[6],
             ["kaynak"] = "telefon", ["marka"] = "Renault", ["yakit"] = "dizel",
@@ -570,7 +570,7 @@ public static class GkDemo
             ["butce_max"] = 1000000,
             ["durum"] = "satisa_dondu",
         }, ref ctx);
-        var taleple3 = TalepKaydet(new CY.Veri.Kayit
+        var talep3 = TalepKaydet(new CY.Veri.Kayit
         {
             ["musteri_id"] = musteriler[0],
             ["kaynak"] = "referans", ["marka"] = "Toyota", ["model"] = "Corolla", ["vites"] = "otomatik",
@@ -588,7 +588,7 @@ public static class GkDemo
         // --- Teklifler ---
         var teklif1 = TeklifKaydet(new CY.Veri.Kayit
         {
-            ["arac_id"] = aracGolf, ["musteri_id"] = musteriler[5], ["talep_id"] = taleple1,
+            ["arac_id"] = aracGolf, ["musteri_id"] = musteriler[5], ["talep_id"] = talep1,
             ["tarih"] = G(-3), ["gecerlilik_tarihi"] = G(0),
             ["satis_fiyati"] = 1125000, ["indirim"] = 25000, ["takas_var"] = 1,
             ["takas_plaka"] = CY.Veri.Demo.Plaka("16"), ["takas_marka"] = "Hyundai", ["takas_model"] = "Accent Blue 1.6 CRDi",
@@ -600,7 +600,7 @@ public static class GkDemo
         }, ref ctx);
         TeklifKaydet(new CY.Veri.Kayit
         {
-            ["arac_id"] = aracClio, ["musteri_id"] = musteriler[6], ["talep_id"] = taleple2,
+            ["arac_id"] = aracClio, ["musteri_id"] = musteriler[6], ["talep_id"] = talep2,
             ["tarih"] = G(-1), ["gecerlilik_tarihi"] = G(1),
             ["satis_fiyati"] = 849000, ["indirim"] = 9000, ["pesinat"] = 600000,
             ["banka"] = "Ziraat Bankası", ["aylik_faiz"] = 3.29m, ["vade_ay"] = 24, ["tahsis_ucreti"] = 2500,
@@ -623,7 +623,7 @@ public static class GkDemo
         }, ref ctx);
         TeklifKaydet(new CY.Veri.Kayit
         {
-            ["arac_id"] = aracCorolla, ["musteri_id"] = musteriler[0], ["talep_id"] = taleple3,
+            ["arac_id"] = aracCorolla, ["musteri_id"] = musteriler[0], ["talep_id"] = talep3,
             ["tarih"] = G(0), ["gecerlilik_tarihi"] = G(3),
             ["satis_fiyati"] = 1195000, ["pesinat"] = 800000, ["banka"] = "İş Bankası",
             ["aylik_faiz"] = 3.45m, ["vade_ay"] = 24, ["tahsis_ucreti"] = 4000,

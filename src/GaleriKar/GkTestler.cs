@@ -144,36 +144,36 @@ public static class GkTestler
                 ["km_alis"] = 2500
             }, 1500000m);
             EkspertizEkle(app, yeni);
-            void vr() => app.Kaydet("satis", new CY.Veri.Kayit
+            void YeniAraciSat() => app.Kaydet("satis", new CY.Veri.Kayit
             {
                 ["arac_id"] = yeni, ["alici_id"] = Musteri(app), ["satis_tarihi"] = Gk.Bugun(),
                 ["teslim_km"] = 2600, ["satis_bedeli"] = 1600000, ["durum"] = "tamamlandi"
             }, odeme: Kalem(new CY.Veri.Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 1600000, ["hesap"] = "kasa" }));
-            string? em = Engel(vr) ?? "";
+            string? em = Engel(YeniAraciSat) ?? "";
             app.Dogrula(em.Contains("kısıtı"), "İlk tescilden 2 ay sonra, 2.600 km'de satış 6 ay / 6.000 km kısıtına takılmalı. Mesaj: " + em);
             app.Dogrula(app.Bul("arac", yeni).Metin("durum") == "hazirlikta", "Engellenen satışta araç durumu değişmemeli");
 
             // ekspertiz: 8 yaş / 160.000 km altındaki araç satış öncesi raporsuz satılamaz
             long eski = AracAc(app, null, 700000m);
-            em = Engel(vt) ?? "";
+            em = Engel(EskiAraciSat) ?? "";
             app.Dogrula(em.Contains("ekspertiz"), "8 yaş / 160.000 km altındaki araç satış öncesi ekspertizsiz satılamamalı. Mesaj: " + em);
 
-            void vt() => app.Kaydet("satis", vs(), odeme: Kalem(new CY.Veri.Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 780000, ["hesap"] = "kasa" }));
-            CY.Veri.Kayit vs() => new CY.Veri.Kayit
+            void EskiAraciSat() => app.Kaydet("satis", EskiAracSatisi(), odeme: Kalem(new CY.Veri.Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 780000, ["hesap"] = "kasa" }));
+            CY.Veri.Kayit EskiAracSatisi() => new CY.Veri.Kayit
             {
                 ["arac_id"] = eski, ["alici_id"] = Musteri(app), ["satis_tarihi"] = Gk.Bugun(),
                 ["teslim_km"] = 91000, ["satis_bedeli"] = 780000, ["durum"] = "tamamlandi"
             };
 
             // taslak satış mevzuat kilidine takılmadan kaydedilir
-            var taslak = vs();
+            var taslak = EskiAracSatisi();
             taslak["durum"] = "taslak";
             long tId = app.Kaydet("satis", taslak, odeme: Kalem());
             app.Dogrula(app.Bul("satis", tId).Metin("durum") == "taslak", "Taslak satış mevzuat kilidine takılmadan kaydedilmeli");
 
             // geçerlilik süresi geçmiş rapor da engeller
             EkspertizEkle(app, eski, 4);
-            var kural = Gk.MevzuatKontrol(app, app.Bul("arac", eski), vs()).FirstOrDefault(k => k.Ad == "Satış öncesi ekspertiz");
+            var kural = Gk.MevzuatKontrol(app, app.Bul("arac", eski), EskiAracSatisi()).FirstOrDefault(k => k.Ad == "Satış öncesi ekspertiz");
             app.Dogrula(kural is not null && kural.Durum == "kaldi", "4 gün önceki satış öncesi rapor geçerlilik süresini (3 gün) aşmalı");
 
             // gerekçeli geçiş: yönetici vazgeçebilir, gerekçe yazılır
@@ -218,11 +218,11 @@ public static class GkTestler
                 "1.000.000 ₺ araçta %34 kredi, %30 sınırını aştığı için uyarı vermeli: " + t.Metin("kredi_limit_uyarisi"));
 
             // aylık taksit: BSMV + KKDF dahil faiz + tahsis ücreti; toplam geri ödeme
-            double yuv = 0.039, rk = System.Math.Pow(1 + yuv, 12);
-            decimal cekirdek = Gk.Yuvarla((decimal)(340000.0 * yuv * rk / (rk - 1.0)), 2);
-            app.Dogrula(System.Math.Abs(t.Ondalik("aylik_taksit") - cekirdek) < 0.01m,
-                "BSMV + KKDF dahil aylık taksit " + cekirdek.ToString(Inv) + " olmalı, bulunan: " + t.Metin("aylik_taksit"));
-            app.Dogrula(System.Math.Abs(t.Ondalik("toplam_geri_odeme") - Gk.Yuvarla(cekirdek * 12 + 1000, 2)) < 0.01m,
+            double oran = 0.039, bilesik = System.Math.Pow(1 + oran, 12);
+            decimal taksit = Gk.Yuvarla((decimal)(340000.0 * oran * bilesik / (bilesik - 1.0)), 2);
+            app.Dogrula(System.Math.Abs(t.Ondalik("aylik_taksit") - taksit) < 0.01m,
+                "BSMV + KKDF dahil aylık taksit " + taksit.ToString(Inv) + " olmalı, bulunan: " + t.Metin("aylik_taksit"));
+            app.Dogrula(System.Math.Abs(t.Ondalik("toplam_geri_odeme") - Gk.Yuvarla(taksit * 12 + 1000, 2)) < 0.01m,
                 "Toplam geri ödeme taksit × vade + tahsis ücreti olmalı");
 
             // müşteriye giden çıktı maliyet / kâr içermez
@@ -248,9 +248,9 @@ public static class GkTestler
             var son = AlimSihirbaziSayfasi.Isle(app, giris, "hesapla");
             app.Dogrula(son.MaxAlis is { } m && System.Math.Abs(m - 912400m) < 0.01m,
                 "Sihirbaz en fazla alış fiyatını 912.400 göstermeli");
-            var ok = AlimSihirbaziSayfasi.Isle(app, giris, "kaydet");
-            app.Dogrula(ok.AracId > 0 && ok.Hatalar.Count == 0, "Sihirbaz kaydı başarılı olup araç kartına yönlendirmeli: " +
-                        string.Join(" ", ok.Hatalar.Select(h => h.Mesaj)));
+            var kayit = AlimSihirbaziSayfasi.Isle(app, giris, "kaydet");
+            app.Dogrula(kayit.AracId > 0 && kayit.Hatalar.Count == 0, "Sihirbaz kaydı başarılı olup araç kartına yönlendirmeli: " +
+                        string.Join(" ", kayit.Hatalar.Select(h => h.Mesaj)));
 
             var arac = app.Db.Satir("SELECT * FROM `arac` WHERE `sasi_no` = 'VF1RJA00068123456'");
             app.Dogrula(arac is not null && arac.Metin("durum") == "hazirlikta" && arac.Metin("mulkiyet") == "ortak",
@@ -370,12 +370,12 @@ public static class GkTestler
             {
                 ["arac_id"] = id, ["ortak_id"] = ortak1, ["pay_yuzde"] = 60, ["sermaye_katkisi"] = 300000, ["sermaye_kasaya"] = 0
             });
-            string? pay = Engel(vu);
+            string? pay = Engel(FazlaPayEkle);
             app.Dogrula(pay is not null, "Paylar toplamı %100'ü aşınca kayıt reddedilmeli");
             app.Dogrula(app.Bul("arac", id).Metin("mulkiyet") == "ortak", "Ortak payı girilen araç \"Ortaklı\" olmalı");
 
             EkspertizEkle(app, id);
-            string? em = Engel(vw);
+            string? em = Engel(Sat);
             app.Dogrula(em is not null && em.Contains("Ortaklık"), "Paylar %100 olmadan ortaklı araç satılamamalı. Mesaj: " + em);
 
             // galerinin kalan %40 payı eklenir; satış tamam
@@ -383,20 +383,20 @@ public static class GkTestler
             {
                 ["arac_id"] = id, ["pay_yuzde"] = 40, ["sermaye_katkisi"] = 200000, ["sermaye_kasaya"] = 0
             });
-            CY.Veri.Kayit vv() => new CY.Veri.Kayit
+            CY.Veri.Kayit SatisKaydi() => new CY.Veri.Kayit
             {
                 ["arac_id"] = id, ["alici_id"] = Musteri(app), ["satis_tarihi"] = Gk.Bugun(),
                 ["teslim_km"] = 90500, ["satis_bedeli"] = 600000, ["durum"] = "tamamlandi"
             };
-            void vu() => app.Kaydet("arac_ortak", new CY.Veri.Kayit
+            void FazlaPayEkle() => app.Kaydet("arac_ortak", new CY.Veri.Kayit
             {
                 ["arac_id"] = id, ["pay_yuzde"] = 50, ["sermaye_katkisi"] = 250000, ["sermaye_kasaya"] = 0
             });
-            void vw() => app.Kaydet("satis", vv(), odeme: Kalem(new CY.Veri.Kayit
+            void Sat() => app.Kaydet("satis", SatisKaydi(), odeme: Kalem(new CY.Veri.Kayit
             {
                 ["odeme_turu"] = "havale_eft", ["tutar"] = 600000, ["hesap"] = "banka_1"
             }));
-            long sid = app.Kaydet("satis", vv(), odeme: Kalem(new CY.Veri.Kayit
+            long sid = app.Kaydet("satis", SatisKaydi(), odeme: Kalem(new CY.Veri.Kayit
             {
                 ["odeme_turu"] = "havale_eft", ["tutar"] = 600000, ["hesap"] = "banka_1"
             }));
@@ -404,17 +404,17 @@ public static class GkTestler
             decimal kar = app.Bul("satis", sid).Ondalik("net_kar");
             app.Dogrula(System.Math.Abs(kar - 83333.33m) < 0.01m, "Net kâr (600.000 − 500.000) / 1,20 = 83.333,33 olmalı, bulunan: " + kar.ToString(Inv));
 
-            var oRow = app.Bul("arac_ortak", oId);
-            app.Dogrula(System.Math.Abs(oRow.Ondalik("kar_payi") - 50000m) < 0.01m,
-                "%60 ortağın kâr payı 50.000 olmalı, bulunan: " + oRow.Metin("kar_payi"));
-            app.Dogrula(System.Math.Abs(oRow.Ondalik("bakiye") - 350000m) < 0.01m,
-                "Ortak bakiyesi sermaye + kâr payı = 350.000 olmalı, bulunan: " + oRow.Metin("bakiye"));
+            var ortakSatiri = app.Bul("arac_ortak", oId);
+            app.Dogrula(System.Math.Abs(ortakSatiri.Ondalik("kar_payi") - 50000m) < 0.01m,
+                "%60 ortağın kâr payı 50.000 olmalı, bulunan: " + ortakSatiri.Metin("kar_payi"));
+            app.Dogrula(System.Math.Abs(ortakSatiri.Ondalik("bakiye") - 350000m) < 0.01m,
+                "Ortak bakiyesi sermaye + kâr payı = 350.000 olmalı, bulunan: " + ortakSatiri.Metin("bakiye"));
 
             // ortak hesaplaşması: kalanı ödenir, satır kapanır
             decimal odendi = Gk.OrtakHesaplas(app, oId, "banka_1", Gk.Bugun());
-            oRow = app.Bul("arac_ortak", oId);
-            app.Dogrula(System.Math.Abs(odendi - 350000m) < 0.01m && oRow.Metin("hesaplasma_durumu") == "hesaplasildi"
-                        && System.Math.Abs(oRow.Ondalik("bakiye")) < 0.01m, "Hesaplaşmada 350.000 ödenmeli, satır kapanmalı");
+            ortakSatiri = app.Bul("arac_ortak", oId);
+            app.Dogrula(System.Math.Abs(odendi - 350000m) < 0.01m && ortakSatiri.Metin("hesaplasma_durumu") == "hesaplasildi"
+                        && System.Math.Abs(ortakSatiri.Ondalik("bakiye")) < 0.01m, "Hesaplaşmada 350.000 ödenmeli, satır kapanmalı");
             decimal odeme = app.Db.DegerOndalik(
                 "SELECT COALESCE(SUM(`cikis`),0) FROM `kasa_hareket` WHERE `kaynak_tur` = 'ortak_odeme' AND `kaynak_id` = ?", oId);
             app.Dogrula(System.Math.Abs(odeme - 350000m) < 0.01m, "Hesaplaşma ödemesi kasadan / bankadan çıkmalı");

@@ -212,13 +212,12 @@ public static class OrtakHesaplasmaSayfasi
             hesap.Width = 200;
             var tarih = Ui.Tarih("Tarih", Saat.Bugun);
             tarih.Width = 170;
-            var ortakId = secili;
             var dugme = Ui.Buton("Seçili satılmış araçlar için hesaplaş", "ana", "onay", () =>
             {
                 if (!Gk.Yetkili(app)) { app.Bildir("hata", "Hesaplaşma için yetkiniz yok."); return; }
                 var ids = secimler.Where(c => c.IsChecked == true).Select(c => (long)c.Tag!).ToList();
                 var sonuc = (Sayi: 0, Toplam: 0m);
-                if (!KayitIslemleri.Dene(app, () => sonuc = Hesaplas(app, ortakId, ids, hesap.SeciliDeger ?? "banka_1",
+                if (!KayitIslemleri.Dene(app, () => sonuc = Hesaplas(app, secili, ids, hesap.SeciliDeger ?? "banka_1",
                     tarih.Deger?.ToString("yyyy-MM-dd", Inv) ?? Gk.Bugun()))) return;
                 app.Bildir(sonuc.Sayi > 0 ? "basari" : "uyari",
                     sonuc.Sayi > 0
@@ -234,7 +233,6 @@ public static class OrtakHesaplasmaSayfasi
         icerik.Children.Add(Ui.Kart(kart, baslik: ortaklar[secili]));
         icerik.Children.Add(Ui.Ipucu(Aciklama));
 
-        var ortakId2 = secili;
-        return new SayfaIcerigi(icerik) { Aksiyonlar = { Ui.Buton("Hesaplaşma dökümü", "hayalet", "yazdir", () => Dokum(app, ortakId2)) } };
+        return new SayfaIcerigi(icerik) { Aksiyonlar = { Ui.Buton("Hesaplaşma dökümü", "hayalet", "yazdir", () => Dokum(app, secili)) } };
     }
 }

@@ -34,7 +34,7 @@ namespace GaleriKar
         private static void Dosya(Uygulama app, List<Kayit> liste, string onek, string sayfaAdi)
         {
             var tr = CultureInfo.GetCultureInfo("tr-TR");
-            var basicler = new[] { "Satış no", "Satış tarihi", "Alıcı", "TCKN/VKN", "Vergi dairesi", "Adres", "İlçe", "İl", "E-posta",
+            var basliklar = new[] { "Satış no", "Satış tarihi", "Alıcı", "TCKN/VKN", "Vergi dairesi", "Adres", "İlçe", "İl", "E-posta",
                 "Plaka", "Şasi no", "Marka", "Model", "Model yılı", "KDV rejimi", "Satış bedeli (KDV dahil)", "Alış bedeli", "Matrah",
                 "KDV oranı", "KDV tutarı", "Konsinye komisyonu", "Fatura no", "Fatura durumu" };
             var satirlar = new List<IReadOnlyList<object>>();
@@ -54,7 +54,7 @@ namespace GaleriKar
                 });
             }
             if (satirlar.Count == 0) { app.Bildir("bilgi", "Dosyaya yazılacak satış yok."); return; }
-            DisaAktar.Tablo(app, onek + Tr.Bugun(), sayfaAdi, basicler, satirlar);
+            DisaAktar.Tablo(app, onek + Tr.Bugun(), sayfaAdi, basliklar, satirlar);
         }
 
         /// <summary>Seçili satışları "entegratöre aktarıldı" işaretler.</summary>
@@ -130,14 +130,14 @@ namespace GaleriKar
             }
             else
             {
-                var satisItem = new Kayit
+                var satis = new Kayit
                 {
                     ["arac_id"] = arac.Id, ["satis_tarihi"] = tarih, ["teslim_km"] = km, ["satis_bedeli"] = bedel,
                     ["satis_turu"] = tur, ["araci_komisyonu"] = komisyon, ["danisman"] = danisman != 0 ? (object)danisman : null,
                 };
-                var kurallar = MevzuatKontrol(app, arac, satisItem);
+                var kurallar = MevzuatKontrol(app, arac, satis);
                 int engel = kurallar.Count(k => k.Durum == "kaldi");
-                var hesap = SatisHesapla(app, satisItem, arac);
+                var hesap = SatisHesapla(app, satis, arac);
 
                 var sonuc = Ui.Dikey(10);
                 sonuc.Children.Add(engel > 0
@@ -146,7 +146,7 @@ namespace GaleriKar
                 sonuc.Children.Add(GkArayuz.KuralTablosu(kurallar));
                 govde.Children.Add(Ui.Kart(sonuc, "Mevzuat kontrolü · " + app.GorunumAdi("arac", arac)));
 
-                var stats = Ui.DengeliIzgara(new UIElement[]
+                var istatistikler = Ui.DengeliIzgara(new UIElement[]
                 {
                     Ui.Istatistik("KDV", Tr.ParaBicim(hesap["kdv_tutari"]), "fis", "turuncu",
                         Ad(SatisRejim, hesap["kdv_rejimi"]) + " · %" + Tr.SayiKisa(hesap["kdv_orani"], 4)),
@@ -171,7 +171,7 @@ namespace GaleriKar
                     new object[] { "Satış sonrası masraf", "− " + Tr.ParaBicim(hesap["satis_sonrasi_masraf"]) },
                 }, new object[] { Ui.Kalin("Net kâr"), Ui.Kalin(Tr.ParaBicim(hesap["net_kar"])) });
 
-                var hesapKutusu = Ui.Dikey(12, stats, tablo);
+                var hesapKutusu = Ui.Dikey(12, istatistikler, tablo);
                 if (hesap.Metin("kdv_rejimi") == "konsinye_komisyon")
                     hesapKutusu.Children.Add(Ui.TanimListesi(
                         ("Galeri geliri (komisyon, KDV dahil)", Tr.ParaBicim(hesap["galeri_geliri"])),
@@ -201,11 +201,10 @@ namespace GaleriKar
                     hesapKutusu.Children.Add(Ui.Ipucu("Ortaklara dağıtılan kâr = net kâr + sermaye maliyeti (faiz maliyeti ortaklara dağıtılmaz)."));
                 }
 
-                long aid = arac.Id;
                 var kaydetBtn = Ui.Buton("Bu koşullarla satış kaydı aç", "ana", "onay", () =>
                     Gezgin.YeniKayit("satis", new
                     {
-                        arac_id = aid, satis_bedeli = bedel, teslim_km = km, satis_tarihi = tarih, satis_turu = tur,
+                        arac_id = arac.Id, satis_bedeli = bedel, teslim_km = km, satis_tarihi = tarih, satis_turu = tur,
                         araci_komisyonu = komisyon > 0 ? (decimal?)komisyon : null,
                         danisman = danisman != 0 ? (long?)danisman : null,
                     }));
@@ -226,7 +225,7 @@ namespace GaleriKar
                 return (IEnumerable<object>)new object[] { kutu, s.Metin("satis_no"), Tr.TarihBicim(s["satis_tarihi"]), app.GorunumAdi("cari", s.Tam("alici_id")),
                     app.GorunumAdi("arac", s.Tam("arac_id")), Ad(SatisRejim, s["kdv_rejimi"]), Tr.ParaBicim(s["satis_bedeli"]), Tr.ParaBicim(s["kdv_tutari"]) };
             }).ToList();
-            var tablo2 = Ui.Tablo(new[]
+            var faturaTablosu = Ui.Tablo(new[]
             {
                 new TabloSutunu("", false, "34", 0, false), new TabloSutunu("Satış", false, "Auto", 0, false),
                 new TabloSutunu("Tarih", false, "Auto", 0, false), new TabloSutunu("Alıcı", false, "1.4*", 0, false),
@@ -234,7 +233,7 @@ namespace GaleriKar
                 new TabloSutunu("Bedel", true, "Auto", 0, false),
                 new TabloSutunu("KDV", true, "Auto", 0, false),
             }, satirlar, null, i => Gezgin.Ac("satis", kesilecek[i].Id), "Kesilecek fatura yok.", true, null, true);
-            var tabloKutusu = Ui.Dikey(10, tablo2);
+            var tabloKutusu = Ui.Dikey(10, faturaTablosu);
             if (satirlar.Count > 0)
             {
                 var aktarBtn = Ui.Buton("Seçilileri \"Entegratöre aktarıldı\" işaretle", "ikincil", "gonder", () =>

@@ -81,7 +81,7 @@ public static class StokPanosuSayfasi
         var durum = Gk.Metin(b.Al("durum"));
         var kosul = new Kosul { ["durum"] = Gk.Stokta.Contains(durum) ? durum : Gk.Stokta };
         var araclar = app.Listele("arac", kosul, "alis_tarihi ASC", 500).Select(a => Gk.AracBirlestir(app, a)).ToList();
-        var talepRw = app.Kimlik.Izin("talep", "oku");
+        var talepOkur = app.Kimlik.Izin("talep", "oku");
         var ilanDegerTop = 0m; var maliyetTop = 0m; var karTop = 0m; var sermayeTop = 0m; var kritikSay = 0;
         var secimler = new List<CheckBox>();
         var sirali = araclar.Reverse<Kayit>().ToList();
@@ -98,7 +98,7 @@ public static class StokPanosuSayfasi
             if (renk == "kirmizi")
                 kritikSay++;
             // Eşleşen talep sayısı yalnız talep okuyabilen kişiye gösterilir
-            var eslesen = talepRw ? Gk.EslesenTalepler(app, a, 60).Count : 0;
+            var eslesen = talepOkur ? Gk.EslesenTalepler(app, a, 60).Count : 0;
             var hucreler = new List<object>();
             if (yetkili)
             {
@@ -124,8 +124,8 @@ public static class StokPanosuSayfasi
             hucreler.Add((eslesen <= 0 ? (object)Ui.Yazi("0", true, 13) : Ui.Rozet(eslesen.ToString(Inv), "mor")));
             if (a.Metin("durum") != "alim_asamasinda")
             {
-                var msg = Gk.PaylasimMetni(app, a);
-                hucreler.Add(Ui.Buton("Paylaş", "hayalet", "whatsapp", () => Ileti.Baglanti(Gk.WaUrl(msg, null)), "Maliyet içermez"));
+                var metin = Gk.PaylasimMetni(app, a);
+                hucreler.Add(Ui.Buton("Paylaş", "hayalet", "whatsapp", () => Ileti.Baglanti(Gk.WaUrl(metin, null)), "Maliyet içermez"));
             }
             else
                 hucreler.Add(null);
