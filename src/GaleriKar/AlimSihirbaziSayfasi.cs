@@ -388,7 +388,7 @@ public static class AlimSihirbaziSayfasi
             return alan;
         }
 
-        CY.Arayuz.SecimOgesi SaticiOge(Kayit c) => new(
+        SecimOgesi SaticiOge(Kayit c) => new(
             c.Id.ToString(Inv),
             c.Metin("unvan") + (c.Metin("tur") != "satici" ? " (" + app.Goster("cari", "tur", c["tur"]) + ")" : string.Empty)
         );
@@ -621,7 +621,7 @@ public static class AlimSihirbaziSayfasi
         return Ui.Dikey(4, Ui.Uyari(i.Mesaj, tur), dugme);
     }
 
-    private static readonly System.Globalization.CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     public static readonly Dictionary<string, string> OdemeTur = new()
     {

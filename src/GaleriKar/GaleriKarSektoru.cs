@@ -65,7 +65,7 @@ namespace GaleriKar
                 yield return new EkranSenaryosu("sayfa-ortak-hesaplasma-ortak", "s:ortak-hesaplasma",
                     new { ortak = ortakId });
             yield return new EkranSenaryosu("sayfa-alim-sihirbazi-hesap", "s:alim-sihirbazi",
-                new System.Collections.Generic.Dictionary<string, string>
+                new Dictionary<string, string>
                 {
                     ["f.plaka"] = "16 KRV 482",
                     ["f.marka"] = "Renault",
@@ -161,7 +161,7 @@ namespace GaleriKar
             d.SatirRengi("talep", (k, app) =>
             {
                 if (Gk.AcikTalep.Contains(k.Metin("durum")) &&
-                    !CY.Veri.Cevir.Bos(k["sonraki_arama"]) &&
+                    !Cevir.Bos(k["sonraki_arama"]) &&
                     string.CompareOrdinal(k.Metin("sonraki_arama"), Tr.Bugun()) <= 0)
                     return "sari";
                 return (k.Metin("durum") is "kaybedildi" or "satisa_dondu")
@@ -176,7 +176,7 @@ namespace GaleriKar
             d.DetayEk("teklif", (t, app) => GkArayuz.TeklifDetay(t, app));
             d.SatirRengi("teklif", (k, app) =>
             {
-                if (!CY.Veri.Cevir.Bos(k["kredi_limit_uyarisi"]) &&
+                if (!Cevir.Bos(k["kredi_limit_uyarisi"]) &&
                     k.Metin("durum") is "hazirlandi" or "gonderildi") return "sari";
                 return k.Metin("durum") is "red" or "suresi_doldu" ? "gri" : null;
             });
@@ -191,7 +191,7 @@ namespace GaleriKar
             d.SilSonra("kapora", (k, app) => Gk.KaporaAracDurumu(app, k.Tam("arac_id")));
             d.SatirRengi("kapora", (k, app) =>
             {
-                if (k.Metin("durum") == "aktif" && !CY.Veri.Cevir.Bos(k["gecerlilik_tarihi"]) &&
+                if (k.Metin("durum") == "aktif" && !Cevir.Bos(k["gecerlilik_tarihi"]) &&
                     string.CompareOrdinal(k.Metin("gecerlilik_tarihi"), Tr.Bugun()) < 0)
                     return "kirmizi";
                 return (k.Metin("durum") is "iade_edildi" or "yandi") ? "gri" : null;

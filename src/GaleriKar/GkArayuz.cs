@@ -328,7 +328,7 @@ public static class GkArayuz
         if (kredi > 0 && vade > 0 && t.Ondalik("aylik_taksit") > 0)
         {
             decimal aylik = t.Ondalik("aylik_faiz") / 100m;
-            decimal vergi = (Gk.AyarSayi(app, "bsmv_orani", 15) + Gk.AyarSayi(app, "kkdf_orani", 15)) / 100m;
+            decimal vergi = (AyarSayi(app, "bsmv_orani", 15) + AyarSayi(app, "kkdf_orani", 15)) / 100m;
             decimal kalanAna = kredi;
             var plan = new List<object[]>();
             for (int ay = 1; ay <= Math.Min(vade, 120); ay++)   // en fazla 120 satır

@@ -47,7 +47,7 @@ public static class GkDemo
         Baglam ctx = default;
         ctx.app = app;
         CY.Veri.Demo.Tohum(42);
-        ctx.s = CY.Veri.KaydetSecenek.SessizSecenek;
+        ctx.secenek = CY.Veri.KaydetSecenek.SessizSecenek;
         ctx.app.AyarYaz("firma_adi", "Kervan Otomotiv İkinci El Araç Tic. Ltd. Şti.");
         ctx.app.AyarYaz("sektor_yetki_belge_no", "16-2024-004872");
 
@@ -191,8 +191,8 @@ public static class GkDemo
             ["boyali_parcalar"] = "sol_on_camurluk,on_tampon", ["tramer_tutari"] = 4250,
             ["muayene_bitis"] = G(18), ["trafik_sigorta_bitis"] = G(140),
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[0], ["alis_tarihi"] = G(-112), ["alis_bedeli"] = 760000 }, null, ref ctx);
-        MasrafEkle(aracClio, "pasta_cila", new decimal(6000), -108, kuafor, null, ref ctx);
-        MasrafEkle(aracClio, "lastik", new decimal(14400), -105, lastikci, null, ref ctx);
+        MasrafEkle(aracClio, "pasta_cila", 6000m, -108, kuafor, null, ref ctx);
+        MasrafEkle(aracClio, "lastik", 14400m, -105, lastikci, null, ref ctx);
         EkspertizEkle(aracClio, "alis_oncesi", -113, 98400,
             new CY.Veri.Kayit { ["boyali_parcalar"] = "sol_on_camurluk,on_tampon", ["tramer_tutari"] = 4250 }, ref ctx);
         FiyatKilidi(aracClio, 849000, 815000, ref ctx);
@@ -211,8 +211,8 @@ public static class GkDemo
             new CY.Veri.Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 35000, ["tarih"] = G(-75), ["hesap"] = "kasa" },
             new CY.Veri.Kayit { ["odeme_turu"] = "havale_eft", ["tutar"] = 700000, ["tarih"] = G(-75), ["hesap"] = "banka_1" },
         }), ref ctx);
-        MasrafEkle(aracEgea, "boya", new decimal(18000), -72, boyaci, null, ref ctx);
-        MasrafEkle(aracEgea, "kuafor_temizlik", new decimal(3500), -70, kuafor, null, ref ctx);
+        MasrafEkle(aracEgea, "boya", 18000m, -72, boyaci, null, ref ctx);
+        MasrafEkle(aracEgea, "kuafor_temizlik", 3500m, -70, kuafor, null, ref ctx);
         FiyatKilidi(aracEgea, 815000, 790000, ref ctx);
         EkspertizEkle(aracEgea, "satis_oncesi", -1, 64350, new CY.Veri.Kayit { ["boyali_parcalar"] = "kaput" }, ref ctx);
 
@@ -228,17 +228,17 @@ public static class GkDemo
         ctx.app.Kaydet("arac_ortak", new CY.Veri.Kayit
         {
             ["arac_id"] = aracCorolla, ["ortak_id"] = yatirimciOrtak, ["pay_yuzde"] = 50, ["sermaye_katkisi"] = 545000, ["sermaye_kasaya"] = 1,
-        }, null, null, ctx.s);
+        }, null, null, ctx.secenek);
         ctx.app.Kaydet("arac_ortak", new CY.Veri.Kayit
         {
             ["arac_id"] = aracCorolla, ["ortak_id"] = null, ["pay_yuzde"] = 50, ["sermaye_katkisi"] = 545000, ["sermaye_kasaya"] = 0,
             ["not"] = "Galerinin payı",
-        }, null, null, ctx.s);
-        MasrafEkle(aracCorolla, "bakim_yag", new decimal(9600), -37, servis, new CY.Veri.Kayit
+        }, null, null, ctx.secenek);
+        MasrafEkle(aracCorolla, "bakim_yag", 9600m, -37, servis, new CY.Veri.Kayit
         {
             ["odeyen"] = "ortak", ["odeyen_ortak_id"] = yatirimciOrtak, ["aciklama"] = "Periyodik bakım — ortak ödedi",
         }, ref ctx);
-        MasrafEkle(aracCorolla, "kuafor_temizlik", new decimal(4000), -36, kuafor, null, ref ctx);
+        MasrafEkle(aracCorolla, "kuafor_temizlik", 4000m, -36, kuafor, null, ref ctx);
         FiyatKilidi(aracCorolla, 1195000, 1160000, ref ctx);
 
         // --- Volkswagen Golf: değişen tampon, bakım, satışta ---
@@ -253,8 +253,8 @@ public static class GkDemo
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[3], ["alis_tarihi"] = G(-22), ["alis_bedeli"] = 1020000 }, null, ref ctx);
         EkspertizEkle(aracGolf, "alis_oncesi", -23, 88500,
             new CY.Veri.Kayit { ["degisen_parcalar"] = "on_tampon", ["tramer_tutari"] = 11800 }, ref ctx);
-        MasrafEkle(aracGolf, "bakim_yag", new decimal(7800), -20, servis, null, ref ctx);
-        MasrafEkle(aracGolf, "kuafor_temizlik", new decimal(3500), -19, kuafor, null, ref ctx);
+        MasrafEkle(aracGolf, "bakim_yag", 7800m, -20, servis, null, ref ctx);
+        MasrafEkle(aracGolf, "kuafor_temizlik", 3500m, -19, kuafor, null, ref ctx);
         FiyatKilidi(aracGolf, 1125000, 1090000, ref ctx);
         EkspertizEkle(aracGolf, "satis_oncesi", -1, 88620,
             new CY.Veri.Kayit { ["degisen_parcalar"] = "on_tampon", ["tramer_tutari"] = 11800, ["ucreti_odeyen"] = "alici" }, ref ctx);
@@ -269,9 +269,9 @@ public static class GkDemo
             ["boyali_parcalar"] = "sag_arka_kapi,sag_arka_camurluk", ["tramer_tutari"] = 9600,
             ["muayene_bitis"] = G(150), ["trafik_sigorta_bitis"] = G(60),
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[4], ["alis_tarihi"] = G(-12), ["alis_bedeli"] = 880000 }, null, ref ctx);
-        MasrafEkle(aracI20, "boya", new decimal(12000), -8, boyaci,
+        MasrafEkle(aracI20, "boya", 12000m, -8, boyaci,
             new CY.Veri.Kayit { ["odeme_durumu"] = "veresiye", ["aciklama"] = "Sağ arka kapı ve çamurluk boyası — ay sonu ödenecek" }, ref ctx);
-        ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["ilan_fiyati"] = 965000, ["taban_fiyat"] = 940000, ["konum"] = "kuafor" }, aracI20, null, ctx.s);
+        ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["ilan_fiyati"] = 965000, ["taban_fiyat"] = 940000, ["konum"] = "kuafor" }, aracI20, null, ctx.secenek);
 
         // --- Dacia Duster: kurumsal filodan faturalı alış ---
         var aracDuster = AracKaydet(new CY.Veri.Kayit
@@ -288,7 +288,7 @@ public static class GkDemo
             ["fatura_no"] = "MFK2026000" + CY.Veri.Demo.Sayi(100, 999),
             ["fatura_kdv"] = 172000, ["kdv_indirilebilir"] = 1,
         }, null, ref ctx);
-        MasrafEkle(aracDuster, "lastik", new decimal(16800), -50, lastikci, null, ref ctx);
+        MasrafEkle(aracDuster, "lastik", 16800m, -50, lastikci, null, ref ctx);
         FiyatKilidi(aracDuster, 1095000, 1060000, ref ctx);
 
         // --- Peugeot 3008: konsinye, sözleşme 5 gün içinde bitiyor ---
@@ -304,8 +304,8 @@ public static class GkDemo
             ["sahibe_net_bedel"] = 1650000, ["asgari_satis_fiyati"] = 1700000, ["masraf_kime"] = "paylasimli",
             ["konsinye_bitis"] = G(5), ["eids_yetki_bitis"] = G(5),
             ["muayene_bitis"] = G(300), ["trafik_sigorta_bitis"] = G(180),
-        }, null, null, ctx.s);
-        MasrafEkle(aracPeugeot, "kuafor_temizlik", new decimal(4800), -28, kuafor, null, ref ctx);
+        }, null, null, ctx.secenek);
+        MasrafEkle(aracPeugeot, "kuafor_temizlik", 4800m, -28, kuafor, null, ref ctx);
 
         // --- Togg T10X: galeriden özel matrahlı alış ---
         var aracTogg = AracKaydet(new CY.Veri.Kayit
@@ -332,7 +332,7 @@ public static class GkDemo
             ["tramer_tutari"] = 0,
             ["muayene_bitis"] = G(-6), ["trafik_sigorta_bitis"] = G(110),
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[5], ["alis_tarihi"] = G(-18), ["alis_bedeli"] = 690000 }, null, ref ctx);
-        MasrafEkle(aracDoblo, "mekanik_onarim", new decimal(11500), -15, servis, null, ref ctx);
+        MasrafEkle(aracDoblo, "mekanik_onarim", 11500m, -15, servis, null, ref ctx);
         FiyatKilidi(aracDoblo, 765000, 740000, ref ctx);
 
         // --- Honda Civic: MTV borcunu galeri üstlendi, serviste ---
@@ -350,7 +350,7 @@ public static class GkDemo
         {
             new CY.Veri.Kayit { ["odeme_turu"] = "havale_eft", ["tutar"] = 1000000, ["tarih"] = G(-4), ["hesap"] = "banka_1" },
         }), ref ctx);
-        ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["ilan_fiyati"] = 1290000, ["taban_fiyat"] = 1255000, ["konum"] = "serviste" }, aracCivic, null, ctx.s);
+        ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["ilan_fiyati"] = 1290000, ["taban_fiyat"] = 1255000, ["konum"] = "serviste" }, aracCivic, null, ctx.secenek);
 
         // --- Renault Megane: satıldı ---
         var aracMegane = AracKaydet(new CY.Veri.Kayit
@@ -361,8 +361,8 @@ public static class GkDemo
             ["km_alis"] = 87400, ["ilk_tescil_tarihi"] = "2020-02-20",
             ["boyali_parcalar"] = "bagaj",
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[0], ["alis_tarihi"] = G(-150), ["alis_bedeli"] = 905000 }, null, ref ctx);
-        MasrafEkle(aracMegane, "boya", new decimal(9000), -146, boyaci, null, ref ctx);
-        MasrafEkle(aracMegane, "kuafor_temizlik", new decimal(3500), -145, kuafor, null, ref ctx);
+        MasrafEkle(aracMegane, "boya", 9000m, -146, boyaci, null, ref ctx);
+        MasrafEkle(aracMegane, "kuafor_temizlik", 3500m, -145, kuafor, null, ref ctx);
         FiyatKilidi(aracMegane, 1019000, 990000, ref ctx);
         EkspertizEkle(aracMegane, "satis_oncesi", -96, 87850, new CY.Veri.Kayit { ["boyali_parcalar"] = "bagaj" }, ref ctx);
 
@@ -380,7 +380,7 @@ public static class GkDemo
         {
             new CY.Veri.Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 115000, ["tarih"] = G(-95), ["hesap"] = "kasa" },
             new CY.Veri.Kayit { ["odeme_turu"] = "havale_eft", ["tutar"] = 900000, ["tarih"] = G(-95), ["hesap"] = "banka_1" },
-        }), ctx.s);
+        }), ctx.secenek);
 
         // --- Ford Focus: senetli satış, ilk taksit ödendi, satış sonrası garanti onarımı ---
         var aracFocus = AracKaydet(new CY.Veri.Kayit
@@ -390,7 +390,7 @@ public static class GkDemo
             ["km_alis"] = 104000, ["ilk_tescil_tarihi"] = "2019-05-08",
             ["degisen_parcalar"] = "on_tampon,kaput", ["tramer_tutari"] = 18400,
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[1], ["alis_tarihi"] = G(-120), ["alis_bedeli"] = 860000 }, null, ref ctx);
-        MasrafEkle(aracFocus, "kaporta", new decimal(15000), -116, boyaci, null, ref ctx);
+        MasrafEkle(aracFocus, "kaporta", 15000m, -116, boyaci, null, ref ctx);
         FiyatKilidi(aracFocus, 975000, 950000, ref ctx);
         EkspertizEkle(aracFocus, "satis_oncesi", -71, 104500,
             new CY.Veri.Kayit { ["degisen_parcalar"] = "on_tampon,kaput", ["tramer_tutari"] = 18400 }, ref ctx);
@@ -408,17 +408,17 @@ public static class GkDemo
         {
             new CY.Veri.Kayit { ["odeme_turu"] = "havale_eft", ["tutar"] = 565000, ["tarih"] = G(-70), ["hesap"] = "banka_1" },
             new CY.Veri.Kayit { ["odeme_turu"] = "senet", ["tutar"] = 400000, ["tarih"] = G(-70), ["taksit_sayisi"] = 4, ["ilk_vade"] = G(-40), ["aylik_vade_farki"] = 2.5m },
-        }), ctx.s);
-        var ilkTaksit = ctx.app.Db.DegerTam("SELECT `id` FROM `senet_taksit` WHERE `satis_id` = ? ORDER BY `vade_tarihi` ASC LIMIT 1", new object[] { satisFocus });
+        }), ctx.secenek);
+        var ilkTaksit = ctx.app.Db.DegerTam("SELECT `id` FROM `senet_taksit` WHERE `satis_id` = ? ORDER BY `vade_tarihi` ASC LIMIT 1", satisFocus);
         if (ilkTaksit != 0)
         {
             ctx.app.Kaydet("senet_taksit", new CY.Veri.Kayit
             {
                 ["odenen"] = 110000, ["son_odeme_tarihi"] = G(-39), ["odeme_hesap"] = "kasa",
                 ["kefil_ad"] = CY.Veri.Demo.AdSoyad(), ["kefil_telefon"] = CY.Veri.Demo.Telefon(),
-            }, ilkTaksit, null, ctx.s);
+            }, ilkTaksit, null, ctx.secenek);
         }
-        MasrafEkle(aracFocus, "garanti_onarimi", new decimal(8500), -30, servis,
+        MasrafEkle(aracFocus, "garanti_onarimi", 8500m, -30, servis,
             new CY.Veri.Kayit { ["satis_sonrasi"] = 1, ["aciklama"] = "Garanti kapsamında elektrik arızası (marş motoru)" }, ref ctx);
 
         // --- Skoda Octavia: iki ortak + galeri, noter güvenli ödemeyle satıldı, ortak hesaplaşıldı ---
@@ -431,19 +431,19 @@ public static class GkDemo
         var ortakSatiri = ctx.app.Kaydet("arac_ortak", new CY.Veri.Kayit
         {
             ["arac_id"] = aracOctavia, ["ortak_id"] = ortak2, ["pay_yuzde"] = 40, ["sermaye_katkisi"] = 432000, ["sermaye_kasaya"] = 1,
-        }, null, null, ctx.s);
+        }, null, null, ctx.secenek);
         ctx.app.Kaydet("arac_ortak", new CY.Veri.Kayit
         {
             ["arac_id"] = aracOctavia, ["ortak_id"] = yatirimciOrtak, ["pay_yuzde"] = 30, ["sermaye_katkisi"] = 324000, ["sermaye_kasaya"] = 1,
-        }, null, null, ctx.s);
+        }, null, null, ctx.secenek);
         ctx.app.Kaydet("arac_ortak", new CY.Veri.Kayit
         {
             ["arac_id"] = aracOctavia, ["ortak_id"] = null, ["pay_yuzde"] = 30, ["sermaye_katkisi"] = 324000, ["sermaye_kasaya"] = 0,
             ["not"] = "Galerinin payı",
-        }, null, null, ctx.s);
-        MasrafEkle(aracOctavia, "bakim_yag", new decimal(8400), -86, servis,
+        }, null, null, ctx.secenek);
+        MasrafEkle(aracOctavia, "bakim_yag", 8400m, -86, servis,
             new CY.Veri.Kayit { ["odeyen"] = "ortak", ["odeyen_ortak_id"] = ortak2 }, ref ctx);
-        MasrafEkle(aracOctavia, "kuafor_temizlik", new decimal(3800), -85, kuafor, null, ref ctx);
+        MasrafEkle(aracOctavia, "kuafor_temizlik", 3800m, -85, kuafor, null, ref ctx);
         FiyatKilidi(aracOctavia, 1249000, 1215000, ref ctx);
         EkspertizEkle(aracOctavia, "satis_oncesi", -36, 118400, new CY.Veri.Kayit { ["ucreti_odeyen"] = "alici" }, ref ctx);
         ctx.app.Kaydet("satis", new CY.Veri.Kayit
@@ -459,7 +459,7 @@ public static class GkDemo
         }, null, Odeme(new[]
         {
             new CY.Veri.Kayit { ["odeme_turu"] = "noter_guvenli_odeme", ["tutar"] = 1235000, ["tarih"] = G(-35), ["hesap"] = "banka_1" },
-        }), ctx.s);
+        }), ctx.secenek);
         Gk.OrtakHesaplas(ctx.app, ortakSatiri, "banka_1", G(-30));
 
         // --- Citroën C-Elysée: kaporalı, takaslı satış; takas araç stoğa alınır ---
@@ -470,7 +470,7 @@ public static class GkDemo
             ["km_alis"] = 141500, ["ilk_tescil_tarihi"] = (yil - 8).ToString(Inv) + "-03-15",
             ["boyali_parcalar"] = "sol_on_kapi,sol_arka_kapi", ["tramer_tutari"] = 7300,
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[3], ["alis_tarihi"] = G(-60), ["alis_bedeli"] = 585000 }, null, ref ctx);
-        MasrafEkle(aracElysee, "boya", new decimal(7500), -57, boyaci, null, ref ctx);
+        MasrafEkle(aracElysee, "boya", 7500m, -57, boyaci, null, ref ctx);
         FiyatKilidi(aracElysee, 659000, 640000, ref ctx);
         var kaporaElysee = ctx.app.Kaydet("kapora", new CY.Veri.Kayit
         {
@@ -478,7 +478,7 @@ public static class GkDemo
             ["tarih"] = G(-25), ["tutar"] = 20000, ["odeme_turu"] = "nakit", ["hesap"] = "kasa",
             ["anlasilan_fiyat"] = 655000, ["gecerlilik_tarihi"] = G(-18),
             ["iade_kosulu"] = "iade_edilir", ["durum"] = "aktif",
-        }, null, null, ctx.s);
+        }, null, null, ctx.secenek);
         EkspertizEkle(aracElysee, "satis_oncesi", -21, 141900,
             new CY.Veri.Kayit { ["boyali_parcalar"] = "sol_on_kapi,sol_arka_kapi", ["tramer_tutari"] = 7300 }, ref ctx);
         ctx.app.Kaydet("satis", new CY.Veri.Kayit
@@ -497,16 +497,16 @@ public static class GkDemo
             new CY.Veri.Kayit { ["odeme_turu"] = "kapora_mahsup", ["tutar"] = 20000, ["tarih"] = G(-20) },
             new CY.Veri.Kayit { ["odeme_turu"] = "takas", ["tutar"] = 330000, ["tarih"] = G(-20) },
             new CY.Veri.Kayit { ["odeme_turu"] = "nakit", ["tutar"] = 305000, ["tarih"] = G(-20), ["hesap"] = "kasa" },
-        }), ctx.s);
-        var takasArac = ctx.app.Db.DegerTam("SELECT `takas_arac_id` FROM `satis` WHERE `arac_id` = ?", new object[] { aracElysee });
+        }), ctx.secenek);
+        var takasArac = ctx.app.Db.DegerTam("SELECT `takas_arac_id` FROM `satis` WHERE `arac_id` = ?", aracElysee);
         if (takasArac != 0)
         {
             ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["yakit"] = "benzin", ["vites"] = "manuel", ["renk"] = "Kırmızı", ["ilk_tescil_tarihi"] = "2014-06-11",
                 ["kasa_tipi"] = "hatchback", ["ilan_fiyati"] = 389000, ["taban_fiyat"] = 375000,
-                ["boyali_parcalar"] = "arka_tampon", ["tramer_tutari"] = 3100 }, takasArac, null, ctx.s);
-            MasrafEkle(takasArac, "kuafor_temizlik", new decimal(3000), -17, kuafor, null, ref ctx);
-            MasrafEkle(takasArac, "muayene", new decimal(1950), -16, null, new CY.Veri.Kayit { ["kdv_indirilebilir"] = 0, ["kdv_orani"] = 0 }, ref ctx);
-            ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["muayene_bitis"] = G(714) }, takasArac, null, ctx.s);
+                ["boyali_parcalar"] = "arka_tampon", ["tramer_tutari"] = 3100 }, takasArac, null, ctx.secenek);
+            MasrafEkle(takasArac, "kuafor_temizlik", 3000m, -17, kuafor, null, ref ctx);
+            MasrafEkle(takasArac, "muayene", 1950m, -16, null, new CY.Veri.Kayit { ["kdv_indirilebilir"] = 0, ["kdv_orani"] = 0 }, ref ctx);
+            ctx.app.Kaydet("arac", new CY.Veri.Kayit { ["muayene_bitis"] = G(714) }, takasArac, null, ctx.secenek);
         }
 
         // --- BMW 3.20i: krediyle ve aracı komisyonlu satış ---
@@ -517,8 +517,8 @@ public static class GkDemo
             ["km_alis"] = 120500, ["ilk_tescil_tarihi"] = (yil - 9).ToString(Inv) + "-08-21",
             ["servis_bakimli"] = 1,
         }, new CY.Veri.Kayit { ["satici_id"] = saticilar[4], ["alis_tarihi"] = G(-45), ["alis_bedeli"] = 1480000 }, null, ref ctx);
-        MasrafEkle(aracBmw, "bakim_yag", new decimal(14500), -42, servis, null, ref ctx);
-        MasrafEkle(aracBmw, "ilan_ucreti", new decimal(2400), -40, null, null, ref ctx);
+        MasrafEkle(aracBmw, "bakim_yag", 14500m, -42, servis, null, ref ctx);
+        MasrafEkle(aracBmw, "ilan_ucreti", 2400m, -40, null, null, ref ctx);
         FiyatKilidi(aracBmw, 1665000, 1630000, ref ctx);
         ctx.app.Kaydet("satis", new CY.Veri.Kayit
         {
@@ -532,7 +532,7 @@ public static class GkDemo
         {
             new CY.Veri.Kayit { ["odeme_turu"] = "banka_kredisi", ["tutar"] = 600000, ["tarih"] = G(-7), ["hesap"] = "banka_2", ["aciklama"] = "Garanti BBVA taşıt kredisi" },
             new CY.Veri.Kayit { ["odeme_turu"] = "havale_eft", ["tutar"] = 1045000, ["tarih"] = G(-8), ["hesap"] = "banka_1" },
-        }), ctx.s);
+        }), ctx.secenek);
 
         // --- Talepler ---
         var talep1 = TalepKaydet(new CY.Veri.Kayit
@@ -637,15 +637,15 @@ public static class GkDemo
             ["tarih"] = G(-30), ["tutar"] = 15000, ["odeme_turu"] = "nakit", ["hesap"] = "kasa",
             ["anlasilan_fiyat"] = 800000, ["gecerlilik_tarihi"] = G(-23),
             ["iade_kosulu"] = "yarisi_iade", ["durum"] = "aktif",
-        }, null, null, ctx.s);
-        ctx.app.Kaydet("kapora", new CY.Veri.Kayit { ["durum"] = "iade_edildi", ["not"] = "Kredi çıkmadı; sözleşme gereği yarısı iade edildi." }, kapora2, null, ctx.s);
+        }, null, null, ctx.secenek);
+        ctx.app.Kaydet("kapora", new CY.Veri.Kayit { ["durum"] = "iade_edildi", ["not"] = "Kredi çıkmadı; sözleşme gereği yarısı iade edildi." }, kapora2, null, ctx.secenek);
         ctx.app.Kaydet("kapora", new CY.Veri.Kayit
         {
             ["arac_id"] = aracGolf, ["musteri_id"] = musteriler[5], ["teklif_id"] = teklif1,
             ["tarih"] = G(-1), ["tutar"] = 30000, ["odeme_turu"] = "havale_eft", ["hesap"] = "banka_1",
             ["anlasilan_fiyat"] = 1100000, ["gecerlilik_tarihi"] = G(4), ["iade_kosulu"] = "iade_edilir", ["durum"] = "aktif",
             ["not"] = "Kredi onayı bekleniyor.",
-        }, null, null, ctx.s);
+        }, null, null, ctx.secenek);
 
         // --- Kasa: dönem başı devirler ve genel giderler ---
         KasaHareketi(new CY.Veri.Kayit
@@ -678,7 +678,7 @@ public static class GkDemo
             ["kvkk_onay"] = 1,
             ["kvkk_onay_tarihi"] = G(-(int)CY.Veri.Demo.Sayi(5, 200)),
         });
-        return b.app.Kaydet("cari", kayit, null, null, b.s);
+        return b.app.Kaydet("cari", kayit, null, null, b.secenek);
     }
 
     static long AracKaydet(CY.Veri.Kayit arac, CY.Veri.Kayit alis, List<CY.Veri.Kayit> odemeler, ref Baglam b)
@@ -695,7 +695,7 @@ public static class GkDemo
             ["sorumlu"] = b.uHazirlik,
             ["alis_tarihi"] = alis["alis_tarihi"],
         });
-        var id = b.app.Kaydet("arac", aracKaydi, null, null, b.s);
+        var id = b.app.Kaydet("arac", aracKaydi, null, null, b.secenek);
         var toplam = alis.Ondalik("alis_bedeli") + alis.Ondalik("fatura_kdv");
         if (odemeler == null)
         {
@@ -717,7 +717,7 @@ public static class GkDemo
             ["noter_tarihi"] = alis["alis_tarihi"],
             ["noter_ucreti"] = 2850,
         });
-        b.app.Kaydet("arac_alis", alisKaydi, null, odemeler, b.s);
+        b.app.Kaydet("arac_alis", alisKaydi, null, odemeler, b.secenek);
         return id;
     }
 
@@ -737,7 +737,7 @@ public static class GkDemo
             ["odeme_durumu"] = "odendi",
             ["hesap"] = "kasa",
         });
-        return b.app.Kaydet("arac_masraf", kayit, null, null, b.s);
+        return b.app.Kaydet("arac_masraf", kayit, null, null, b.secenek);
     }
 
     static long EkspertizEkle(long arac, string tur, int gun, long km, CY.Veri.Kayit ek, ref Baglam b)
@@ -756,12 +756,12 @@ public static class GkDemo
             ["airbag_durumu"] = "saglam",
             ["motor_durumu"] = "iyi",
         });
-        return b.app.Kaydet("ekspertiz", kayit, null, null, b.s);
+        return b.app.Kaydet("ekspertiz", kayit, null, null, b.secenek);
     }
 
     static void FiyatKilidi(long id, decimal ilan, decimal taban, ref Baglam b)
     {
-        b.app.Kaydet("arac", new CY.Veri.Kayit { ["durum"] = "satista", ["ilan_fiyati"] = ilan, ["taban_fiyat"] = taban }, id, null, b.s);
+        b.app.Kaydet("arac", new CY.Veri.Kayit { ["durum"] = "satista", ["ilan_fiyati"] = ilan, ["taban_fiyat"] = taban }, id, null, b.secenek);
     }
 
     static long TalepKaydet(CY.Veri.Kayit v, ref Baglam b)
@@ -771,7 +771,7 @@ public static class GkDemo
             ["danisman"] = b.uSatis,
             ["tarih"] = G(-(int)CY.Veri.Demo.Sayi(1, 20)),
         });
-        return b.app.Kaydet("talep", kayit, null, null, b.s);
+        return b.app.Kaydet("talep", kayit, null, null, b.secenek);
     }
 
     static long TeklifKaydet(CY.Veri.Kayit v, ref Baglam b)
@@ -784,7 +784,7 @@ public static class GkDemo
             ["verilen_takas_bedeli"] = 0,
             ["takas_kdv_orani"] = 20,
         });
-        return b.app.Kaydet("teklif", kayit, null, null, b.s);
+        return b.app.Kaydet("teklif", kayit, null, null, b.secenek);
     }
 
     static void KasaHareketi(CY.Veri.Kayit v, ref Baglam b)
@@ -795,13 +795,13 @@ public static class GkDemo
             ["kaynak_tur"] = "genel_gider",
             ["hesap"] = "banka_1",
         });
-        b.app.Kaydet("kasa_hareket", kayit, null, null, b.s);
+        b.app.Kaydet("kasa_hareket", kayit, null, null, b.secenek);
     }
 
     struct Baglam
     {
         public CY.Veri.Uygulama app;
-        public CY.Veri.KaydetSecenek s;
+        public CY.Veri.KaydetSecenek secenek;
         public long uHazirlik;
         public long eksper;
         public long uSatis;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using CY.Arayuz;
@@ -11,8 +12,7 @@ namespace GaleriKar;
 
 public static class GkRaporlar
 {
-    static readonly System.Globalization.CultureInfo Inv =
-        System.Globalization.CultureInfo.InvariantCulture;
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     // ── Ortak parçalar ──
 
@@ -25,8 +25,8 @@ public static class GkRaporlar
         return string.CompareOrdinal(bit, bas) < 0 ? (bit, bas) : (bas, bit);
     }
 
-    static System.DateTime Tarih(string s)
-        => System.DateTime.ParseExact(s, "yyyy-MM-dd", Inv);
+    static DateTime Tarih(string s)
+        => DateTime.ParseExact(s, "yyyy-MM-dd", Inv);
 
     /// <summary>Dönem filtresi: iki tarih + göster + rapor özeline ek denetimler.</summary>
     public static UIElement DonemFormu(SayfaBaglami b, string bas, string bit,
@@ -40,7 +40,7 @@ public static class GkRaporlar
         donemYazi.VerticalAlignment = VerticalAlignment.Center;
         var tire = Ui.Yazi("–", yardimci: true);
         tire.VerticalAlignment = VerticalAlignment.Center;
-        var satir = new System.Collections.Generic.List<UIElement>
+        var satir = new List<UIElement>
         {
             donemYazi,
             basG,
@@ -74,7 +74,7 @@ public static class GkRaporlar
             ["satis_tarihi <="] = bit,
         }, "satis_tarihi ASC", 1000);
         decimal satis = 0, maliyet = 0, kdv = 0, netKar = 0;
-        var satirlar = new System.Collections.Generic.List<object[]>();
+        var satirlar = new List<object[]>();
         foreach (var s in liste)
         {
             satis += s.Ondalik("satis_bedeli");
@@ -132,9 +132,9 @@ public static class GkRaporlar
     public static object StokYaslanma(Uygulama app, SayfaBaglami b)
     {
         bool yetkili = Gk.Yetkili(app);
-        var dilim = System.Linq.Enumerable.ToDictionary(Gk.StokDilimleri, d => d,
+        var dilim = Gk.StokDilimleri.ToDictionary(d => d,
             _ => (c: 0, maliyet: 0m, ilan: 0m, kar: 0m, sermaye: 0m));
-        var araclar = new System.Collections.Generic.List<(Kayit arac, int gun)>();
+        var araclar = new List<(Kayit arac, int gun)>();
         foreach (var a in app.Listele("arac", new Kosul { ["durum"] = Gk.Stokta }, "alis_tarihi ASC", 500))
         {
             var v = Gk.AracBirlestir(app, a);
@@ -146,9 +146,9 @@ public static class GkRaporlar
                 d0.sermaye + Gk.GunlukSermaye(app, v.Ondalik("toplam_maliyet")));
             araclar.Add((v, gun));
         }
-        var dilimSatir = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(dilim, kv =>
+        var dilimSatir = dilim.Select(kv =>
         {
-            var bl = new System.Collections.Generic.List<object>
+            var hucreler = new List<object>
             {
                 kv.Key,
                 kv.Value.c.ToString(Inv),
@@ -156,11 +156,11 @@ public static class GkRaporlar
             };
             if (yetkili)
             {
-                bl.AddRange(new object[] { P(kv.Value.maliyet), P(kv.Value.kar), P(kv.Value.sermaye) });
+                hucreler.AddRange(new object[] { P(kv.Value.maliyet), P(kv.Value.kar), P(kv.Value.sermaye) });
             }
-            return bl.ToArray();
-        }));
-        var tabloSt = new System.Collections.Generic.List<TabloSutunu>
+            return hucreler.ToArray();
+        }).ToList();
+        var tabloSt = new List<TabloSutunu>
         {
             new("Stok günü", false, "*"),
             new("Araç", true),
@@ -176,24 +176,24 @@ public static class GkRaporlar
             });
         }
         var dilimKart = Ui.Kart(Ui.Dikey(14, Ui.CubukGrafik(
-                System.Linq.Enumerable.Select(dilim, kv => (etiket: kv.Key, deger: (double)kv.Value.c)),
+                dilim.Select(kv => (etiket: kv.Key, deger: (double)kv.Value.c)),
                 "sayi", 160, "ana"),
             Ui.Tablo(tabloSt, dilimSatir, null, null, "Kayıt bulunamadı.", true, null, true)),
             "Yaş dilimleri");
-        var ters = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Reverse(araclar));
+        var ters = Enumerable.Reverse(araclar).ToList();
         var tablo = Ui.Tablo(new[]
         {
             new TabloSutunu("Araç", false, "2*"),
             new TabloSutunu("Durum"),
             new TabloSutunu("Gün", true),
             new TabloSutunu("İlan fiyatı", true),
-        }, System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ters, x => new object[]
+        }, ters.Select(x => new object[]
         {
             app.GorunumAdi("arac", x.arac),
             Ui.SecimRozeti(app, "arac", "durum", x.arac["durum"]),
             Ui.Rozet(x.gun.ToString(Inv), Gk.StokRenk(app, x.gun), true),
             x.arac.Ondalik("ilan_fiyati") > 0 ? P(x.arac["ilan_fiyati"]) : "—",
-        })), null, i => Gezgin.Ac("arac", ters[i].arac.Id), "Stokta araç yok.", true, null, false);
+        }).ToList(), null, i => Gezgin.Ac("arac", ters[i].arac.Id), "Stokta araç yok.", true, null, false);
         return Ui.Dikey(16, dilimKart, Ui.Kart(tablo, "Stoktaki araçlar (en eskiden)"));
     }
 
@@ -210,7 +210,7 @@ public static class GkRaporlar
             ["satis_tarihi <="] = bit,
         }, "satis_tarihi ASC", 2000);
         decimal toplam = 0, matrah = 0, kdv = 0;
-        var satirlar = new System.Collections.Generic.List<object[]>();
+        var satirlar = new List<object[]>();
         foreach (var s in liste)
         {
             var a = Gk.Arac(app, s.Tam("arac_id"));
@@ -258,13 +258,13 @@ public static class GkRaporlar
     /// borçlu bazında toplar.</summary>
     public static object VadeliAlacak(Uygulama app, SayfaBaglami b)
     {
-        var dilimler = new System.Collections.Generic.List<string>
+        var dilimler = new List<string>
         {
             "Vadesi gelmemiş", "0–30 gün gecikmiş", "31–60 gün gecikmiş",
             "61–90 gün gecikmiş", "90+ gün gecikmiş", "Protestolu / icrada",
         };
-        var dilim = System.Linq.Enumerable.ToDictionary(dilimler, x => x, _ => 0m);
-        var borclular = new System.Collections.Generic.Dictionary<long, (decimal kalan, decimal geciken, int adet, string? eskiVade)>();
+        var dilim = dilimler.ToDictionary(x => x, _ => 0m);
+        var borclular = new Dictionary<long, (decimal kalan, decimal geciken, int adet, string? eskiVade)>();
         foreach (var x in app.Listele("senet_taksit", new Kosul { ["durum !="] = "odendi" }, "vade_tarihi ASC", 2000))
         {
             decimal k = x.Ondalik("kalan");
@@ -291,14 +291,14 @@ public static class GkRaporlar
             }
             borclular[borc] = (bk, bg, ba, ev);
         }
-        var sirali = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenByDescending(
-            System.Linq.Enumerable.OrderByDescending(borclular, kv => kv.Value.geciken), kv => kv.Value.kalan));
+        var sirali = borclular.OrderByDescending(kv => kv.Value.geciken)
+            .ThenByDescending(kv => kv.Value.kalan).ToList();
         var ozet = Ui.Dikey(14, Ui.CubukGrafik(
-                System.Linq.Enumerable.Select(dilim, kv => (etiket: kv.Key, deger: (double)kv.Value)), "para", 170, "ana"),
+                dilim.Select(kv => (etiket: kv.Key, deger: (double)kv.Value)), "para", 170, "ana"),
             Ui.Tablo(new[] { new TabloSutunu("Dilim", false, "*"), new TabloSutunu("Kalan", true) },
-                System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(dilim, kv =>
-                    new object[] { kv.Key, P(kv.Value) })),
-                [Ui.Kalin("Toplam"), Ui.Kalin(P(System.Linq.Enumerable.Sum(dilim.Values)))],
+                dilim.Select(kv =>
+                    new object[] { kv.Key, P(kv.Value) }).ToList(),
+                [Ui.Kalin("Toplam"), Ui.Kalin(P(dilim.Values.Sum()))],
                 null, "Kayıt bulunamadı.", true, null, false));
         var tablo = Ui.Tablo(new[]
         {
@@ -307,14 +307,14 @@ public static class GkRaporlar
             new TabloSutunu("Kalan", true),
             new TabloSutunu("Geciken", true),
             new TabloSutunu("En eski geciken vade"),
-        }, System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(sirali, kv => new object[]
+        }, sirali.Select(kv => new object[]
         {
             app.GorunumAdi("cari", kv.Key),
             kv.Value.adet.ToString(Inv),
             P(kv.Value.kalan),
             kv.Value.geciken > 0 ? GkArayuz.Renkli(P(kv.Value.geciken), "DangerBrush", true) : "—",
             kv.Value.eskiVade is null ? "—" : Tr.TarihBicim(kv.Value.eskiVade),
-        })), null, i => Gezgin.Liste("senet_taksit", new { borclu_id = sirali[i].Key }),
+        }).ToList(), null, i => Gezgin.Liste("senet_taksit", new { borclu_id = sirali[i].Key }),
             "Açık senet / çek alacağı yok.", true, null, false);
         return Ui.Dikey(16, Ui.Kart(ozet, "Senet / çek alacak yaşlandırma"),
             Ui.Kart(tablo, "Borçlu bazında"));

@@ -169,7 +169,7 @@ public static class OrtakHesaplasmaSayfasi
             var arac = Ui.Dikey(2, Ui.SecimRozeti(app, "arac", "durum", s.A["durum"]));
             if (s.Satis is not null)
                 arac.Children.Add(Ui.Yazi(Tr.TarihBicim(s.Satis["satis_tarihi"]) + " · net kâr " + Tr.ParaBicim(s.Satis["net_kar"], "₺"), true, 11.5, false, true));
-            return (IEnumerable<object>)new object[]
+            return new object[]
             {
                 onay,
                 app.GorunumAdi("arac", s.A),

@@ -191,7 +191,7 @@ namespace GaleriKar
                     }, ortaklar.Select(o =>
                     {
                         decimal pay = Yuvarla(dagitilan * o.Ondalik("pay_yuzde") / 100m, 2);
-                        return (IEnumerable<object>)new object[]
+                        return new object[]
                         {
                             !Cevir.Bos(o["ortak_id"]) ? app.GorunumAdi("cari", o.Tam("ortak_id")) : "Galeri (kendi payı)",
                             "%" + Tr.SayiKisa(o["pay_yuzde"], 4), Tr.ParaBicim(o["sermaye_katkisi"]), Tr.ParaBicim(pay),
@@ -222,7 +222,7 @@ namespace GaleriKar
             {
                 var kutu = new CheckBox { VerticalAlignment = VerticalAlignment.Center, ToolTip = "Seç", Tag = s.Id };
                 secimKutulari.Add(kutu);
-                return (IEnumerable<object>)new object[] { kutu, s.Metin("satis_no"), Tr.TarihBicim(s["satis_tarihi"]), app.GorunumAdi("cari", s.Tam("alici_id")),
+                return new object[] { kutu, s.Metin("satis_no"), Tr.TarihBicim(s["satis_tarihi"]), app.GorunumAdi("cari", s.Tam("alici_id")),
                     app.GorunumAdi("arac", s.Tam("arac_id")), Ad(SatisRejim, s["kdv_rejimi"]), Tr.ParaBicim(s["satis_bedeli"]), Tr.ParaBicim(s["kdv_tutari"]) };
             }).ToList();
             var faturaTablosu = Ui.Tablo(new[]

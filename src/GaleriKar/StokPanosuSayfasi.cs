@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
-using IO = System.IO.Path;
 
 namespace GaleriKar;
 
